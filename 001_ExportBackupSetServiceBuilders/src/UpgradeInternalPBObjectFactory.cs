@@ -157,9 +157,7 @@ namespace ExportBackupSetService.Builders
             webUpgrade.HasUniqueRoleAssignments = web.HasUniqueRoleAssignments;
             webUpgrade.HasUniqueRoleDefinitions = web.HasUniqueRoleDefinitions;
             webUpgrade.Id = web.Id;
-            // This line assigns IncludeSupportingFolders from the upgrade object to itself, not
-            // from the source web, so it keeps whatever value the new object was created with.
-            webUpgrade.IncludeSupportingFolders = webUpgrade.IncludeSupportingFolders;
+            webUpgrade.IncludeSupportingFolders = web.IncludeSupportingFolders;
             webUpgrade.IsRootWeb = web.IsRootWeb;
             webUpgrade.Language = web.Language;
             webUpgrade.Lists = new List<UpgradeInternalPBList>(web.Lists.Count);

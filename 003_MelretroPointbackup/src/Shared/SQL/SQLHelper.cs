@@ -1037,7 +1037,7 @@ namespace Melretro.Pointbackup.Shared.SQL
 
         /// <summary>
         /// Returns the alias target with its port. With parseServerName set, it returns instead the
-        /// upper-cased DNS computer name of the host part before the backslash.
+        /// upper-cased DNS computer name of the host part before the backslash or port.
         /// </summary>
         public static string ReadSqlAliasRegistryKey(string registryPath, string sqlAlias, bool parseServerName = true)
         {
@@ -1058,7 +1058,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                             {
                                 //Registry key example to parse: DBMSSOCN,SQL_SERVER_NAME,DEFAULT_PORT
                                 // Or DBMSSOCN,SQL_SERVER_NAME\INSTANCE_NAME,NON_DEFAULT_PORT
-                                regHostname = SharedHelper.GetComputerNameFromDns(regHostname.Split('\\')[0]);
+                                regHostname = SharedHelper.GetComputerNameFromDns(regHostname.Split('\\', ',')[0]);
                                 regHostname = regHostname.ToUpper();
                                 Logger.Instance.Debug(string.Format("SQL Alias {0} resolved to server: {1}", sqlAlias, regHostname));
                             }
