@@ -122,6 +122,18 @@ namespace Pointbackup.Tests
             Assert.Equal(new[] { "a", "b", "c" }, _Processor.Items);
         }
 
+        [Fact]
+        public void EnqueueToFrontFromSeveralThreadsKeepsEveryItem()
+        {
+            Thread[] threads = Enumerable.Range(0, 2).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 2000; i++) _Queue.EnqueueToFront(t + ":" + i);
+            })).ToArray();
+            foreach (Thread thread in threads) thread.Start();
+            foreach (Thread thread in threads) thread.Join();
+            Assert.Equal(4000, _Queue.Count);
+        }
+
         [Theory]
         [InlineData(0)]
         [InlineData(11)]

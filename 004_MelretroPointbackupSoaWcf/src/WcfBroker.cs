@@ -177,7 +177,7 @@ namespace Melretro.Pointbackup.Soa.Wcf
          string soaTimeout = ConfigurationManager.AppSettings["soaTimeoutSeconds"];
 
          int parsedTimeout;
-         if (!string.IsNullOrEmpty(soaTimeout) && int.TryParse(soaTimeout, out parsedTimeout))
+         if (!string.IsNullOrEmpty(soaTimeout) && int.TryParse(soaTimeout, out parsedTimeout) && parsedTimeout > 0)
             msgTimeout = parsedTimeout;
          return msgTimeout;
       }

@@ -83,21 +83,20 @@ namespace Melretro.Pointbackup.Service.Management.Queues
         /// <param name="item"></param>
         public void EnqueueToFront(T item)
         {
-            // Monitor.Exit must release the same object that Enter took, and this method reassigns
-            // _Queue inside the lock, so the original reference is kept in _Lock.
             Queue<T> _Lock = _Queue;
             Monitor.Enter(_Lock);
             try
             {
-                // Rebuilds the queue with the item first, e.g. [a, b] plus x gives [x, a, b]. The
-                // cost grows with the queue length.
-                Queue<T> _newQueue = new Queue<T>(this._Queue.Count + 1);
-                _newQueue.Enqueue(item);
-                while (this._Queue.Count > 0)
+                // Rebuilds the queue in place with the item first, e.g. [a, b] plus x gives
+                // [x, a, b], so every caller keeps locking the same object. The cost grows with
+                // the queue length.
+                T[] _Items = this._Queue.ToArray();
+                this._Queue.Clear();
+                this._Queue.Enqueue(item);
+                foreach (T _Item in _Items)
                 {
-                    _newQueue.Enqueue(this._Queue.Dequeue());
+                    this._Queue.Enqueue(_Item);
                 }
-                this._Queue = _newQueue;
             }
             finally
             {

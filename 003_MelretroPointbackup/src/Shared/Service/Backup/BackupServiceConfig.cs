@@ -633,8 +633,8 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
             config.AppSettings.Settings.Add("vssTimeoutInSeconds", _VssTimeoutInSeconds.ToString());
             config.AppSettings.Settings.Add("liveServersInterval", _LiverServersRefreshInterval.ToString());
             config.AppSettings.Settings.Add("heartbeatInterval", _HeartbeatInterval.ToString());
-            // "prevalenceFlushAfterCommand" and "backupFarmConfig" are read in ReadValues but are
-            // not written back here.
+            // "prevalenceFlushAfterCommand" is written back by the base class.
+            config.AppSettings.Settings.Add("backupFarmConfig", backupFarmConfig.ToString());
             config.AppSettings.Settings.Add("soaTimeoutSeconds", SoaTimeout.ToString());
 
             if (!string.IsNullOrEmpty(vssProvidersConfigStr))
