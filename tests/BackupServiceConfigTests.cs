@@ -206,15 +206,9 @@ namespace Pointbackup.Tests
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                 ConfigurationFile = _ExeConfigPath
             });
-            try
-            {
-                EchoCaller caller = (EchoCaller)domain.CreateInstanceAndUnwrap(typeof(EchoCaller).Assembly.FullName, typeof(EchoCaller).FullName);
-                Assert.Equal("echo zero", caller.Call("zero"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            // Not unloaded: Mono may hang aborting the domain's WCF listener threads.
+            EchoCaller caller = (EchoCaller)domain.CreateInstanceAndUnwrap(typeof(EchoCaller).Assembly.FullName, typeof(EchoCaller).FullName);
+            Assert.Equal("echo zero", caller.Call("zero"));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using Melretro.Pointbackup.Service.Backup.Partial.Backup;
 using Melretro.Pointbackup.Shared;
 using Melretro.Pointbackup.Shared.Helpers;
 using Melretro.Pointbackup.Shared.Service;
@@ -215,7 +216,7 @@ namespace Melretro.Pointbackup.Application.ManagementModels
                 }
             }
 
-            string objectFile = Path.Combine(backupSetRoot, backupSet.ToString(), "Objects", objectId.ToString());
+            string objectFile = Path.Combine(backupSetRoot, backupSet.ToString(), PartialBackupEngine.ObjectsFolderName, objectId.ToString());
             if (!File.Exists(objectFile))
             {
                 return null;
