@@ -42,7 +42,7 @@ namespace Pointbackup.Tests
             string config = new DirectoryInfo(testDir).Parent.Name;
             string exe = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "stubs", "ManagementService", "bin", config, "net48", "ManagementService.exe"));
             string farmData = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "ApplicationModelFarm.xml"));
-            int port = ApplicationModelTests.FreePort();
+            int port = WcfBrokerTests.FreePort();
             _Process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", exe, port, farmData, DataFolder))
                                          { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.Contains("listening on", _Process.StandardOutput.ReadLine());
@@ -80,18 +80,9 @@ namespace Pointbackup.Tests
             _Service = service;
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private ApplicationModel Model(bool serviceDown = false)
         {
-            return new ApplicationModel(new FarmConnection(Farm, serviceDown ? new Uri("net.tcp://127.0.0.1:" + FreePort()) : _Service.Endpoint));
+            return new ApplicationModel(new FarmConnection(Farm, serviceDown ? new Uri("net.tcp://127.0.0.1:" + WcfBrokerTests.FreePort()) : _Service.Endpoint));
         }
 
         private static XElement Alert(string message, Guid farm, AlertType type, double daysAgo, DateTime modified)
@@ -173,7 +164,7 @@ namespace Pointbackup.Tests
             listener.Stop();
             Assert.Contains("RCPT TO:<alice@corp.local>", conversation.Result);
             Assert.Contains("QUIT", conversation.Result);
-            config.SmtpPort = FreePort();
+            config.SmtpPort = WcfBrokerTests.FreePort();
             Assert.ThrowsAny<FaultException>(() => model.TestSmtpConnection(config));
         }
 
