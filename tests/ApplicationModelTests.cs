@@ -384,7 +384,7 @@ namespace Pointbackup.Tests
             Guid folder = Guid.NewGuid(), file = Guid.NewGuid(), webFolder = Guid.NewGuid(), webFile = Guid.NewGuid();
             string objects = Path.Combine(root, set.ToString(), "Objects");
             Directory.CreateDirectory(objects);
-            foreach (var pbObject in new Melretro.Pointbackup.Shared.SPWrappers.PBSerializedObject[]
+            foreach (var pbObject in new PBSerializedObject[]
                 {
                     new BackupSetPBWeb(rootWeb, "Root", "/", true, null),
                     new BackupSetPBWeb(subweb, "Sub", "/sub", false, rootWeb),

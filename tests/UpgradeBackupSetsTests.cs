@@ -7,8 +7,8 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using Melretro.Pointbackup.Shared;
 using Melretro.Pointbackup.Shared.Helpers;
-using Melretro.Pointbackup.Shared.SPWrappers;
 using Melretro.Pointbackup.Shared.SPWrappers.BackupSet;
 using Xunit;
 
@@ -130,11 +130,21 @@ namespace Pointbackup.Tests
 
         private Tuple<int, string> Run(params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(_Tool, "UpgradeBackupSets.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            return RunProgram(Path.Combine(_Tool, "UpgradeBackupSets.exe"), "", args);
+        }
+
+        /// <summary>
+        /// Runs the program under mono in workingDirectory ("" for this one) and returns its exit
+        /// code and all it wrote.
+        /// </summary>
+        internal static Tuple<int, string> RunProgram(string program, string workingDirectory, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
                            {
                                UseShellExecute = false,
                                RedirectStandardOutput = true,
-                               RedirectStandardError = true
+                               RedirectStandardError = true,
+                               WorkingDirectory = workingDirectory
                            };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = Process.Start(info))
@@ -146,7 +156,7 @@ namespace Pointbackup.Tests
             }
         }
 
-        private static void CopyDirectory(string from, string to)
+        internal static void CopyDirectory(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string directory in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
@@ -179,11 +189,21 @@ namespace Pointbackup.Tests
         /// </summary>
         private Dictionary<Guid, string> MakeSet(Guid set, int status, bool truncateContent)
         {
+            return InRelease11Domain((Release11SetWriter writer) => writer.Write(Path.Combine(_Tool, "ExportBackupSetService", "PBShared.dll"),
+                                                                                 Path.Combine(_Root, set.ToString()), status, truncateContent));
+        }
+
+        /// <summary>
+        /// Calls write on a writer made in an AppDomain of its own, which the writer loads the
+        /// earlier release's data model into.
+        /// </summary>
+        internal static TResult InRelease11Domain<TWriter, TResult>(Func<TWriter, TResult> write)
+            where TWriter : MarshalByRefObject
+        {
             AppDomain domain = AppDomain.CreateDomain("Release11", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var writer = (Release11SetWriter)domain.CreateInstanceAndUnwrap(typeof(Release11SetWriter).Assembly.FullName, typeof(Release11SetWriter).FullName);
-                return writer.Write(Path.Combine(_Tool, "ExportBackupSetService", "PBShared.dll"), Path.Combine(_Root, set.ToString()), status, truncateContent);
+                return write((TWriter)domain.CreateInstanceAndUnwrap(typeof(TWriter).Assembly.FullName, typeof(TWriter).FullName));
             }
             finally
             {
@@ -284,13 +304,17 @@ namespace Pointbackup.Tests
             return file;
         }
 
+        private object New(string typeName, object values)
+        {
+            return Create(_Model.GetType("Melretro.Pointbackup.Service.Backup.Partial." + typeName, true), values);
+        }
+
         /// <summary>
         /// A model object with the anonymous object's values: ints become enum values, arrays
         /// become the property's list.
         /// </summary>
-        private object New(string typeName, object values)
+        internal static object Create(Type type, object values)
         {
-            Type type = _Model.GetType("Melretro.Pointbackup.Service.Backup.Partial." + typeName, true);
             object target = Activator.CreateInstance(type);
             foreach (PropertyInfo source in values.GetType().GetProperties())
             {
@@ -312,8 +336,16 @@ namespace Pointbackup.Tests
 
         private static void Save(string path, object graph)
         {
-            using (var stream = File.Create(path))
+            File.WriteAllBytes(path, Serialize(graph));
+        }
+
+        internal static byte[] Serialize(object graph)
+        {
+            using (var stream = new MemoryStream())
+            {
                 new BinaryFormatter().Serialize(stream, graph);
+                return stream.ToArray();
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using Melretro.Pointbackup.Shared;
 using ExportBackupSetService.Service;
@@ -7,8 +8,10 @@ using UpgradeObjects.Service;
 namespace ExportBackupSetService
 {
     /// <summary>
-    /// Helper process of UpgradeBackupSets. It runs with the earlier release's assemblies, reads
-    /// that release's backup sets for the tool and hands them over as UpgradeObjects types.
+    /// Helper process of UpgradeBackupSets and, built as ExportRepositoryService.exe, of
+    /// UpgradeRepository. It runs with the earlier release's assemblies, reads that release's
+    /// backup sets and repository rows for the tool and hands them over as UpgradeObjects types.
+    /// Its log files are named after the program.
     /// </summary>
     internal class Program
     {
@@ -28,12 +31,13 @@ namespace ExportBackupSetService
         /// </summary>
         private static int Main(string[] args)
         {
-            Logger.Instance.Initialize("ExportBackupSetService");
+            string programName = Assembly.GetEntryAssembly().GetName().Name;
+            Logger.Instance.Initialize(programName);
 
             int controllerPort;
             if (args.Length != 1 || !int.TryParse(args[0], out controllerPort))
             {
-                Console.Error.WriteLine("Usage: ExportBackupSetService.exe <port of the upgrade tool>");
+                Console.Error.WriteLine("Usage: {0}.exe <port of the upgrade tool>", programName);
                 return -1;
             }
 
@@ -64,7 +68,7 @@ namespace ExportBackupSetService
 
             if (!serviceRegistered)
             {
-                Console.Error.WriteLine("ExportBackupSetService could not register on a dynamic port.");
+                Console.Error.WriteLine("{0} could not register on a dynamic port.", programName);
                 return -1;
             }
 

@@ -166,7 +166,7 @@ namespace UpgradeRepository
 
 			// Launch the export service exe
 			System.Diagnostics.Process.Start(
-				".\\ExportRepositoryService\\ExportRepositoryService.exe",
+				System.IO.Path.Combine( ".", "ExportRepositoryService", "ExportRepositoryService.exe" ),
 				controlPort.ToString() );
 
 			// Wait for the export service to tell us its port

@@ -14,10 +14,11 @@ namespace ExportBackupSetService.Service
 {
     /// <summary>
     /// Reads partial backup sets written by the earlier release (&lt;root&gt;/&lt;set guid&gt;/, laid out as
-    /// PartialBackupSetLayout says) and returns their contents as UpgradeObjects types. The
-    /// remoting layer creates one instance per call; errors reach the tool as they are thrown.
+    /// PartialBackupSetLayout says) and returns their contents as UpgradeObjects types; the
+    /// repository members are in RepositoryExport.cs. The remoting layer creates one instance per
+    /// call; errors reach the tool as they are thrown.
     /// </summary>
-    internal class BackupSetExport : ServiceBase, IBackupSetExport
+    internal partial class BackupSetExport : ServiceBase, IBackupSetExport
     {
         #region IBackupSetExport Members
 
@@ -101,8 +102,13 @@ namespace ExportBackupSetService.Service
             Logger.Instance.Debug(string.Format("Reading {0}", path));
             using (var stream = File.OpenRead(path))
             {
-                return new BinaryFormatter { Binder = new Release11SerializationBinder() }.Deserialize(stream);
+                return Read(stream);
             }
+        }
+
+        private static object Read(Stream stream)
+        {
+            return new BinaryFormatter { Binder = new Release11SerializationBinder() }.Deserialize(stream);
         }
 
         #endregion Private Methods

@@ -6,9 +6,9 @@ using UpgradeObjects.Lightweight;
 namespace UpgradeObjects.Service
 {
     /// <summary>
-    /// Endpoint of the helper process that reads backup sets written by the earlier release. Every
-    /// value it returns holds only UpgradeObjects and framework types, so that the tool can load
-    /// it beside the current release's assemblies.
+    /// Endpoint of the helper processes that read backup sets and repository rows written by the
+    /// earlier release. Every value it returns holds only UpgradeObjects and framework types, so
+    /// that the tool can load it beside the current release's assemblies.
     /// </summary>
     public interface IBackupSetExport : IServiceBase
     {
@@ -45,5 +45,31 @@ namespace UpgradeObjects.Service
         /// from position on. Fewer bytes come back only at the end of the block.
         /// </summary>
         byte[] ReadFileContent(Guid backupSetGuid, string backupSetRoot, int writeBlock, long position, int count);
+
+        /// <summary>
+        /// Reads the data of a backup request or request execution row: the row's dictionary with
+        /// the trees under "ObjectTrees" as UpgradePBWebApplication copies and every other key as
+        /// it was. Data written by the current release throws FileLoadException, as
+        /// GetBackupSetMetadata does.
+        /// </summary>
+        Dictionary<string, object> GetBackupRequestUpgradeObjectTree(byte[] requestData);
+
+        /// <summary>
+        /// Reads the data of a restore request or request execution row: the row's dictionary with
+        /// the values under "ObjectTrees" (backup set objects), "SearchResults" and
+        /// "TargetParentTree", where present, as their UpgradeObjects copies and every other key
+        /// as it was.
+        /// </summary>
+        Dictionary<string, object> GetRestoreRequestUpgradeObjectTree(byte[] requestData);
+
+        /// <summary>
+        /// Reads the data of a backup operation row: its selection trees.
+        /// </summary>
+        List<UpgradePBWebApplication> GetBackupOperationUpgradeObjectTree(byte[] operationData);
+
+        /// <summary>
+        /// Reads the data of a restore operation row: the backup set objects it restores.
+        /// </summary>
+        List<UpgradePBSerializedObject> GetRestoreOperationUpgradeObjectTree(byte[] operationData);
     }
 }

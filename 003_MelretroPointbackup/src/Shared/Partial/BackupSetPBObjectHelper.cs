@@ -1,5 +1,4 @@
 using System;
-using Melretro.Pointbackup.Shared.SPWrappers;
 using Melretro.Pointbackup.Shared.SPWrappers.BackupSet;
 using UpgradeObjects.Lightweight;
 

@@ -1,4 +1,5 @@
 using System;
+using UpgradeObjects.Lightweight;
 
 namespace Melretro.Pointbackup.Shared.SPWrappers.Live
 {
@@ -13,6 +14,15 @@ namespace Melretro.Pointbackup.Shared.SPWrappers.Live
         {
             SelectedAllowed = selectedAllowed;
             RootWeb = rootWeb;
+        }
+
+        /// <summary>
+        /// Copies a site collection of an upgraded selection tree with its root web.
+        /// </summary>
+        internal LivePBSite(UpgradePBSite upgradeSite)
+            : this(upgradeSite.Id, upgradeSite.SelectedAllowed, new LivePBWeb(upgradeSite.RootWeb))
+        {
+            Selected = upgradeSite.Selected;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Melretro.Pointbackup.Shared.SPWrappers.IndexedCollections;
+using UpgradeObjects.Lightweight;
 
 namespace Melretro.Pointbackup.Shared.SPWrappers.Live
 {
@@ -15,6 +16,18 @@ namespace Melretro.Pointbackup.Shared.SPWrappers.Live
         public LivePBWebApplication(Guid id)
             : base(id)
         {
+        }
+
+        /// <summary>
+        /// Copies a selection tree of the earlier release, handed over by the upgrade helper, with
+        /// its site collections, webs, lists and selection.
+        /// </summary>
+        public LivePBWebApplication(UpgradePBWebApplication upgradeWebApplication)
+            : this(upgradeWebApplication.Id)
+        {
+            Selected = upgradeWebApplication.Selected;
+            foreach (UpgradePBSite upgradeSite in upgradeWebApplication.Sites)
+                _Sites.Add(new LivePBSite(upgradeSite));
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
 
-namespace Melretro.Pointbackup.Shared.SPWrappers
+namespace Melretro.Pointbackup.Shared
 {
     /// <summary>
     /// Base of every serializable SharePoint object wrapper, live or read from a backup set.
