@@ -78,6 +78,28 @@ namespace Pointbackup.Tests
         }
 
         [Fact]
+        public void WorkersDrainingTheQueueTogetherNeverTakeTheSameLastItem()
+        {
+            var failures = new ConcurrentQueue<object>();
+            UnhandledExceptionEventHandler record = (sender, e) => failures.Enqueue(e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += record;
+            try
+            {
+                _Processor.Start(10, "Racer");
+                for (int round = 0; round < 200; round++)
+                {
+                    _Processor.Enqueue("item" + round);
+                    WaitUntil(() => _Processor.Items.Count == round + 1);
+                }
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.UnhandledException -= record;
+            }
+            Assert.Empty(failures);
+        }
+
+        [Fact]
         public void JoinTimesOutWhileWorkersRunAndAbortEndsThem()
         {
             _Processor.DelayMs = 60000;

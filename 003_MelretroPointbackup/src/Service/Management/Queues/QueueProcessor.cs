@@ -331,9 +331,13 @@ namespace Melretro.Pointbackup.Service.Management.Queues
         {
             T _Item = null;
 
-            if (_Queue.Count > 0)
+            // The workers check and take under one lock, or two of them may both see the last item.
+            lock (_Queue)
             {
-                _Item = _Queue.Dequeue();
+                if (_Queue.Count > 0)
+                {
+                    _Item = _Queue.Dequeue();
+                }
             }
 
             //If we didn't find any items, indicate we've exhausted the queue
