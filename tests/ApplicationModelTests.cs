@@ -210,7 +210,7 @@ namespace Pointbackup.Tests
         [Fact]
         public void FarmQuestionsAnswerFromTheFarmDataAndFailSafeWhenTheServiceIsDown()
         {
-            var databases = new List<VssComponent> { new VssComponent(Guid.Empty, "WSS_Content", "db", "SQL1"), new VssComponent(Guid.Empty, "Unknown", "db", "SQL1") };
+            var databases = new List<VssComponent> { new VssWriterComponent(Guid.Empty, "WSS_Content", "db", "SQL1"), new VssWriterComponent(Guid.Empty, "Unknown", "db", "SQL1") };
             foreach (bool down in new[] { false, true })
             {
                 ApplicationModel model = Model(down);
@@ -273,14 +273,14 @@ namespace Pointbackup.Tests
         {
             var components = new List<VssComponent>
                 {
-                    new VssComponent(IISConfig, "IIS Config", "", "SRV1") { Selected = true },
-                    new VssComponent(IISMetabase, "Metabase", "", "srv1"),
-                    new VssComponent(IISConfig, "IIS Config", "", "SRV2"),
-                    new VssComponent(IISMetabase, "Metabase", "", "SRV2") { Selected = true },
-                    new VssComponent(IISConfig, "IIS Config", "", "SRV3") { Selected = true },
-                    new VssComponent(IISMetabase, "Metabase", "", "SRV3"),
-                    new VssComponent(IISMetabase, "Metabase", "", "SRV3"),
-                    new VssComponent(Guid.NewGuid(), "WSS_Content", "", "SRV1")
+                    new VssWriterComponent(IISConfig, "IIS Config", "", "SRV1") { Selected = true },
+                    new VssWriterComponent(IISMetabase, "Metabase", "", "srv1"),
+                    new VssWriterComponent(IISConfig, "IIS Config", "", "SRV2"),
+                    new VssWriterComponent(IISMetabase, "Metabase", "", "SRV2") { Selected = true },
+                    new VssWriterComponent(IISConfig, "IIS Config", "", "SRV3") { Selected = true },
+                    new VssWriterComponent(IISMetabase, "Metabase", "", "SRV3"),
+                    new VssWriterComponent(IISMetabase, "Metabase", "", "SRV3"),
+                    new VssWriterComponent(Guid.NewGuid(), "WSS_Content", "", "SRV1")
                 };
 
             Model().MatchIISFarmComponentSelections(components);

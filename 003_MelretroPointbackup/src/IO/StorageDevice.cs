@@ -7,6 +7,11 @@ namespace Melretro.IO
     {
         LocalDisk,
         NAS,
-        FileSystem
+        FileSystem,
+        /// <summary>
+        /// The name the readers of older backup sets use for a disk of the backup server; the same
+        /// storage as LocalDisk.
+        /// </summary>
+        Local = LocalDisk
     }
 }

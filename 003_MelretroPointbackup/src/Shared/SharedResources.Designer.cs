@@ -125,5 +125,23 @@ namespace Melretro.Pointbackup.Shared {
                 return ResourceManager.GetString("Warning_InvalidFullBackupTemporalFolder", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The temporal folder could not be validated; the system temp folder is used: {0}.
+        /// </summary>
+        public static string Warning_ProblemOnTemporalFolderValidation {
+            get {
+                return ResourceManager.GetString("Warning_ProblemOnTemporalFolderValidation", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to SPBFarmConfiguration.
+        /// </summary>
+        public static string FullFarmBackup_FarmConfigurationFolder {
+            get {
+                return ResourceManager.GetString("FullFarmBackup_FarmConfigurationFolder", resourceCulture);
+            }
+        }
     }
 }

@@ -1436,9 +1436,10 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                 return volumePath;
             }
 
-            // Trailing backslashes are trimmed and exactly one is appended. "C:" becomes "C:\",
-            // and "C:\\" also becomes "C:\". This keeps volume keys comparable.
-            var formattedVolumePath = string.Format(@"{0}\", volumePath.TrimEnd(@"\".ToArray()));
+            // Trailing separators are trimmed and exactly one is appended. "C:" becomes "C:\",
+            // and "C:\\" also becomes "C:\" ("/" stays "/" where the separator is "/"). This keeps
+            // volume keys comparable.
+            var formattedVolumePath = string.Format(@"{0}{1}", volumePath.TrimEnd('\\', Path.DirectorySeparatorChar), Path.DirectorySeparatorChar);
             var message = string.Format("Formatting volume path from '{0}' to '{1}'.", volumePath, formattedVolumePath);
             Logger.Instance.Debug(message);
             return formattedVolumePath;
@@ -2057,7 +2058,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 // "C:\Data\sub\f.txt" give "sub\f.txt", so the copy keeps that
                                 // subfolder under the component root.
                                 var fileChangedRelativePath = originalSourceFilePath.Remove(0, file.Path.Length);
-                                if (fileChangedRelativePath.StartsWith("\\"))
+                                if (fileChangedRelativePath.StartsWith("\\") || fileChangedRelativePath.StartsWith(Path.DirectorySeparatorChar.ToString()))
                                 {
                                     fileChangedRelativePath = fileChangedRelativePath.Remove(0, 1);
                                 }

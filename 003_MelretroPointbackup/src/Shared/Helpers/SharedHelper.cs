@@ -1,8 +1,10 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
+using Melretro.IO;
 using Melretro.Pointbackup.Shared.Encryption;
 
 namespace Melretro.Pointbackup.Shared.Helpers
@@ -20,6 +22,35 @@ namespace Melretro.Pointbackup.Shared.Helpers
         public static bool PathIsUNC(string path)
         {
             return path != null && path.Length > 2 && path.StartsWith(@"\\") && path[2] != '\\';
+        }
+
+        /// <summary>
+        /// The file name as the directory holds it: surrounding blanks and path separators are
+        /// removed, and when the directory has an entry of that name in another letter case (a VSS
+        /// writer reports names in any case) the entry's own name is returned.
+        /// </summary>
+        public static string SanitizeFileName(string dirPath, string fileName)
+        {
+            string name = fileName.Trim().Trim('\\', '/');
+            if (!Directory.Exists(dirPath))
+            {
+                return name;
+            }
+            string match = Directory.GetFileSystemEntries(dirPath).Select(Path.GetFileName)
+                .FirstOrDefault(entry => string.Equals(entry, name, StringComparison.OrdinalIgnoreCase));
+            return match ?? name;
+        }
+
+        /// <summary>
+        /// Checks that the backup set's directory exists in the storage; throws PBException when it
+        /// does not.
+        /// </summary>
+        public static void OpenBackupSetDirectory(StorageSession storageSession, IBackupSetInfo backupSetInfo)
+        {
+            if (!storageSession.DirectoryExists(backupSetInfo.BackupSetDirectory))
+            {
+                throw new PBException(string.Format("The backup set directory {0} does not exist.", backupSetInfo.BackupSetDirectory));
+            }
         }
 
         #endregion Paths
@@ -55,6 +86,40 @@ namespace Melretro.Pointbackup.Shared.Helpers
                 builder.Password = password ?? string.Empty;
             }
             return OpenConnection(builder.ConnectionString);
+        }
+
+        /// <summary>
+        /// The differential base LSN of the database's primary data file on the SQL Server
+        /// instance (Windows authentication): the LSN of its last full backup, which a
+        /// differential backup builds on. Null when the database is unknown or has no full backup.
+        /// </summary>
+        public static decimal? GetDatabaseDifferentialBaseLsn(string sqlInstance, string dbName)
+        {
+            using (SqlConnection connection = BackupSQLConnection(sqlInstance, null, null, null))
+            {
+                return GetDatabaseDifferentialBaseLsn(connection, dbName);
+            }
+        }
+
+        /// <summary>
+        /// As GetDatabaseDifferentialBaseLsn, through the given (plain) connection string.
+        /// </summary>
+        public static decimal? GetDatabaseDifferentialBaseLsnFromSqlConnection(string connectionString, string dbName)
+        {
+            using (SqlConnection connection = OpenConnection(connectionString))
+            {
+                return GetDatabaseDifferentialBaseLsn(connection, dbName);
+            }
+        }
+
+        private static decimal? GetDatabaseDifferentialBaseLsn(SqlConnection connection, string dbName)
+        {
+            using (var command = new SqlCommand("SELECT differential_base_lsn FROM sys.master_files WHERE database_id = DB_ID(@databaseName) AND file_id = 1", connection))
+            {
+                command.Parameters.AddWithValue("@databaseName", dbName);
+                object lsn = command.ExecuteScalar();
+                return lsn == null || lsn == DBNull.Value ? (decimal?)null : System.Convert.ToDecimal(lsn);
+            }
         }
 
         private static SqlConnection OpenConnection(string connectionString)

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Melretro.Pointbackup.Shared.VSS
 {
@@ -6,19 +7,53 @@ namespace Melretro.Pointbackup.Shared.VSS
     /// A component that another component depends on, possibly on another server.
     /// </summary>
     [Serializable]
-    public class VssComponentDependency
+    [KnownType(typeof(VssWriterComponentDependency))]
+    [KnownType(typeof(VssNonWriterComponentDependency))]
+    public abstract class VssComponentDependency
     {
-        public VssComponentDependency(Guid writerId, string componentName, string logicalPath)
+        protected VssComponentDependency(string name, string serverName)
+        {
+            Name = name;
+            ServerName = serverName;
+        }
+
+        public string Name { get; private set; }
+
+        public string ServerName { get; private set; }
+
+        /// <summary>
+        /// The parent component's last full backup settings, which the dependency takes over.
+        /// </summary>
+        public FullBackupSet LastFullBackupConfig { get; set; }
+    }
+
+    /// <summary>
+    /// A dependency on a component of a VSS writer.
+    /// </summary>
+    [Serializable]
+    public class VssWriterComponentDependency : VssComponentDependency
+    {
+        public VssWriterComponentDependency(Guid writerId, string name, string logicalPath, string serverName)
+            : base(name, serverName)
         {
             WriterId = writerId;
-            ComponentName = componentName;
             LogicalPath = logicalPath;
         }
 
         public Guid WriterId { get; private set; }
 
-        public string ComponentName { get; private set; }
+        public string LogicalPath { get; set; }
+    }
 
-        public string LogicalPath { get; private set; }
+    /// <summary>
+    /// A dependency on a non-writer component.
+    /// </summary>
+    [Serializable]
+    public class VssNonWriterComponentDependency : VssComponentDependency
+    {
+        public VssNonWriterComponentDependency(string name, string serverName)
+            : base(name, serverName)
+        {
+        }
     }
 }

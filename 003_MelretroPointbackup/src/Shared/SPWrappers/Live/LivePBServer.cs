@@ -12,5 +12,7 @@ namespace Melretro.Pointbackup.Shared.SPWrappers.Live
             : base(id)
         {
         }
+
+        public string Name { get; set; }
     }
 }

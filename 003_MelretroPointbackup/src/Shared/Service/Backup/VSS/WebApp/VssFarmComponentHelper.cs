@@ -14,11 +14,12 @@ namespace Melretro.Pointbackup.Shared.Service.Backup.VSS.WebApp
         /// </summary>
         public static string GetDisplayName(VssComponent component)
         {
-            if (component.WriterId == SharedConstants.WriterIdIISConfigWriter)
+            var writerComponent = component as VssWriterComponent;
+            if (writerComponent != null && writerComponent.WriterId == SharedConstants.WriterIdIISConfigWriter)
             {
                 return "IIS Configuration";
             }
-            if (component.WriterId == SharedConstants.WriterIdIISMetabaseWriter)
+            if (writerComponent != null && writerComponent.WriterId == SharedConstants.WriterIdIISMetabaseWriter)
             {
                 return "IIS Metabase";
             }

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Melretro.Pointbackup.Shared.Helpers
+{
+    /// <summary>
+    /// Runs work over the items of a list.
+    /// </summary>
+    public static class ConcurrencyHelper
+    {
+        /// <summary>
+        /// Calls the action for every item, in parallel on pool threads, or one by one in list
+        /// order on the calling thread when runSequentially is set. Returns when every call has
+        /// ended; failures of parallel calls reach the caller as an AggregateException.
+        /// </summary>
+        public static void ProcessData<T>(IList<T> items, Action<T> action, bool runSequentially)
+        {
+            if (runSequentially)
+            {
+                foreach (T item in items)
+                {
+                    action(item);
+                }
+                return;
+            }
+            Parallel.ForEach(items, action);
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Melretro.Pointbackup.Service.Backup.VSS.File
+{
+    /// <summary>
+    /// A byte range of a partial file that a writer reports as changed.
+    /// </summary>
+    internal sealed class PartialFileRange
+    {
+        #region Constructors
+
+        internal PartialFileRange(long offset, long length)
+        {
+            Offset = offset;
+            Length = length;
+        }
+
+        #endregion
+
+        #region Properties
+
+        internal long Offset { get; private set; }
+
+        internal long Length { get; private set; }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Reads the ranges of a VSS partial file, "offset:length[,offset:length...]" in bytes, each
+        /// number decimal or hexadecimal with 0x. Null when the text is empty or is not in that form
+        /// (a writer may name a ranges file instead).
+        /// </summary>
+        internal static Queue<PartialFileRange> GetFileRanges(string range)
+        {
+            if (string.IsNullOrEmpty(range))
+            {
+                return null;
+            }
+
+            var ranges = new Queue<PartialFileRange>();
+            foreach (string pair in range.Split(','))
+            {
+                string[] parts = pair.Split(':');
+                long offset, length;
+                if (parts.Length != 2 || !TryParse(parts[0], out offset) || !TryParse(parts[1], out length))
+                {
+                    return null;
+                }
+                ranges.Enqueue(new PartialFileRange(offset, length));
+            }
+            return ranges;
+        }
+
+        private static bool TryParse(string text, out long value)
+        {
+            text = text.Trim();
+            bool parsed = text.StartsWith("0x") || text.StartsWith("0X")
+                ? long.TryParse(text.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value)
+                : long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
+            return parsed && value >= 0;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Melretro.IO;
+using Melretro.Pointbackup.Service.Backup.VSS.Helpers;
+using Melretro.Pointbackup.Shared;
+using Melretro.Pointbackup.Shared.Service.Backup.VSS;
+using Xunit;
+
+namespace Pointbackup.Tests
+{
+    /// <summary>
+    /// J8: runs PBBackupService.exe under mono on a temporary copy, with the VSS and farm stand-ins
+    /// answering from descriptions the test writes (a SQL writer database and a web application's
+    /// folders on this machine), and checks the backup sets it leaves.
+    /// </summary>
+    public class BackupServiceTests : IDisposable
+    {
+        private const int ExitFailed = 255; // Environment.Exit(-1) as the parent process sees it
+        private static readonly Guid SqlWriter = new Guid("a65faa63-5ea8-4ebc-9dbd-a0c4db26912a");
+
+        private readonly string _Temp = Path.Combine(Path.GetTempPath(), "backupservice-" + Guid.NewGuid().ToString("N"));
+        private readonly string _Tool;
+        private readonly string _Root;
+        private readonly string _Data;
+        private readonly string _Host = Environment.MachineName;
+
+        public BackupServiceTests()
+        {
+            string testDir = AppDomain.CurrentDomain.BaseDirectory;
+            string config = new DirectoryInfo(testDir).Parent.Name;
+            string built = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "005_MelretroPointbackupServiceBackup", "bin", config, "net48"));
+            _Tool = Path.Combine(_Temp, "tool");
+            _Root = Path.Combine(_Temp, "sets");
+            _Data = Path.Combine(_Temp, "data");
+            Directory.CreateDirectory(_Tool);
+            foreach (string file in Directory.GetFiles(built))
+                File.Copy(file, Path.Combine(_Tool, Path.GetFileName(file)));
+            Directory.CreateDirectory(Path.Combine(_Temp, "tmp"));
+            Directory.CreateDirectory(_Root);
+            MakeData(_Data);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_Temp, true);
+        }
+
+        [Fact]
+        public void FullThenEncryptedDifferentialBackUpTheComponentsAndTheFarmConfiguration()
+        {
+            // A copy of the data is left beside the tests for the README's example.
+            string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupServiceSample");
+            if (Directory.Exists(sample))
+                Directory.Delete(sample, true);
+            MakeData(sample);
+
+            var full = Run("-backup", "-backupsetroot", _Root, "-components", "WSS_Content,WebApp_SharePoint80", "-debug");
+
+            Assert.Equal(0, full.Item1);
+            string set = Directory.GetDirectories(_Root).Single();
+            Assert.Contains(set, full.Item2);
+            foreach (string file in new[] { "content.mdf", "content.ldf" })
+                Assert.Equal(File.ReadAllBytes(Path.Combine(_Data, "sql", file)), ReadBackupFile(Path.Combine(set, _Host, "WSS_Content", file + ".pb"), null));
+            string web = Path.Combine(_Data, "web");
+            Assert.Equal(Files(web).Select(f => f + ".pb"), Files(Path.Combine(set, _Host, "WebApp_SharePoint80")));
+            foreach (string file in Files(web))
+                Assert.Equal(File.ReadAllBytes(Path.Combine(web, file)), ReadBackupFile(Path.Combine(set, _Host, "WebApp_SharePoint80", file + ".pb"), null));
+            Assert.True(File.Exists(Path.Combine(set, _Host + ".BackupComponents_Full.xml")));
+            Assert.True(File.Exists(Path.Combine(set, _Host + "." + SqlWriter + ".WriterMetadata_Full.xml")));
+            Assert.Equal("farm object text", Gunzip(File.ReadAllBytes(Path.Combine(set, "SPBFarmConfiguration", "SPFarm.pbfc"))));
+            Assert.True(File.Exists(Path.Combine(_Tool, "PBBackupService.debug.log")));
+
+            var fullSet = VssBackupSetHelper.GetVssBackupSets(new List<VssBackupSetRequest> { Request(set) }).Single();
+            Assert.Equal(VssBackupType.Full, fullSet.BackupType);
+            Assert.Equal(new FileInfo(Path.Combine(_Data, "sql", "content.mdf")).Length + new FileInfo(Path.Combine(_Data, "sql", "content.ldf")).Length,
+                         fullSet.VssComponents.Single(c => c.Name == "WSS_Content").TotalFileUncompressedBytes);
+            Assert.Equal(Files(web).Sum(f => new FileInfo(Path.Combine(web, f)).Length),
+                         fullSet.VssComponents.Single(c => c.Name == "WebApp_SharePoint80").TotalFileUncompressedBytes);
+
+            File.WriteAllText(Path.Combine(web, "sub", "a.txt"), "changed a");
+            File.SetLastWriteTimeUtc(Path.Combine(web, "sub", "a.txt"), DateTime.UtcNow.AddMinutes(1));
+            File.WriteAllText(Path.Combine(web, "sub", "deep", "c.txt"), "new c");
+            var diff = Run("-backup", "-backupsetroot", _Root, "-components", "WSS_Content,WebApp_SharePoint80", "-differential", "-encryptionkey", "s3cret");
+
+            Assert.Equal(0, diff.Item1);
+            string diffSet = Directory.GetDirectories(_Root).Single(d => d != set);
+            string diffWeb = Path.Combine(diffSet, _Host, "WebApp_SharePoint80");
+            Assert.Equal(new[] { Path.Combine("sub", "a.txt.pb"), Path.Combine("sub", "deep", "c.txt.pb") }, Files(diffWeb));
+            Assert.DoesNotContain("changed a", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(diffWeb, "sub", "a.txt.pb"))));
+            Assert.Equal("changed a", Encoding.UTF8.GetString(ReadBackupFile(Path.Combine(diffWeb, "sub", "a.txt.pb"), "s3cret")));
+            Assert.Equal("new c", Encoding.UTF8.GetString(ReadBackupFile(Path.Combine(diffWeb, "sub", "deep", "c.txt.pb"), "s3cret")));
+            Assert.False(File.Exists(Path.Combine(diffSet, "VssBackupMetadata_Full.pb")));
+            var fullMetadata = VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), Request(set), "VssBackupMetadata_Full.pb");
+            var diffMetadata = VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), Request(diffSet), "VssBackupMetadata_Diff.pb");
+            Assert.Equal(fullMetadata.BackupSetGuid, diffMetadata.LastFullBackupSetGuid);
+            string stamp = fullMetadata.GetVssComponentsForWriter(SqlWriter).Single().BackupStamp;
+            Assert.False(string.IsNullOrEmpty(stamp));
+            Assert.Equal(stamp, diffMetadata.GetVssComponentsForWriter(SqlWriter).Single().BackupStamp);
+        }
+
+        [Theory]
+        [InlineData(true, "Nope", "This server has no component 'Nope'.")]
+        [InlineData(true, "", "The components to back up must be named. (-components)")]
+        [InlineData(false, "WSS_Content", "The root directory the backup set is written under must be specified. (-backupsetroot)")]
+        public void RefusedArgumentsPrintTheMessageAndExit(bool withRoot, string components, string message)
+        {
+            var run = withRoot ? Run("-backup", "-backupsetroot", _Root, "-components", components) : Run("-backup", "-components", components);
+
+            Assert.Equal(ExitFailed, run.Item1);
+            Assert.Contains(message, run.Item2);
+            Assert.Empty(Directory.GetDirectories(_Root));
+        }
+
+        [Fact]
+        public void DifferentialWithoutAFullSetEscalatesToFull()
+        {
+            var run = Run("-backup", "-backupsetroot", _Root, "-components", "WebApp_SharePoint80", "-differential");
+
+            Assert.Equal(0, run.Item1);
+            Assert.Contains("There is no full backup set in " + _Root + ", so component WebApp_SharePoint80 is backed up in full.", run.Item2);
+            string set = Directory.GetDirectories(_Root).Single();
+            Assert.True(File.Exists(Path.Combine(set, "VssBackupMetadata_Full.pb")));
+            Assert.Equal(Files(Path.Combine(_Data, "web")).Select(f => f + ".pb"), Files(Path.Combine(set, _Host, "WebApp_SharePoint80")));
+        }
+
+        [Fact]
+        public void WithoutACommandItServesUntilStandardInputCloses()
+        {
+            int port = WcfBrokerTests.FreePort();
+            string configFile = Path.Combine(_Tool, "PBBackupService.exe.config");
+            File.WriteAllText(configFile, File.ReadAllText(configFile).Replace("key=\"backupServiceTcpPort\" value=\"8201\"", "key=\"backupServiceTcpPort\" value=\"" + port + "\""));
+
+            using (var process = Process.Start(StartInfo()))
+            {
+                Assert.Contains(":" + port, process.StandardOutput.ReadLine());
+                using (var client = new TcpClient())
+                {
+                    client.Connect("127.0.0.1", port);
+                }
+                process.StandardInput.Close();
+                Assert.True(process.WaitForExit(60000));
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        /// <summary>
+        /// The machine (one volume, "/", and a SQL writer with one database of two files), the farm
+        /// (a web application whose folder has nested files, a configuration object, and a SQL
+        /// server at 127.0.0.1 where none listens) and the source files, under dir.
+        /// </summary>
+        private static void MakeData(string dir)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "sql"));
+            Directory.CreateDirectory(Path.Combine(dir, "web", "sub", "deep"));
+            var random = new Random(9);
+            foreach (var file in new[] { Tuple.Create("content.mdf", 200000), Tuple.Create("content.ldf", 3000) })
+            {
+                var bytes = new byte[file.Item2];
+                random.NextBytes(bytes);
+                File.WriteAllBytes(Path.Combine(dir, "sql", file.Item1), bytes);
+            }
+            File.WriteAllText(Path.Combine(dir, "web", "web.config"), "<configuration />");
+            File.WriteAllText(Path.Combine(dir, "web", "sub", "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "web", "sub", "deep", "b.txt"), "b");
+            File.WriteAllText(Path.Combine(dir, "machine.xml"), string.Format(
+                @"<machine>
+  <provider id=""b5946137-7b9f-4925-af80-51abd60b20d5"" type=""System"" />
+  <volume name=""\\?\Volume{{5a1e0c3d-0000-4000-8000-000000000001}}\""><mountPoint>/</mountPoint></volume>
+  <writer id=""{0}"" instanceId=""5a1e0c3d-0000-4000-8000-000000000002"" name=""SqlServerWriter"">
+    <component logicalPath=""localhost"" name=""WSS_Content"" type=""Database"" caption=""Content database"">
+      <file path=""{1}"" spec=""content.mdf"" />
+      <file path=""{1}"" spec=""content.ldf"" />
+    </component>
+  </writer>
+</machine>", SqlWriter, Path.Combine(dir, "sql")));
+            File.WriteAllText(Path.Combine(dir, "farm.xml"), string.Format(
+                @"<farm>
+  <sqlServer name=""localhost"">
+    <connection string=""Data Source=127.0.0.1;Integrated Security=true;Connect Timeout=1""><database>WSS_Content</database></connection>
+  </sqlServer>
+  <configuration name=""SPFarm"">farm object text</configuration>
+  <webApplication component=""WebApp_SharePoint80""><folder>{0}</folder></webApplication>
+</farm>", Path.Combine(dir, "web")));
+        }
+
+        private Tuple<int, string> Run(params string[] args)
+        {
+            using (var process = Process.Start(StartInfo(args)))
+            {
+                process.StandardInput.Close();
+                var output = process.StandardOutput.ReadToEndAsync();
+                string error = process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
+                return Tuple.Create(process.ExitCode, output.Result + error);
+            }
+        }
+
+        private ProcessStartInfo StartInfo(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(_Tool, "PBBackupService.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                           {
+                               UseShellExecute = false,
+                               RedirectStandardInput = true,
+                               RedirectStandardOutput = true,
+                               RedirectStandardError = true
+                           };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["PB_STANDIN_MACHINE"] = Path.Combine(_Data, "machine.xml");
+            info.EnvironmentVariables["PB_STANDIN_FARM"] = Path.Combine(_Data, "farm.xml");
+            info.EnvironmentVariables["TMPDIR"] = Path.Combine(_Temp, "tmp");
+            return info;
+        }
+
+        private VssBackupSetRequest Request(string set)
+        {
+            return new VssBackupSetRequest(new Guid(Path.GetFileName(set)), new DiskStorageOptions(), _Root, Path.GetFileName(set));
+        }
+
+        private static IEnumerable<string> Files(string dir)
+        {
+            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(dir.Length + 1)).OrderBy(f => f, StringComparer.Ordinal).ToList();
+        }
+
+        /// <summary>
+        /// The content of a .pb backup file (format in FileCopier and VssFileHeader): the header, the
+        /// mode and encryption bytes, with AES256 the salt and IV, then the content.
+        /// </summary>
+        private static byte[] ReadBackupFile(string path, string key)
+        {
+            byte[] data = File.ReadAllBytes(path);
+            int position = 4 + BitConverter.ToInt32(data, 0);
+            Assert.Equal(0, data[position]);
+            Assert.Equal(key == null ? 0 : 1, data[position + 1]);
+            position += 2;
+            if (key == null)
+                return data.Skip(position).ToArray();
+            using (var aes = Aes.Create())
+            {
+                byte[] salt = data.Skip(position).Take(16).ToArray();
+                aes.Key = new Rfc2898DeriveBytes(key, salt, 10000).GetBytes(32);
+                aes.IV = data.Skip(position + 16).Take(16).ToArray();
+                using (var decryptor = aes.CreateDecryptor())
+                    return decryptor.TransformFinalBlock(data, position + 32, data.Length - position - 32);
+            }
+        }
+
+        private static string Gunzip(byte[] data)
+        {
+            using (var reader = new StreamReader(new GZipStream(new MemoryStream(data), CompressionMode.Decompress)))
+                return reader.ReadToEnd();
+        }
+    }
+}
