@@ -10,15 +10,17 @@ using System.Text;
 using Melretro.IO;
 using Melretro.Pointbackup.Service.Backup.VSS.Helpers;
 using Melretro.Pointbackup.Shared;
+using Melretro.Pointbackup.Shared.Helpers;
 using Melretro.Pointbackup.Shared.Service.Backup.VSS;
 using Xunit;
 
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J8: runs PBBackupService.exe under mono on a temporary copy, with the VSS and farm stand-ins
-    /// answering from descriptions the test writes (a SQL writer database and a web application's
-    /// folders on this machine), and checks the backup sets it leaves.
+    /// J8 and J9: runs PBBackupService.exe under mono on a temporary copy, with the VSS and farm
+    /// stand-ins answering from descriptions the test writes (a SQL writer database and a web
+    /// application's folders on this machine), checks the backup sets it leaves, and reads them
+    /// back through its list, import and farm configuration file commands.
     /// </summary>
     public class BackupServiceTests : IDisposable
     {
@@ -148,6 +150,99 @@ namespace Pointbackup.Tests
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(0, process.ExitCode);
             }
+        }
+
+        [Fact]
+        public void ListingShowsTheSetsWithBothPassesMergedAndLeavesOtherFoldersOut()
+        {
+            var sets = MakeSets();
+            Directory.CreateDirectory(Path.Combine(_Root, "empty"));
+            Directory.CreateDirectory(Path.Combine(_Root, "notaset"));
+            File.WriteAllText(Path.Combine(_Root, "notaset", "readme.txt"), "not a set");
+
+            var run = Run("-listbackupsets", "-backupsetroot", _Root);
+
+            Assert.Equal(0, run.Item1);
+            var lines = run.Item2.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { sets.Item1, sets.Item2 }.Select(Path.GetFileName).OrderBy(n => n),
+                         lines.Where(l => !l.StartsWith(" ")).Select(l => l.Split(' ')[0]).OrderBy(n => n));
+            foreach (var set in new[] { Tuple.Create(sets.Item1, "Full", "WSS_Content"), Tuple.Create(sets.Item2, "Differential", "WebApp_SharePoint80, WSS_Content") })
+                Assert.Contains(string.Join(Environment.NewLine, Path.GetFileName(set.Item1) + " " + set.Item2 + " version 3.1.5.0", "  components: " + set.Item3,
+                                            "  full farm restore eligible: False, search restore eligible: False", "  farm configuration files: SPFarm.pbfc"), run.Item2);
+        }
+
+        [Fact]
+        public void ImportKeepsTheOperationOfBothPassesUnderANewGuid()
+        {
+            string set = MakeSets().Item2;
+
+            var run = Run("-importbackupset", "-backupsetroot", _Root, "-backupsetdirectory", Path.GetFileName(set));
+
+            Assert.Equal(0, run.Item1);
+            string kept = Directory.GetFiles(Path.Combine(_Tool, "Operations")).Single();
+            VssOperationConfig operation;
+            using (var stream = File.OpenRead(kept))
+                operation = SharedHelper.Convert<VssOperationConfig>(stream);
+            Assert.Equal(operation.OperationGuid + Environment.NewLine + "  components: WSS_Content, WebApp_SharePoint80" + Environment.NewLine, run.Item2);
+            Assert.Equal(operation.OperationGuid + ".op", Path.GetFileName(kept));
+            Assert.NotEqual(VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), Request(set), "VssBackupMetadata_Diff.pb").OperationGuid, operation.OperationGuid);
+            Assert.Equal(new Guid(Path.GetFileName(set)), operation.OperationBackupSetGuid);
+            Assert.Equal(_Root, operation.RequestBackupSetRoot);
+            Assert.Equal(Path.GetFileName(set), operation.BackupSetDirectoryName);
+            Assert.Equal(new[] { "WSS_Content", "WebApp_SharePoint80" }, operation.Components.Select(c => c.Name).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void FarmConfigFileGivesPbfcFilesAsTheyAreAndOtherFilesGzipped()
+        {
+            Assert.Equal(0, Run("-backup", "-backupsetroot", _Root, "-components", "WebApp_SharePoint80").Item1);
+            string set = Directory.GetDirectories(_Root).Single();
+            string folder = Path.Combine(set, "SPBFarmConfiguration");
+            File.Copy(Path.Combine(_Data, "farm.xml"), Path.Combine(folder, "Topology.xml"));
+
+            foreach (string file in new[] { "SPFarm.pbfc", "Topology.xml" })
+            {
+                string output = Path.Combine(_Temp, file + ".out");
+                Assert.Equal(0, Run("-farmconfigfile", "-backupsetroot", _Root, "-backupsetdirectory", Path.GetFileName(set), "-file", file, "-out", output).Item1);
+                byte[] fetched = File.ReadAllBytes(output);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(folder, file)), file.EndsWith(".pbfc") ? fetched : Encoding.UTF8.GetBytes(Gunzip(fetched)));
+            }
+        }
+
+        [Theory]
+        [InlineData("-listbackupsets", null, "The root directory of the backup sets must be specified. (-backupsetroot)")]
+        [InlineData("-importbackupset", null, "The folder of the backup set must be specified. (-backupsetdirectory)")]
+        [InlineData("-farmconfigfile", null, "The folder of the backup set must be specified. (-backupsetdirectory)")]
+        [InlineData("-importbackupset", "notaset", "notaset skipped during import.  Metadata file not found.")]
+        [InlineData("-farmconfigfile", "notaset", "notaset/SPBFarmConfiguration/SPFarm.pbfc")]
+        public void MissingArgumentsAndFoldersThatAreNoSetPrintTheMessageAndExit(string command, string name, string message)
+        {
+            Directory.CreateDirectory(Path.Combine(_Root, "notaset"));
+            var args = new List<string> { command, "-backupsetroot", _Root, "-file", "SPFarm.pbfc", "-out", Path.Combine(_Temp, "out") };
+            if (command == "-listbackupsets")
+                args.RemoveRange(1, 2);
+            if (name != null)
+                args.AddRange(new[] { "-backupsetdirectory", name });
+
+            var run = Run(args.ToArray());
+
+            Assert.Equal(ExitFailed, run.Item1);
+            Assert.Contains(message, run.Item2);
+            Assert.False(Directory.Exists(Path.Combine(_Tool, "Operations")));
+        }
+
+        /// <summary>
+        /// A full set of WSS_Content, then a set whose differential escalates WebApp_SharePoint80 to
+        /// a Full pass beside the Diff pass of WSS_Content.
+        /// </summary>
+        private Tuple<string, string> MakeSets()
+        {
+            Assert.Equal(0, Run("-backup", "-backupsetroot", _Root, "-components", "WSS_Content").Item1);
+            string full = Directory.GetDirectories(_Root).Single();
+            Assert.Equal(0, Run("-backup", "-backupsetroot", _Root, "-components", "WSS_Content,WebApp_SharePoint80", "-differential").Item1);
+            string twoPasses = Directory.GetDirectories(_Root).Single(d => d != full);
+            Assert.True(File.Exists(Path.Combine(twoPasses, "VssBackupMetadata_Full.pb")) && File.Exists(Path.Combine(twoPasses, "VssBackupMetadata_Diff.pb")));
+            return Tuple.Create(full, twoPasses);
         }
 
         /// <summary>

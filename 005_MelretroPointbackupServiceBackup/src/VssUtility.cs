@@ -46,7 +46,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS
         {
             Logger.Instance.Verbose(string.Format("VSS: {0}", name));
             var task = Task.Run(call);
-            if (Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(BackupServer.Instance.ServiceConfig.VssTimeoutInSeconds))).Result != task)
+            if (!((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(BackupServer.Instance.ServiceConfig.VssTimeoutInSeconds)))
             {
                 throw new PBException(string.Format("The VSS call {0} did not end within {1} seconds.", name, BackupServer.Instance.ServiceConfig.VssTimeoutInSeconds));
             }

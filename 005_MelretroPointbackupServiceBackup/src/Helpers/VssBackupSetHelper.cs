@@ -351,6 +351,16 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                                 storageSession,
                             null,
                             System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff)));
+
+                        // A set of two passes: the components of the Full pass join those of the Diff pass.
+                        var fullPassMetadataFile = System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull));
+                        if (backupSetMetadata != null && storageSession.FileExists(fullPassMetadataFile))
+                        {
+                            foreach (var component in ReadBackupSetMetadata(storageSession, null, fullPassMetadataFile).VssComponents)
+                            {
+                                backupSetMetadata.VssComponents.Add(component);
+                            }
+                        }
                     }
                     else if (storageSession.FileExists(System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull))))
                         {
