@@ -287,26 +287,12 @@ namespace Pointbackup.Tests
 
         private Tuple<int, string> Run(params string[] args)
         {
-            using (var process = Process.Start(StartInfo(args)))
-            {
-                process.StandardInput.Close();
-                var output = process.StandardOutput.ReadToEndAsync();
-                string error = process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(120000));
-                return Tuple.Create(process.ExitCode, output.Result + error);
-            }
+            return UpgradeBackupSetsTests.RunProgram(StartInfo(args));
         }
 
         private ProcessStartInfo StartInfo(params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(_Tool, "PBBackupService.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-                           {
-                               UseShellExecute = false,
-                               RedirectStandardInput = true,
-                               RedirectStandardOutput = true,
-                               RedirectStandardError = true
-                           };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var info = UpgradeBackupSetsTests.MonoStartInfo(Path.Combine(_Tool, "PBBackupService.exe"), "", args);
             info.EnvironmentVariables["PB_STANDIN_MACHINE"] = Path.Combine(_Data, "machine.xml");
             info.EnvironmentVariables["PB_STANDIN_FARM"] = Path.Combine(_Data, "farm.xml");
             info.EnvironmentVariables["TMPDIR"] = Path.Combine(_Temp, "tmp");

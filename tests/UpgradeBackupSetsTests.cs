@@ -139,21 +139,39 @@ namespace Pointbackup.Tests
         /// </summary>
         internal static Tuple<int, string> RunProgram(string program, string workingDirectory, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-                           {
-                               UseShellExecute = false,
-                               RedirectStandardOutput = true,
-                               RedirectStandardError = true,
-                               WorkingDirectory = workingDirectory
-                           };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return RunProgram(MonoStartInfo(program, workingDirectory, args));
+        }
+
+        /// <summary>
+        /// Runs the process with its standard input closed and returns its exit code and all it wrote.
+        /// </summary>
+        internal static Tuple<int, string> RunProgram(ProcessStartInfo info)
+        {
             using (var process = Process.Start(info))
             {
+                process.StandardInput.Close();
                 var output = process.StandardOutput.ReadToEndAsync();
                 string error = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(120000));
                 return Tuple.Create(process.ExitCode, output.Result + error);
             }
+        }
+
+        /// <summary>
+        /// The program under mono in workingDirectory, its standard streams redirected.
+        /// </summary>
+        internal static ProcessStartInfo MonoStartInfo(string program, string workingDirectory, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                           {
+                               UseShellExecute = false,
+                               RedirectStandardInput = true,
+                               RedirectStandardOutput = true,
+                               RedirectStandardError = true,
+                               WorkingDirectory = workingDirectory
+                           };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return info;
         }
 
         internal static void CopyDirectory(string from, string to)
