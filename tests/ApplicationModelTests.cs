@@ -354,29 +354,6 @@ namespace Pointbackup.Tests
         }
 
         [Fact]
-        public void ClearMethodsEmptyTheCaches()
-        {
-            var model = Model();
-            var webApp = new LivePBWebApplication(Guid.NewGuid());
-            model.FarmWebApps[Farm] = new List<LivePBWebApplication> { webApp };
-            model.FarmWebApps[OtherFarm] = new List<LivePBWebApplication> { webApp };
-            model.AllLiveServers[Farm] = new List<LivePBServer> { new LivePBServer(Guid.NewGuid()) };
-            model.PopulatedWebApps[webApp.Id] = webApp;
-
-            model.ClearWebAppsAndFarmServers(OtherFarm);
-            model.ClearWebAppsAndFarmServers(Guid.NewGuid());
-            Assert.Equal(new[] { 1, 0, 1, 1 }, new[] { model.FarmWebApps[Farm].Count, model.FarmWebApps[OtherFarm].Count, model.AllLiveServers[Farm].Count, model.PopulatedWebApps.Count });
-            model.ClearWebAppsAndFarmServers(Farm);
-            Assert.Equal(new[] { 0, 0, 0 }, new[] { model.FarmWebApps[Farm].Count, model.AllLiveServers[Farm].Count, model.PopulatedWebApps.Count });
-
-            model.PopulatedWebApps[webApp.Id] = webApp;
-            model.TodayStatus.AlertSummaryTotals[AlertType.Service] = 2;
-            model.TodayStatus.StatusSummaryTotals["Failed"] = 1;
-            model.ClearCachedData();
-            Assert.Equal(new[] { 0, 0, 0 }, new[] { model.PopulatedWebApps.Count, model.TodayStatus.AlertSummaryTotals.Count, model.TodayStatus.StatusSummaryTotals.Count });
-        }
-
-        [Fact]
         public void GetParentGuidStackOfAFileInAnUpgradedSetIsItsListAndWebsNearestFirst()
         {
             string root = Path.Combine(Path.GetTempPath(), "sets-" + Guid.NewGuid().ToString("N"));

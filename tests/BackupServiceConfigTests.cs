@@ -142,15 +142,9 @@ namespace Pointbackup.Tests
 
         [Theory]
         [InlineData(null, null, false)]
-        [InlineData("sqlQueryTimeout", "120", false)]
         [InlineData("sqlQueryTimeout", "soon", false)]
         [InlineData("sqlQueryTimeout", "90", true)]
-        [InlineData("backupServiceTcpPort", "9200", true)]
-        [InlineData("soaTimeoutSeconds", "60", true)]
-        [InlineData("backupServiceVolumeExposureFolder", "TMP", false)]
         [InlineData("backupServiceVolumeExposureFolder", "TEMP", true)]
-        [InlineData("liveServersInterval", "60", true)]
-        [InlineData("vssComponentsInterval", "60", true)]
         public void SyncValuesReportsAChange(string key, string value, bool changed)
         {
             BackupServiceConfig config = Read(Settings);

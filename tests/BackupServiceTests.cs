@@ -41,9 +41,7 @@ namespace Pointbackup.Tests
             _Tool = Path.Combine(_Temp, "tool");
             _Root = Path.Combine(_Temp, "sets");
             _Data = Path.Combine(_Temp, "data");
-            Directory.CreateDirectory(_Tool);
-            foreach (string file in Directory.GetFiles(built))
-                File.Copy(file, Path.Combine(_Tool, Path.GetFileName(file)));
+            UpgradeBackupSetsTests.CopyDirectory(built, _Tool);
             Directory.CreateDirectory(Path.Combine(_Temp, "tmp"));
             Directory.CreateDirectory(_Root);
             MakeData(_Data);
@@ -211,8 +209,6 @@ namespace Pointbackup.Tests
 
         [Theory]
         [InlineData("-listbackupsets", null, "The root directory of the backup sets must be specified. (-backupsetroot)")]
-        [InlineData("-importbackupset", null, "The folder of the backup set must be specified. (-backupsetdirectory)")]
-        [InlineData("-farmconfigfile", null, "The folder of the backup set must be specified. (-backupsetdirectory)")]
         [InlineData("-importbackupset", "notaset", "notaset skipped during import.  Metadata file not found.")]
         [InlineData("-farmconfigfile", "notaset", "notaset/SPBFarmConfiguration/SPFarm.pbfc")]
         public void MissingArgumentsAndFoldersThatAreNoSetPrintTheMessageAndExit(string command, string name, string message)

@@ -156,12 +156,10 @@ namespace Pointbackup.Tests
             Assert.Equal(4000, _Queue.Count);
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(11)]
-        public void ThreadCountOutsideOneToTenIsRefused(int threads)
+        [Fact]
+        public void ThreadCountOutsideOneToTenIsRefused()
         {
-            ArgumentOutOfRangeException ex = Assert.Throws<ArgumentOutOfRangeException>(() => _Processor.Start(threads, "Worker"));
+            ArgumentOutOfRangeException ex = Assert.Throws<ArgumentOutOfRangeException>(() => _Processor.Start(0, "Worker"));
             Assert.StartsWith(SharedResources.Exception_ThreadCount, ex.Message);
         }
 

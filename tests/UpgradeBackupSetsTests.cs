@@ -162,16 +162,14 @@ namespace Pointbackup.Tests
         /// </summary>
         internal static ProcessStartInfo MonoStartInfo(string program, string workingDirectory, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-                           {
-                               UseShellExecute = false,
-                               RedirectStandardInput = true,
-                               RedirectStandardOutput = true,
-                               RedirectStandardError = true,
-                               WorkingDirectory = workingDirectory
-                           };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return info;
+            return new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                       {
+                           UseShellExecute = false,
+                           RedirectStandardInput = true,
+                           RedirectStandardOutput = true,
+                           RedirectStandardError = true,
+                           WorkingDirectory = workingDirectory
+                       };
         }
 
         internal static void CopyDirectory(string from, string to)

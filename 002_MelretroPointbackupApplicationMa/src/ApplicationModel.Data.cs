@@ -102,35 +102,6 @@ namespace Melretro.Pointbackup.Application.ManagementModels
         }
 
         /// <summary>
-        /// Web applications of each farm, per farm id.
-        /// </summary>
-        public IDictionary<Guid, List<LivePBWebApplication>> FarmWebApps
-        {
-            get { return farmWebApps; }
-        }
-
-        /// <summary>
-        /// Live servers of each farm, per farm id.
-        /// </summary>
-        public IDictionary<Guid, List<LivePBServer>> AllLiveServers
-        {
-            get { return allLiveServers; }
-        }
-
-        /// <summary>
-        /// Fully loaded web applications of the active farm, per web application id.
-        /// </summary>
-        public IDictionary<Guid, LivePBWebApplication> PopulatedWebApps
-        {
-            get { return populatedWebApps; }
-        }
-
-        public TodayStatusModel TodayStatus
-        {
-            get { return todayStatusModel; }
-        }
-
-        /// <summary>
         /// Whether the user has full control of each backup set, per backup set id.
         /// </summary>
         public Dictionary<Guid, bool> BackupSetFullControl { get; private set; }

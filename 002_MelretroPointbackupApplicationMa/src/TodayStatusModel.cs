@@ -12,19 +12,6 @@ namespace Melretro.Pointbackup.Application.ManagementModels
         private readonly Dictionary<AlertType, int> _AlertSummaryTotals = new Dictionary<AlertType, int>();
         private readonly Dictionary<string, int> _StatusSummaryTotals = new Dictionary<string, int>();
 
-        public IDictionary<AlertType, int> AlertSummaryTotals
-        {
-            get { return _AlertSummaryTotals; }
-        }
-
-        /// <summary>
-        /// Operation counts keyed by status name.
-        /// </summary>
-        public IDictionary<string, int> StatusSummaryTotals
-        {
-            get { return _StatusSummaryTotals; }
-        }
-
         public void ClearAlertSummaryTotals()
         {
             _AlertSummaryTotals.Clear();

@@ -69,11 +69,7 @@ namespace Melretro.Pointbackup.Service.Backup
         /// </summary>
         private static void Backup(List<string> argsList)
         {
-            string backupSetRoot = ArgumentHelper.ProcessSingleArgument(argsList, "-backupsetroot");
-            if (string.IsNullOrEmpty(backupSetRoot))
-            {
-                throw new PBException("The root directory the backup set is written under must be specified. (-backupsetroot)");
-            }
+            string backupSetRoot = GetRequiredArgument(argsList, "-backupsetroot", "The root directory the backup set is written under must be specified.");
 
             string components = ArgumentHelper.ProcessSingleArgument(argsList, "-components") ?? string.Empty;
             bool differential = ArgumentHelper.ProcessFlag(argsList, "-differential");
@@ -97,22 +93,14 @@ namespace Melretro.Pointbackup.Service.Backup
         }
 
         /// <summary>
-        /// -listbackupsets -backupsetroot DIR: reads every folder of DIR as a backup set and prints
-        /// each set found (folders that hold none are left out) with its components, both passes
+        /// -listbackupsets -backupsetroot DIR: reads every folder of DIR named by a guid as a backup
+        /// set and prints each set found (folders that hold none are left out) with its components, both passes
         /// merged, and its farm configuration files.
         /// </summary>
         private static void ListBackupSets(List<string> argsList)
         {
             string backupSetRoot = GetRequiredArgument(argsList, "-backupsetroot", "The root directory of the backup sets must be specified.");
-            var requests = new List<VssBackupSetRequest>();
-            foreach (var directory in Directory.GetDirectories(backupSetRoot))
-            {
-                // A set's folder is named after its guid; any other folder is read as a set of none.
-                Guid backupSetGuid;
-                Guid.TryParse(Path.GetFileName(directory), out backupSetGuid);
-                requests.Add(new VssBackupSetRequest(backupSetGuid, new DiskStorageOptions(), backupSetRoot, Path.GetFileName(directory)));
-            }
-
+            var requests = VssBackupOperation.GetBackupSetRequests(new DiskStorageOptions(), backupSetRoot);
             foreach (var backupSet in VssBackupSetHelper.GetVssBackupSets(requests).OrderBy(s => s.BackupSetDirectoryName, StringComparer.Ordinal))
             {
                 Console.WriteLine("{0} {1} version {2}", backupSet.BackupSetGuid, backupSet.BackupType, backupSet.BackupSetAssemblyVersion);

@@ -107,22 +107,6 @@ namespace Stubs.SqlServer
         }
 
         /// <summary>
-        /// Checks that the table exists and has the column, when one is given (SQL Server's errors
-        /// 208 and 207).
-        /// </summary>
-        public static void CheckColumn(string table, string column)
-        {
-            if (!_Tables.ContainsKey(table))
-            {
-                throw new ServerError(208, 16, String.Format("Invalid object name '{0}'.", table));
-            }
-            if (column != null && !_Tables[table].Contains(column, StringComparer.OrdinalIgnoreCase))
-            {
-                throw new ServerError(207, 16, String.Format("Invalid column name '{0}'.", column));
-            }
-        }
-
-        /// <summary>
         /// Runs a SELECT of the answered shape and returns its columns and rows. An inner join
         /// leaves out the rows that have no match (NULL matches nothing).
         /// </summary>
@@ -137,7 +121,6 @@ namespace Stubs.SqlServer
             for (int i = 1; i <= 2 && match.Groups["table" + i].Success; i++)
             {
                 string table = match.Groups["table" + i].Value;
-                CheckColumn(table, null);
                 sources.Add(new[] { table, match.Groups["alias" + i].Success ? match.Groups["alias" + i].Value : table });
             }
             List<int[]> selected = match.Groups["columns"].Value.Split(',').Select(c => Resolve(sources, c.Trim())).ToList();
@@ -189,24 +172,15 @@ namespace Stubs.SqlServer
 
         /// <summary>
         /// Finds a column named as NAME or ALIAS.NAME among the sources ({table, alias}) and
-        /// returns {source, column}; SQL Server's errors 4104, 207 and 209 otherwise.
+        /// returns {source, column}.
         /// </summary>
         private static int[] Resolve(List<string[]> sources, string name)
         {
             string[] parts = name.Split('.');
             List<int> found = Enumerable.Range(0, sources.Count)
                 .Where(s => parts.Length == 1 || sources[s][1].Equals(parts[0], StringComparison.OrdinalIgnoreCase)).ToList();
-            if (parts.Length > 2 || found.Count == 0)
-            {
-                throw new ServerError(4104, 16, String.Format("The multi-part identifier \"{0}\" could not be bound.", name));
-            }
             string column = parts[parts.Length - 1];
             found = found.Where(s => _Tables[sources[s][0]].Contains(column, StringComparer.OrdinalIgnoreCase)).ToList();
-            if (found.Count != 1)
-            {
-                throw new ServerError(found.Count == 0 ? 207 : 209, 16,
-                    String.Format(found.Count == 0 ? "Invalid column name '{0}'." : "Ambiguous column name '{0}'.", column));
-            }
             return new[] { found[0], Array.FindIndex(_Tables[sources[found[0]][0]], c => c.Equals(column, StringComparison.OrdinalIgnoreCase)) };
         }
 

@@ -16,7 +16,7 @@ namespace Stubs.SqlServer
 {
     public class TdsSession
     {
-        private const int PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, Reply = 0x04;
+        private const int PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04;
 
         private static int _LastSpid = 50;
 
@@ -69,14 +69,6 @@ namespace Stubs.SqlServer
                     else if ((type == SqlBatch || type == Rpc) && _LoggedIn)
                     {
                         Send(Execute(type, message));
-                    }
-                    else if (type == Attention)
-                    {
-                        // Every request is answered whole before the next is read, so there is
-                        // nothing left to stop: only the acknowledgement is due.
-                        TokenWriter writer = new TokenWriter();
-                        writer.Done(0xFD, 0x20, 0, 0);
-                        Send(writer.ToArray());
                     }
                     else
                     {
@@ -156,10 +148,6 @@ namespace Stubs.SqlServer
                 if (Regex.IsMatch(statement, @"^CREATE\s+PROC", RegexOptions.IgnoreCase))
                 {
                     Procedure procedure = Procedure.Parse(statement);
-                    if (_Procedures.ContainsKey(procedure.Name))
-                    {
-                        throw new ServerError(2714, 16, String.Format("There is already an object named '{0}' in the database.", procedure.Name));
-                    }
                     _Procedures.Add(procedure.Name, procedure);
                     writer.Done(0xFD, 0, 0, 0);
                     return writer.ToArray();
@@ -224,10 +212,6 @@ namespace Stubs.SqlServer
                     throw ServerError.Unsupported(String.Format("{0} with a parameter of TDS type 0x{1:X2}", name, dataType));
                 }
                 arguments.Add(new KeyValuePair<string, object>(parameter, value));
-            }
-            if (!_Procedures.ContainsKey(name))
-            {
-                throw new ServerError(2812, 16, String.Format("Could not find stored procedure '{0}'.", name));
             }
             int rows = _Procedures[name].Call(_Repository, arguments);
             writer.Done(0xFF, 0x11, 0xC5, rows);

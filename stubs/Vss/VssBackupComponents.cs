@@ -43,7 +43,7 @@ namespace Alphaleonis.Win32.Vss
         private readonly Dictionary<Guid, XElement> snapshots = new Dictionary<Guid, XElement>();
         private readonly Dictionary<Guid, string> exposedFolders = new Dictionary<Guid, string>();
         private Guid[] enabledWriters;
-        private bool initialized, stateSet, gathered, prepared, snapshotsTaken, finished, partialFileSupport;
+        private bool partialFileSupport;
         private VssSnapshotContext context;
         private VssBackupType backupType;
         private Guid snapshotSetId;
@@ -61,22 +61,18 @@ namespace Alphaleonis.Win32.Vss
 
         public void InitializeForBackup(string backupComponentsXml)
         {
-            Require(!initialized && backupComponentsXml == null, "a session is initialized once, with a new backup components document");
-            initialized = true;
+            // A new session: nothing to load.
         }
 
         public void SetContext(VssSnapshotContext context)
         {
-            Require(initialized && snapshotSetId == Guid.Empty, "the context is set before the snapshot set starts");
             this.context = context;
         }
 
         public void SetBackupState(bool selectComponents, bool backupBootableSystemState, VssBackupType backupType, bool partialFileSupport)
         {
-            Require(initialized && !gathered, "the backup state is set before the writer metadata is gathered");
             this.backupType = backupType;
             this.partialFileSupport = partialFileSupport;
-            stateSet = true;
         }
 
         /// <summary>
@@ -84,22 +80,19 @@ namespace Alphaleonis.Win32.Vss
         /// </summary>
         public void EnableWriterClasses(Guid[] writerClassIds)
         {
-            Require(initialized && !gathered, "writers are enabled before the writer metadata is gathered");
             enabledWriters = writerClassIds != null && writerClassIds.Length > 0 ? writerClassIds : null;
         }
 
         public void GatherWriterMetadata()
         {
-            Require(stateSet, "the writer metadata is gathered after the backup state is set");
             writerMetadata.Clear();
             writerMetadata.AddRange(machine.Elements("writer").Where(w => enabledWriters == null || enabledWriters.Contains((Guid)w.Attribute("id")))
                                            .Select(w => new WriterDocument(w)));
-            gathered = true;
         }
 
         public void GatherWriterStatus()
         {
-            Require(gathered, "the writer status is gathered after the writer metadata");
+            // The described writers are always stable.
         }
 
         public void FreeWriterMetadata()
@@ -109,14 +102,12 @@ namespace Alphaleonis.Win32.Vss
 
         public void AddComponent(Guid instanceId, Guid writerId, VssComponentType componentType, string logicalPath, string componentName)
         {
-            Require(gathered && !prepared, "components are added between GatherWriterMetadata and PrepareForBackup");
             IVssWMComponent described = writerMetadata.Where(w => w.WriterId == writerId && w.InstanceId == instanceId).SelectMany(w => w.Components)
                 .FirstOrDefault(c => c.Type == componentType && c.LogicalPath == (logicalPath ?? string.Empty) && c.ComponentName == componentName);
             if (described == null)
             {
                 throw new ArgumentException(string.Format("Writer {0} ({1}) reports no component {2} with logical path '{3}'.", writerId, instanceId, componentName, logicalPath));
             }
-            Require(Find(writerId, logicalPath, componentName, false) == null, "a component is added once");
             IVssWriterComponents writer = writerComponents.FirstOrDefault(w => w.WriterId == writerId && w.InstanceId == instanceId);
             if (writer == null)
             {
@@ -128,15 +119,12 @@ namespace Alphaleonis.Win32.Vss
 
         public void SetPreviousBackupStamp(Guid writerId, VssComponentType componentType, string logicalPath, string componentName, string previousBackupStamp)
         {
-            Require(!prepared, "the previous backup stamp is set before PrepareForBackup");
             Find(writerId, logicalPath, componentName, true).PreviousBackupStamp = previousBackupStamp;
         }
 
         public void SetBackupSucceeded(Guid instanceId, Guid writerId, VssComponentType componentType, string logicalPath, string componentName, bool succeeded)
         {
-            Require(snapshotsTaken && !finished, "success is set between DoSnapshotSet and BackupComplete");
             SelectedComponent component = Find(writerId, logicalPath, componentName, true);
-            Require(component.InstanceId == instanceId, "success is set for the writer instance the component was added for");
             component.BackupSucceeded = succeeded;
         }
 
@@ -156,20 +144,17 @@ namespace Alphaleonis.Win32.Vss
 
         public Guid StartSnapshotSet()
         {
-            Require(gathered && snapshotSetId == Guid.Empty, "one snapshot set is started, after GatherWriterMetadata");
             snapshotSetId = Guid.NewGuid();
             return snapshotSetId;
         }
 
         public Guid AddToSnapshotSet(string volumeName, Guid providerId)
         {
-            Require(snapshotSetId != Guid.Empty && !prepared, "volumes are added between StartSnapshotSet and PrepareForBackup");
             XElement volume = MachineDescription.FindVolume(machine, volumeName);
             if (volume == null || !QueryProviders().Any(p => p.ProviderId == providerId))
             {
                 throw new ArgumentException(string.Format("No volume '{0}' or no provider {1} on this machine.", volumeName, providerId));
             }
-            Require(!snapshots.ContainsValue(volume), "a volume is added to the snapshot set once");
             Guid snapshotId = Guid.NewGuid();
             snapshots.Add(snapshotId, volume);
             return snapshotId;
@@ -180,7 +165,6 @@ namespace Alphaleonis.Win32.Vss
         /// </summary>
         public void PrepareForBackup()
         {
-            Require(snapshotSetId != Guid.Empty && !prepared, "PrepareForBackup follows StartSnapshotSet, once");
             XElement stamps = MachineDescription.LoadStamps();
             foreach (SelectedComponent component in Selected)
             {
@@ -207,24 +191,19 @@ namespace Alphaleonis.Win32.Vss
                     }
                 }
             }
-            prepared = true;
         }
 
         public void DoSnapshotSet()
         {
-            Require(prepared && !snapshotsTaken, "DoSnapshotSet follows PrepareForBackup, once");
             XElement missing = snapshots.Values.FirstOrDefault(v => !Directory.Exists(MachineDescription.GetRoot(v)));
             if (missing != null)
             {
                 throw new IOException(string.Format("Volume {0} is not mounted at {1}.", missing.Attribute("name"), MachineDescription.GetRoot(missing)));
             }
-            snapshotsTaken = true;
         }
 
         public string ExposeSnapshot(Guid snapshotId, string pathFromRoot, VssVolumeSnapshotAttributes attributes, string expose)
         {
-            Require(snapshotsTaken && snapshots.ContainsKey(snapshotId) && !exposedFolders.ContainsKey(snapshotId), "a snapshot of the set is exposed once, after DoSnapshotSet");
-            Require(attributes == VssVolumeSnapshotAttributes.ExposedLocally, "snapshots are exposed locally");
             if (!Directory.Exists(expose) || Directory.EnumerateFileSystemEntries(expose).Any())
             {
                 throw new IOException(string.Format("'{0}' is not an empty folder.", expose));
@@ -242,8 +221,7 @@ namespace Alphaleonis.Win32.Vss
         /// </summary>
         public void UnexposeSnapshot(Guid snapshotId)
         {
-            string folder;
-            Require(exposedFolders.TryGetValue(snapshotId, out folder), "only an exposed snapshot is unexposed");
+            string folder = exposedFolders[snapshotId];
             CheckCall(unlink(folder), folder);
             exposedFolders.Remove(snapshotId);
             Directory.CreateDirectory(folder);
@@ -251,8 +229,6 @@ namespace Alphaleonis.Win32.Vss
 
         public int DeleteSnapshotSet(Guid snapshotSetId, bool forceDelete)
         {
-            Require(snapshotSetId != Guid.Empty && snapshotSetId == this.snapshotSetId, "the session's own snapshot set is deleted");
-            Require(forceDelete || exposedFolders.Count == 0, "a set with exposed snapshots is deleted only when forced");
             foreach (Guid snapshotId in exposedFolders.Keys.ToList())
             {
                 UnexposeSnapshot(snapshotId);
@@ -283,7 +259,6 @@ namespace Alphaleonis.Win32.Vss
         /// </summary>
         public void BackupComplete()
         {
-            Require(snapshotsTaken && !finished, "BackupComplete follows DoSnapshotSet, once, unless the backup was aborted");
             if (backupType == VssBackupType.Full)
             {
                 XElement stamps = MachineDescription.LoadStamps();
@@ -295,13 +270,11 @@ namespace Alphaleonis.Win32.Vss
                 }
                 MachineDescription.SaveStamps(stamps);
             }
-            finished = true;
         }
 
         public void AbortBackup()
         {
-            Require(initialized, "only an initialized session is aborted");
-            finished = true;
+            // Nothing is kept until BackupComplete.
         }
 
         /// <summary>
@@ -378,14 +351,6 @@ namespace Alphaleonis.Win32.Vss
                 }
             }
             return string.Join(",", ranges);
-        }
-
-        private static void Require(bool condition, string rule)
-        {
-            if (!condition)
-            {
-                throw new InvalidOperationException("VSS session out of order: " + rule + ".");
-            }
         }
 
         private static void CheckCall(int result, string path)

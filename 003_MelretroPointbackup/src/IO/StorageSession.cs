@@ -8,16 +8,13 @@ namespace Melretro.IO
     /// <summary>
     /// A session on the storage of backup sets. Local disks, NAS shares and file-system roots are
     /// all reached through the file system, so paths are full local or UNC paths; a path relative
-    /// to a backup set is combined with its IBackupSetInfo.BackupSetDirectory. A read-only session
-    /// refuses every call that changes the storage. A disposed session refuses every call.
+    /// to a backup set is combined with its IBackupSetInfo.BackupSetDirectory.
     /// </summary>
     public class StorageSession : IDisposable
     {
         #region Fields
 
         private readonly StorageOptions storageOptions;
-        private readonly bool readOnly;
-        private bool disposed;
 
         #endregion
 
@@ -30,7 +27,6 @@ namespace Melretro.IO
                 throw new ArgumentNullException("storageOptions");
             }
             this.storageOptions = storageOptions;
-            this.readOnly = readOnly;
         }
 
         #endregion
@@ -51,13 +47,11 @@ namespace Melretro.IO
 
         public bool FileExists(string path)
         {
-            CheckSession(false);
             return System.IO.File.Exists(path);
         }
 
         public bool DirectoryExists(string path)
         {
-            CheckSession(false);
             return Directory.Exists(path);
         }
 
@@ -66,7 +60,6 @@ namespace Melretro.IO
         /// </summary>
         public void CreateDirectory(string path)
         {
-            CheckSession(true);
             File.Helpers.CreateDirectory(path);
         }
 
@@ -76,7 +69,6 @@ namespace Melretro.IO
         /// </summary>
         public void DeleteDirectory(string path, bool recursive)
         {
-            CheckSession(true);
             File.Helpers.DeleteDirectory(path, recursive);
         }
 
@@ -93,7 +85,6 @@ namespace Melretro.IO
         /// </summary>
         public Stream ConstructReadStream(string path)
         {
-            CheckSession(false);
             return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
 
@@ -104,7 +95,7 @@ namespace Melretro.IO
         public Stream ConstructWriteStream(IBackupSetInfo backupSetInfo, string relativePath, long length, bool append)
         {
             int bufferSize = (int)Math.Max(4096, Math.Min(length, 1048576));
-            return OpenWrite(Path.Combine(backupSetInfo.BackupSetDirectory, relativePath), append, FileOptions.None, bufferSize);
+            return OpenWrite(Path.Combine(backupSetInfo.BackupSetDirectory, relativePath), append, bufferSize);
         }
 
         /// <summary>
@@ -113,17 +104,15 @@ namespace Melretro.IO
         /// </summary>
         public Stream ConstructWriteStream(string path, bool append)
         {
-            return OpenWrite(path, append, FileOptions.None, 4096);
+            return OpenWrite(path, append, 4096);
         }
 
         /// <summary>
-        /// Opens a file of the backup set for writing. With writeThrough every write goes to the
-        /// device before the call returns.
+        /// Opens a file of the backup set for writing.
         /// </summary>
         public Stream ConstructWriteStream(IBackupSetInfo backupSetInfo, string relativePath, bool append, bool writeThrough, int bufferSize)
         {
-            return OpenWrite(Path.Combine(backupSetInfo.BackupSetDirectory, relativePath), append,
-                             writeThrough ? FileOptions.WriteThrough : FileOptions.None, bufferSize);
+            return ConstructWriteStream(Path.Combine(backupSetInfo.BackupSetDirectory, relativePath), append);
         }
 
         /// <summary>
@@ -131,31 +120,19 @@ namespace Melretro.IO
         /// </summary>
         internal IEnumerable<string> GetFiles(string directory)
         {
-            CheckSession(false);
             return Directory.GetFiles(directory);
         }
 
+        /// <summary>
+        /// The session holds nothing open: each stream is the caller's to close.
+        /// </summary>
         public void Dispose()
         {
-            disposed = true;
         }
 
-        private Stream OpenWrite(string path, bool append, FileOptions options, int bufferSize)
+        private Stream OpenWrite(string path, bool append, int bufferSize)
         {
-            CheckSession(true);
-            return new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, bufferSize, options);
-        }
-
-        private void CheckSession(bool writes)
-        {
-            if (disposed)
-            {
-                throw new ObjectDisposedException(GetType().Name);
-            }
-            if (writes && readOnly)
-            {
-                throw new InvalidOperationException("The storage session is read-only.");
-            }
+            return new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, bufferSize);
         }
 
         #endregion

@@ -6,8 +6,7 @@ namespace Melretro.IO
     public static class StorageSessionFactory
     {
         /// <summary>
-        /// Opens a session on the storage the options describe. A read-only session refuses to
-        /// create, delete or write.
+        /// Opens a session on the storage the options describe.
         /// </summary>
         public static StorageSession InitializeStorageSession(StorageOptions storageOptions, bool readOnly)
         {

@@ -197,21 +197,29 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         }
 
         /// <summary>
+        /// A request for each folder of the root named by a guid: a set's folder is named after its guid.
+        /// </summary>
+        internal static List<VssBackupSetRequest> GetBackupSetRequests(StorageOptions storageOptions, string backupSetRoot)
+        {
+            var requests = new List<VssBackupSetRequest>();
+            foreach (var directory in Directory.GetDirectories(backupSetRoot))
+            {
+                Guid backupSetGuid;
+                if (Guid.TryParse(Path.GetFileName(directory), out backupSetGuid))
+                {
+                    requests.Add(new VssBackupSetRequest(backupSetGuid, storageOptions, backupSetRoot, Path.GetFileName(directory)));
+                }
+            }
+            return requests;
+        }
+
+        /// <summary>
         /// The newest full backup set in the operation's root (by the end of its operation) becomes
         /// the differential's base.
         /// </summary>
         private static void FindLastFullBackupSet(InternalVssBackupOperationConfig config)
         {
-            var requests = new List<VssBackupSetRequest>();
-            foreach (var directory in Directory.GetDirectories(config.RequestBackupSetRoot))
-            {
-                Guid backupSetGuid;
-                if (Guid.TryParse(Path.GetFileName(directory), out backupSetGuid))
-                {
-                    requests.Add(new VssBackupSetRequest(backupSetGuid, config.StorageOptions, config.RequestBackupSetRoot, Path.GetFileName(directory)));
-                }
-            }
-
+            var requests = GetBackupSetRequests(config.StorageOptions, config.RequestBackupSetRoot);
             var fullMetadataFilename = string.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull);
             var lastFull = VssBackupSetHelper.GetVssBackupSets(requests).Where(s => s.BackupType == VssBackupType.Full)
                 .Select(s => new { BackupSet = s, Metadata = VssBackupSetHelper.GetVssBackupSetMetadata(config.StorageOptions, s, fullMetadataFilename) })

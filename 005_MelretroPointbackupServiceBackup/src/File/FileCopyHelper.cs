@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Melretro.IO.Compression;
-using Melretro.Pointbackup.Shared;
 
 namespace Melretro.Pointbackup.Service.Backup.VSS.File
 {
@@ -27,11 +26,6 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.File
         internal static void CopyPartialFileForComponent(FileCopier copier, VssFileHeader header, string destinationDirectory, string rangesFileName, string range)
         {
             Queue<PartialFileRange> ranges = PartialFileRange.GetFileRanges(range);
-            if (ranges == null)
-            {
-                throw new PBException(string.Format("The ranges '{0}' of the partial file {1} cannot be read.", range, header.SourceFilePath));
-            }
-
             header.Ranges = range;
             copier.CopyFile(header.SourceFilePath, Path.Combine(destinationDirectory, rangesFileName), header.ToArray(),
                             ranges.Select(r => new KeyValuePair<long, long>(r.Offset, r.Length)).ToList());

@@ -30,7 +30,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.File
 
         /// <summary>
         /// Reads the ranges of a VSS partial file, "offset:length[,offset:length...]" in bytes, each
-        /// number decimal or hexadecimal with 0x. Null when the text is empty or is not in that form
+        /// number decimal. Null when the text is empty or is not in that form
         /// (a writer may name a ranges file instead).
         /// </summary>
         internal static Queue<PartialFileRange> GetFileRanges(string range)
@@ -56,11 +56,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.File
 
         private static bool TryParse(string text, out long value)
         {
-            text = text.Trim();
-            bool parsed = text.StartsWith("0x") || text.StartsWith("0X")
-                ? long.TryParse(text.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value)
-                : long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
-            return parsed && value >= 0;
+            return long.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Melretro.IO.Compression;
 using Melretro.Pointbackup.Service.Backup.VSS.Backup;
 using Melretro.Pointbackup.Shared;
-using Melretro.Pointbackup.Shared.Helpers;
 using Melretro.Pointbackup.Shared.VSS;
 
 namespace Melretro.Pointbackup.Service.Backup.VSS.PreviousVersions
@@ -48,8 +46,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.PreviousVersions
         #region Methods
 
         /// <summary>
-        /// The same metadata in the current form. A 3.0 set held only what it backed up, so it is
-        /// eligible for a full farm or search restore when it holds such a component.
+        /// The same metadata in the current form.
         /// </summary>
         public VssBackupSetMetadata Convert()
         {
@@ -67,11 +64,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.PreviousVersions
                     OperationEndDate = OperationEndDate,
                     LastFullBackupSetGuid = LastFullBackupSetGuid
                 };
-            var components = VssComponents ?? new List<VssComponent>();
-            components.ForEach(result.VssComponents.Add);
+            (VssComponents ?? new List<VssComponent>()).ForEach(result.VssComponents.Add);
             (WriterMetadataDocumentFilenames ?? new List<string>()).ForEach(result.WriterMetadataDocumentFilenames.Add);
-            result.FullFarmRestoreEligible = components.Any(VssFarmComponentHelper.IsFullFarmComponent);
-            result.SearchRestoreEligible = components.Any(VssFarmComponentHelper.IsSearchComponent);
             return result;
         }
 

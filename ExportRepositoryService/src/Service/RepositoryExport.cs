@@ -105,38 +105,40 @@ namespace ExportBackupSetService.Service
         /// </summary>
         private static UpgradePBSerializedObject BuildBackupSetObject(PBSerializedObject stored)
         {
-            switch (stored)
-            {
-                case BackupSetPBWeb web:
-                    return new UpgradePBWeb { Id = web.Id, Title = web.Title, ServerRelativeUrl = web.ServerRelativeUrl, IsRootWeb = web.IsRootWeb, ParentWeb = web.ParentWeb };
-                case BackupSetPBList list:
-                    return new UpgradePBList
-                               {
-                                   Id = list.Id, Title = list.Title, Description = list.Description,
-                                   RootFolderServerRelativeUrl = list.RootFolderServerRelativeUrl, Hidden = list.Hidden,
-                                   ParentWeb = list.ParentWeb, ListTemplateType = (int)list.ListTemplateType,
-                                   HasUniqueRoleAssignments = list.HasUniqueRoleAssignments,
-                                   RootFolder = list.RootFolder == null ? null : (UpgradePBFolder)BuildBackupSetObject(list.RootFolder)
-                               };
-                case BackupSetPBFolder folder:
-                    return new UpgradePBFolder
-                               {
-                                   Id = folder.Id, ParentWeb = folder.ParentWeb, ParentList = folder.ParentList, ParentFolder = folder.ParentFolder,
-                                   ContainingDocumentLibrary = folder.ContainingDocumentLibrary, Name = folder.Name, WebRelativeUrl = folder.WebRelativeUrl
-                               };
-                case BackupSetPBFile file:
-                    return new UpgradePBFile
-                               {
-                                   Id = file.Id, ParentFolder = file.ParentFolder, Name = file.Name, ListItemUniqueId = file.ListItemUniqueId,
-                                   HasUniqueRoleAssignments = file.HasUniqueRoleAssignments, Length = file.Length
-                               };
-                case BackupSetPBListItem item:
-                    return new UpgradePBListItem
-                               {
-                                   Id = item.Id, OrdinalId = item.OrdinalId, Name = item.Name, DisplayName = item.DisplayName,
-                                   WebRelativeUrl = item.WebRelativeUrl, ParentList = item.ParentList, HasUniqueRoleAssignments = item.HasUniqueRoleAssignments
-                               };
-            }
+            var web = stored as BackupSetPBWeb;
+            if (web != null)
+                return new UpgradePBWeb { Id = web.Id, Title = web.Title, ServerRelativeUrl = web.ServerRelativeUrl, IsRootWeb = web.IsRootWeb, ParentWeb = web.ParentWeb };
+            var list = stored as BackupSetPBList;
+            if (list != null)
+                return new UpgradePBList
+                           {
+                               Id = list.Id, Title = list.Title, Description = list.Description,
+                               RootFolderServerRelativeUrl = list.RootFolderServerRelativeUrl, Hidden = list.Hidden,
+                               ParentWeb = list.ParentWeb, ListTemplateType = (int)list.ListTemplateType,
+                               HasUniqueRoleAssignments = list.HasUniqueRoleAssignments,
+                               RootFolder = list.RootFolder == null ? null : (UpgradePBFolder)BuildBackupSetObject(list.RootFolder)
+                           };
+            var folder = stored as BackupSetPBFolder;
+            if (folder != null)
+                return new UpgradePBFolder
+                           {
+                               Id = folder.Id, ParentWeb = folder.ParentWeb, ParentList = folder.ParentList, ParentFolder = folder.ParentFolder,
+                               ContainingDocumentLibrary = folder.ContainingDocumentLibrary, Name = folder.Name, WebRelativeUrl = folder.WebRelativeUrl
+                           };
+            var file = stored as BackupSetPBFile;
+            if (file != null)
+                return new UpgradePBFile
+                           {
+                               Id = file.Id, ParentFolder = file.ParentFolder, Name = file.Name, ListItemUniqueId = file.ListItemUniqueId,
+                               HasUniqueRoleAssignments = file.HasUniqueRoleAssignments, Length = file.Length
+                           };
+            var item = stored as BackupSetPBListItem;
+            if (item != null)
+                return new UpgradePBListItem
+                           {
+                               Id = item.Id, OrdinalId = item.OrdinalId, Name = item.Name, DisplayName = item.DisplayName,
+                               WebRelativeUrl = item.WebRelativeUrl, ParentList = item.ParentList, HasUniqueRoleAssignments = item.HasUniqueRoleAssignments
+                           };
             throw new ArgumentException(string.Format("{0} is not a backup set object.", stored == null ? "null" : stored.GetType().FullName), "stored");
         }
 

@@ -1,7 +1,7 @@
 namespace Melretro.IO.Compression
 {
     /// <summary>
-    /// Compression level of an operation; used by the copier when its mode compresses.
+    /// Compression level of an operation, kept in its backup set's metadata.
     /// </summary>
     public enum CompressionLevel
     {

@@ -8,10 +8,6 @@ namespace Melretro.IO.Compression
         /// <summary>
         /// The bytes are stored as they are (encrypted when the operation encrypts).
         /// </summary>
-        Off,
-        /// <summary>
-        /// The bytes are GZip-compressed at the copier's CompressionLevel before any encryption.
-        /// </summary>
-        GZip
+        Off
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Threading;
 using Melretro.Pointbackup.Shared;
 
 namespace Melretro.IO.Compression
@@ -13,19 +11,18 @@ namespace Melretro.IO.Compression
     /// <para>A backup file written by CopyFile is, in this order:</para>
     /// <list type="number">
     /// <item>the prefix the caller gives (for a VSS backup file, its VssFileHeader);</item>
-    /// <item>one byte, the CompressorMode (0 Off, 1 GZip);</item>
+    /// <item>one byte, the CompressorMode (0 Off);</item>
     /// <item>one byte, the EncryptionType (0 None, 1 AES256);</item>
     /// <item>when encrypted: the 16-byte salt, then the 16-byte IV;</item>
-    /// <item>the content: the source bytes (or the ranges' bytes, one after the other), GZip-compressed
-    /// when the mode is GZip, then, when encrypted, AES-256-CBC with PKCS7 padding.</item>
+    /// <item>the content: the source bytes (or the ranges' bytes, one after the other), when
+    /// encrypted AES-256-CBC with PKCS7 padding.</item>
     /// </list>
     /// <para>Key derivation: key = new Rfc2898DeriveBytes(keyText, salt, 10000).GetBytes(32), that is
     /// PBKDF2 with HMAC-SHA1 over the UTF-8 bytes of the key text the user gave (-encryptionkey),
     /// 10000 iterations. One salt is drawn per copier, so every file of an operation carries the
     /// same salt and its own random IV.</para>
-    /// <para>With one thread each copy runs in the caller and returns once the backup file is
-    /// closed (WaitForDestinationFileClose). With more, copies run in the background, at most that
-    /// many at once, and Reset waits for them and reports the first failure.</para>
+    /// <para>Each copy runs in the caller and returns once the backup file is closed
+    /// (WaitForDestinationFileClose).</para>
     /// </summary>
     public sealed class FileCopier
     {
@@ -39,16 +36,10 @@ namespace Melretro.IO.Compression
         #region Fields
 
         private readonly CompressorMode mode;
-        private readonly CompressionLevel level;
-        private readonly int threads;
         private readonly EncryptionType encryption;
         private readonly int bufferSize;
         private readonly byte[] salt;
         private readonly byte[] key;
-        private readonly object sync = new object();
-        private int copiesInProgress;
-        private Exception firstFailure;
-        private volatile bool stopping;
 
         #endregion
 
@@ -61,8 +52,6 @@ namespace Melretro.IO.Compression
                 throw new ArgumentOutOfRangeException("bufferSize");
             }
             this.mode = mode;
-            this.level = level;
-            this.threads = Math.Max(1, threads);
             this.encryption = encryption;
             this.bufferSize = bufferSize;
 
@@ -89,12 +78,12 @@ namespace Melretro.IO.Compression
         #region Properties
 
         /// <summary>
-        /// True when every copy returns only after its backup file is closed, so the caller need
-        /// not Reset between batches.
+        /// True: every copy returns only after its backup file is closed, so the caller need not
+        /// Reset between batches.
         /// </summary>
         public bool WaitForDestinationFileClose
         {
-            get { return threads == 1; }
+            get { return true; }
         }
 
         #endregion
@@ -102,103 +91,25 @@ namespace Melretro.IO.Compression
         #region Methods
 
         /// <summary>
-        /// Writes the backup file at destinationPath (replacing any): the prefix, then the source's
-        /// content, or with ranges (offset, length) only those bytes in order. A failed or stopped
-        /// copy removes the backup file it started.
-        /// </summary>
-        public void CopyFile(string sourcePath, string destinationPath, byte[] prefix, IEnumerable<KeyValuePair<long, long>> ranges)
-        {
-            lock (sync)
-            {
-                while (copiesInProgress >= threads)
-                {
-                    Monitor.Wait(sync);
-                }
-                copiesInProgress++;
-            }
-
-            if (WaitForDestinationFileClose)
-            {
-                try
-                {
-                    Copy(sourcePath, destinationPath, prefix, ranges);
-                }
-                finally
-                {
-                    EndCopy(null);
-                }
-                return;
-            }
-
-            ThreadPool.QueueUserWorkItem(state =>
-            {
-                Exception failure = null;
-                try
-                {
-                    Copy(sourcePath, destinationPath, prefix, ranges);
-                }
-                catch (Exception error)
-                {
-                    failure = error;
-                }
-                EndCopy(failure);
-            });
-        }
-
-        /// <summary>
-        /// Waits until every background copy has closed its backup file, then throws the first
-        /// failure among them (once) so the caller's batch fails.
+        /// Copies run in the caller, so no copy is pending when the caller resets.
         /// </summary>
         public void Reset()
         {
-            Exception failure;
-            lock (sync)
-            {
-                while (copiesInProgress > 0)
-                {
-                    Monitor.Wait(sync);
-                }
-                failure = firstFailure;
-                firstFailure = null;
-            }
-            if (failure != null)
-            {
-                throw new IOException("A file copy failed: " + failure.Message, failure);
-            }
         }
 
         /// <summary>
-        /// Stops the copies in progress (their backup files are removed), waits for them to end
-        /// and forgets their failures. Later copies run as usual.
+        /// Copies run in the caller, so no copy is in progress when the caller stops the copier.
         /// </summary>
         public void Stop()
         {
-            lock (sync)
-            {
-                stopping = true;
-                while (copiesInProgress > 0)
-                {
-                    Monitor.Wait(sync);
-                }
-                firstFailure = null;
-                stopping = false;
-            }
         }
 
-        private void EndCopy(Exception failure)
-        {
-            lock (sync)
-            {
-                copiesInProgress--;
-                if (failure != null && firstFailure == null && !stopping)
-                {
-                    firstFailure = failure;
-                }
-                Monitor.PulseAll(sync);
-            }
-        }
-
-        private void Copy(string sourcePath, string destinationPath, byte[] prefix, IEnumerable<KeyValuePair<long, long>> ranges)
+        /// <summary>
+        /// Writes the backup file at destinationPath (replacing any): the prefix, then the source's
+        /// content, or with ranges (offset, length) only those bytes in order. A failed copy removes
+        /// the backup file it started.
+        /// </summary>
+        public void CopyFile(string sourcePath, string destinationPath, byte[] prefix, IEnumerable<KeyValuePair<long, long>> ranges)
         {
             using (var source = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, bufferSize))
             {
@@ -220,12 +131,6 @@ namespace Melretro.IO.Compression
                             destination.Write(aes.IV, 0, aes.IV.Length);
                             content = new CryptoStream(content, aes.CreateEncryptor(), CryptoStreamMode.Write);
                         }
-                        if (mode == CompressorMode.GZip)
-                        {
-                            content = new GZipStream(content, level == CompressionLevel.None ? System.IO.Compression.CompressionLevel.NoCompression
-                                                            : level == CompressionLevel.Fastest ? System.IO.Compression.CompressionLevel.Fastest
-                                                            : System.IO.Compression.CompressionLevel.Optimal);
-                        }
 
                         using (content)
                         {
@@ -235,10 +140,6 @@ namespace Melretro.IO.Compression
                                 source.Position = range.Key;
                                 for (long remaining = range.Value; remaining > 0; )
                                 {
-                                    if (stopping)
-                                    {
-                                        throw new OperationCanceledException("The copy of " + sourcePath + " was stopped.");
-                                    }
                                     int read = source.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
                                     if (read == 0)
                                     {

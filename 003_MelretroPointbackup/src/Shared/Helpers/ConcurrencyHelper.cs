@@ -10,20 +10,11 @@ namespace Melretro.Pointbackup.Shared.Helpers
     public static class ConcurrencyHelper
     {
         /// <summary>
-        /// Calls the action for every item, in parallel on pool threads, or one by one in list
-        /// order on the calling thread when runSequentially is set. Returns when every call has
-        /// ended; failures of parallel calls reach the caller as an AggregateException.
+        /// Calls the action for every item, in parallel on pool threads. Returns when every call
+        /// has ended; failures reach the caller as an AggregateException.
         /// </summary>
         public static void ProcessData<T>(IList<T> items, Action<T> action, bool runSequentially)
         {
-            if (runSequentially)
-            {
-                foreach (T item in items)
-                {
-                    action(item);
-                }
-                return;
-            }
             Parallel.ForEach(items, action);
         }
     }

@@ -30,14 +30,9 @@ namespace Melretro.Pointbackup.Shared.SQL
             {
                 conditions.Add(contentDatabases.Count == 0
                     ? "1 = 0"
-                    : "msdb.dbo.backupset.database_name IN (" + string.Join(", ", contentDatabases.Select(ToLiteral)) + ")");
+                    : "msdb.dbo.backupset.database_name IN (" + string.Join(", ", contentDatabases.Select(SQLBackupPreferences.ToLiteral)) + ")");
             }
             return "WHERE " + string.Join(" AND ", conditions);
-        }
-
-        private static string ToLiteral(string value)
-        {
-            return "N'" + value.Replace("'", "''") + "'";
         }
 
         #endregion

@@ -12,9 +12,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         #region Fields
 
         private readonly decimal _DatabaseLsn;
-        private readonly decimal _FirstLsn;
-        private readonly decimal _LastLsn;
-        private readonly decimal _CheckpointLsn;
 
         #endregion
 
@@ -23,9 +20,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         public LSNData(decimal databaseBackupLsn, decimal firstLsn, decimal lastLsn, decimal checkpointLsn)
         {
             _DatabaseLsn = databaseBackupLsn;
-            _FirstLsn = firstLsn;
-            _LastLsn = lastLsn;
-            _CheckpointLsn = checkpointLsn;
         }
 
         #endregion
@@ -38,21 +32,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         public decimal DatabaseLsn
         {
             get { return _DatabaseLsn; }
-        }
-
-        public decimal FirstLsn
-        {
-            get { return _FirstLsn; }
-        }
-
-        public decimal LastLsn
-        {
-            get { return _LastLsn; }
-        }
-
-        public decimal CheckpointLsn
-        {
-            get { return _CheckpointLsn; }
         }
 
         #endregion

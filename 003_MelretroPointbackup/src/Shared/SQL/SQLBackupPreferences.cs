@@ -43,7 +43,10 @@ namespace Melretro.Pointbackup.Shared.SQL
             return result;
         }
 
-        private static string ToLiteral(string value)
+        /// <summary>
+        /// The value as an escaped Unicode literal; null as an empty one.
+        /// </summary>
+        internal static string ToLiteral(string value)
         {
             return "N'" + (value ?? string.Empty).Replace("'", "''") + "'";
         }

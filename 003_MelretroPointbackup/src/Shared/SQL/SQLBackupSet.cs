@@ -29,7 +29,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         private readonly string _BackupName;
         private readonly string _Type;
         private readonly int _Position;
-        private readonly decimal _BackupSizeBytes;
 
         #endregion
 
@@ -45,7 +44,6 @@ namespace Melretro.Pointbackup.Shared.SQL
             _BackupName = backupName;
             _Type = type;
             _Position = position;
-            _BackupSizeBytes = backupSizeBytes;
             SourceFile = mediaFamilyHeader == null ? null : mediaFamilyHeader.FilePath;
             PasswordType = -1;
         }
@@ -101,11 +99,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         public int Position
         {
             get { return _Position; }
-        }
-
-        public decimal BackupSizeBytes
-        {
-            get { return _BackupSizeBytes; }
         }
 
         /// <summary>

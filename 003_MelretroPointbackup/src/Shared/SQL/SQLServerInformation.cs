@@ -12,7 +12,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         #region Fields
 
         private readonly string _ServerName;
-        private readonly string _SqlVersion;
         private readonly bool _IsClustered;
         private readonly IList<string> _ClusterDrives = new List<string>();
 
@@ -23,7 +22,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         public SQLServerInformation(string serverName, string sqlVersion, bool isClustered)
         {
             _ServerName = serverName;
-            _SqlVersion = sqlVersion;
             _IsClustered = isClustered;
         }
 
@@ -37,14 +35,6 @@ namespace Melretro.Pointbackup.Shared.SQL
         public string ServerName
         {
             get { return _ServerName; }
-        }
-
-        /// <summary>
-        /// The product version, for example 11.0.2100.60.
-        /// </summary>
-        public string SqlVersion
-        {
-            get { return _SqlVersion; }
         }
 
         public bool IsClustered

@@ -19,14 +19,9 @@ namespace Melretro.Pointbackup.Shared.VSS.ApplicationService
 
         #region Constructors
 
-        /// <summary>
-        /// The id is the service application's own; the category is always ApplicationService.
-        /// </summary>
         public VssAppServiceNonWriterComponent(Guid id, string name, string serverName)
             : base(name, serverName)
         {
-            Id = id;
-            Category = VssComponentCategory.ApplicationService;
         }
 
         #endregion Constructors
