@@ -94,8 +94,8 @@ namespace Melretro.Pointbackup.Service.Backup
 
         /// <summary>
         /// -listbackupsets -backupsetroot DIR: reads every folder of DIR named by a guid as a backup
-        /// set and prints each set found (folders that hold none are left out) with its components, both passes
-        /// merged, and its farm configuration files.
+        /// set and prints each set found (folders that hold none are left out) with its components,
+        /// both passes merged, and its farm configuration files.
         /// </summary>
         private static void ListBackupSets(List<string> argsList)
         {
