@@ -58,8 +58,8 @@ namespace Melretro.Pointbackup.Soa.Wcf
             try
             {
                ServiceHost demoServiceHost = new ServiceHost(t1, uri);
-               NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.None);
-               serviceBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
+               NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.Transport);
+               serviceBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
                serviceBinding.Security.Transport.ProtectionLevel = ProtectionLevel.EncryptAndSign;
                serviceBinding.MaxReceivedMessageSize = int.MaxValue;
                serviceBinding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
@@ -74,7 +74,7 @@ namespace Melretro.Pointbackup.Soa.Wcf
 
                // Open the ServiceHost to start listening for messages.
                demoServiceHost.Open();
-               Logger.Instance.Info(string.Format("Service registered after {0} seconds.", 10 * (retries % 10)));
+               Logger.Instance.Info(string.Format("Service registered after {0} seconds.", 10 * (10 - retries)));
             }
             catch (System.ServiceModel.AddressAlreadyInUseException)
             {
@@ -140,9 +140,9 @@ namespace Melretro.Pointbackup.Soa.Wcf
 
       private static ChannelFactory<T> CreateChannelFactory<T>(int connectTimeout) where T : IServiceBase
       {
-         NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.None)
+         NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.Transport)
                                         {Security = { Transport =
-                                                   { ClientCredentialType = TcpClientCredentialType.None,
+                                                   { ClientCredentialType = TcpClientCredentialType.Windows,
                                                      ProtectionLevel = ProtectionLevel.EncryptAndSign } },
                                                 MaxReceivedMessageSize = int.MaxValue,
                                                 ReaderQuotas = { MaxStringContentLength = int.MaxValue, 
