@@ -314,10 +314,7 @@ namespace ExportBackupSetService.Builders
             listUpgrade.AllowDeletion = list.AllowDeletion;
             listUpgrade.AllowEveryoneViewItems = list.AllowEveryoneViewItems;
             listUpgrade.AllowMultiResponses = list.AllowMultiResponses;
-            // This cast keeps only the low 32 bits of the 64-bit mask, so any permission bits
-            // above bit 31 are dropped in the output. For example a mask of 0x1_0000_0001 is
-            // stored as 1.
-            listUpgrade.AnonymousPermMask64 = (int) list.AnonymousPermMask64;
+            listUpgrade.AnonymousPermMask64 = (long) list.AnonymousPermMask64;
             listUpgrade.BaseTemplate = (int) list.BaseTemplate;
             listUpgrade.BaseType = (int) list.BaseType;
             listUpgrade.ContentTypes = new List<UpgradeInternalPBContentType>(list.ContentTypes.Count);
@@ -552,9 +549,7 @@ namespace ExportBackupSetService.Builders
         public static UpgradeInternalPBRoleDefinition BuildUpgradeInternalPBRoleDefinition(InternalPBRoleDefinition roleDefinition)
         {
             var roleDefinitionUpgrade = new UpgradeInternalPBRoleDefinition();
-            // This cast narrows BasePermissions to int, so only the low 32 bits survive the
-            // conversion.
-            roleDefinitionUpgrade.BasePermissions = (int) roleDefinition.BasePermissions;
+            roleDefinitionUpgrade.BasePermissions = (long) roleDefinition.BasePermissions;
             roleDefinitionUpgrade.Description = roleDefinition.Description;
             roleDefinitionUpgrade.Id = roleDefinition.Id;
             roleDefinitionUpgrade.Name = roleDefinition.Name;

@@ -15,7 +15,7 @@ namespace UpgradeObjects.Internal
         public bool AllowDeletion { get; set; }
         public bool AllowEveryoneViewItems { get; set; }
         public bool AllowMultiResponses { get; set; }
-        public int AnonymousPermMask64 { get; set; }
+        public long AnonymousPermMask64 { get; set; }
         public int BaseTemplate { get; set; }
         public int BaseType { get; set; }
         public List<UpgradeInternalPBContentType> ContentTypes { get; set; }

@@ -60,7 +60,7 @@ namespace UpgradeObjects.Internal
     [Serializable]
     public class UpgradeInternalPBRoleDefinition
     {
-        public int BasePermissions { get; set; }
+        public long BasePermissions { get; set; }
         public string Description { get; set; }
         public int Id { get; set; }
         public string Name { get; set; }
