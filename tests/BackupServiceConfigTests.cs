@@ -39,6 +39,7 @@ namespace Pointbackup.Tests
             { "soaTimeoutSeconds", "120" },
             { "backupFarmConfig", "false" },
             { "backupServiceVolumeExposureFolder", "tmp" },
+            { "waitForDestinationFileClose", "true" },
             { "tsmClientOptionsFilePath", "dsm.opt" },
             { "vssProvidersConfig", @"C:\=" + ProviderC + @"; d:\ = {" + ProviderD + "}" },
             { "heartbeatInterval", "30" },
@@ -110,7 +111,7 @@ namespace Pointbackup.Tests
         }
 
         [Fact]
-        public void MalformedValueSkipsTheKeysAfterItButStillClamps()
+        public void MalformedValueLeavesTheKeysAfterItAtTheirDefaultsAndStillClamps()
         {
             BackupServiceConfig config = Read(new Dictionary<string, string>
             {
@@ -126,7 +127,8 @@ namespace Pointbackup.Tests
             Assert.Equal(1048576, config.WriteBlockSize);
             Assert.True(config.SendStatus);
             Assert.Empty(config.VssProvidersConfig);
-            Assert.Null(config.TemporalFolder);
+            Assert.Equal(new object[] { "TEMP", 300, 300, 600 },
+                         new object[] { config.TemporalFolder, config.VssTimeoutInSeconds, config.HeartbeatInterval, config.LiveServersRefreshInterval });
         }
 
         [Fact]
@@ -212,11 +214,12 @@ namespace Pointbackup.Tests
             BackupServiceConfig target = new BackupServiceConfig();
 
             Assert.Same(target, source.CopyTo(target));
-            Assert.Equal(new object[] { true, 120, 9100, 9101, true, "mgmt01", 2097152, false, ThreadPriority.Lowest, false, "dsm.opt" },
+            Assert.Equal(new object[] { true, 120, 9100, 9101, true, "mgmt01", 2097152, false, ThreadPriority.Lowest, false, "dsm.opt", true },
                          new object[] { target.Debug, target.SqlQueryTimeout, target.ManagementServiceTcpPort, target.BackupServiceTcpPort,
                                         target.PrevalenceFlushAfterCommand, target.ManagementService, target.WriteBlockSize, target.SendStatus,
-                                        target.EngineThreadPriority, target.BackupFarmConfig, target.TsmClientOptionsFilePath });
-            Assert.Equal(new object[] { 0, 0, 0, null, 0 },
+                                        target.EngineThreadPriority, target.BackupFarmConfig, target.TsmClientOptionsFilePath,
+                                        target.WaitForDestinationFileClose });
+            Assert.Equal(new object[] { 0, 300, 300, "TEMP", 0 },
                          new object[] { target.SoaTimeout, target.VssTimeoutInSeconds, target.HeartbeatInterval, target.TemporalFolder, target.VssProvidersConfig.Count });
         }
     }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Melretro.Pointbackup.Service.Management.Queues;
 using Melretro.Pointbackup.Shared;
+using Melretro.Pointbackup.Shared.Queue;
 using Xunit;
 
 namespace Pointbackup.Tests
@@ -29,6 +30,26 @@ namespace Pointbackup.Tests
                 Threads[Thread.CurrentThread.Name] = true;
                 Thread.Sleep(DelayMs);
                 Items.Enqueue(item);
+            }
+        }
+
+        /// <summary>
+        /// Runs OnEmpty once, the first time a worker finds the queue empty, between its check
+        /// and its reset of the flush signal.
+        /// </summary>
+        private sealed class LateQueue : ProcessingQueue<string>, IProcessingQueue<string>
+        {
+            public Action OnEmpty;
+
+            public new int Count
+            {
+                get
+                {
+                    int count = base.Count;
+                    Action onEmpty = count == 0 ? Interlocked.Exchange(ref OnEmpty, null) : null;
+                    if (onEmpty != null) onEmpty();
+                    return count;
+                }
             }
         }
 
@@ -97,6 +118,19 @@ namespace Pointbackup.Tests
                 AppDomain.CurrentDomain.UnhandledException -= record;
             }
             Assert.Empty(failures);
+        }
+
+        [Fact]
+        public void ItemEnqueuedAsAWorkerFindsTheQueueEmptyIsStillProcessed()
+        {
+            var queue = new LateQueue();
+            var processor = new Recorder(_Stop, queue);
+            queue.OnEmpty = () => processor.Enqueue("late");
+            processor.Start(1, "Late");
+            processor.Enqueue("first");
+
+            WaitUntil(() => processor.Items.Count == 2);
+            Assert.Equal(new[] { "first", "late" }, processor.Items);
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace Pointbackup.Tests
             Assert.Throws<PBException>(() => new MountBackupRequest(Guid.NewGuid()).BackupSetDirectory);
             Assert.Throws<PBException>(() => new DiskBackupRequest(new DiskStorageOptions(), "", "Set1").BackupSetDirectory);
             Assert.Equal("Set1", new DiskBackupRequest(new FileSystemStorageOptions(), "", "Set1").BackupSetDirectory);
+            Assert.Equal("Set1", new DiskBackupRequest(new FileSystemStorageOptions(), null, "Set1").BackupSetDirectory);
         }
 
         [Fact]

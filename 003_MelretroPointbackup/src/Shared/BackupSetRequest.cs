@@ -63,9 +63,9 @@ namespace Melretro.Pointbackup.Shared
                         throw new PBException("backupSetRoot is null");
                     }
                 }
-                // E.g. root "D:\Backups" and name "Set1" give "D:\Backups\Set1", and an empty root
-                // gives just "Set1".
-                return Path.Combine(backupSetRoot, backupSetDirectoryName);
+                // E.g. root "D:\Backups" and name "Set1" give "D:\Backups\Set1", and an empty or
+                // null root gives just "Set1".
+                return Path.Combine(backupSetRoot ?? string.Empty, backupSetDirectoryName);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using Melretro.Pointbackup.Shared.Helpers;
 using Melretro.IO.File;
@@ -95,7 +96,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                                 aggregatedPasswordType |= passwordType;
                             }
                             return aggregatedPasswordType;
-                        });
+                        }, StringComparer.CurrentCultureIgnoreCase);
 
                 // Label data is read with only the media password bit of the aggregated value; see
                 // RetrieveMediaFamilyData.
@@ -141,7 +142,8 @@ namespace Melretro.Pointbackup.Shared.SQL
                                 var dbName = reader["DatabaseName"].ToString();
                                 var backupStartDate = (DateTime)reader["BackupStartDate"];
                                 var backupFinishDate = (DateTime)reader["BackupFinishDate"];
-                                var backupType = (byte)reader["BackupType"];
+                                // HEADERONLY returns BackupType as smallint.
+                                var backupType = (short)reader["BackupType"];
 
                                 var type = string.Empty;
                                 // Only full (1 -> "D"), log (2 -> "L") and differential (5 -> "I")
@@ -166,7 +168,8 @@ namespace Melretro.Pointbackup.Shared.SQL
                                 var firstLSN = (decimal)reader["FirstLSN"];
                                 var lastLSN = (decimal)reader["LastLSN"];
                                 var checkpointLSN = (decimal)reader["CheckpointLSN"];
-                                var backupSizeBytes = (long)reader["BackupSize"];
+                                // HEADERONLY returns BackupSize as numeric, like msdb's backup_size.
+                                var backupSizeBytes = (decimal)reader["BackupSize"];
                                 // HEADERONLY returns Position as smallint, hence short here,
                                 // unlike the int read from msdb history.
                                 var position = (short)reader["Position"];
@@ -288,7 +291,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                             }
                         }
                     }
-                    catch (SqlException sqlEx)
+                    catch (SqlException sqlEx) when (!IsMediaPasswordException(sqlEx) && !sqlEx.Message.Contains(SQLVersionErrorIdentifier))
                     {
                         Logger.Instance.Warn(string.Format("Error Trying to create command to restore {0}", sqlEx));
                     }
@@ -320,7 +323,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                     {
                         throw backupSetReadException;
                     }
-                    throw mediaSetReadException;
+                    throw mediaSetReadException ?? new PBException(string.Format(ErrorMessages._ErrorReadingBackupSetMediaInfo, backupFile));
                 }
             }
 
@@ -394,7 +397,7 @@ namespace Melretro.Pointbackup.Shared.SQL
             var backupSetQueryFilter = string.Format(RebuildBackupSetFilter,
                                     new object[]
                                         {
-                                            backupSet.FinishDate.ToString(),
+                                            backupSet.FinishDate.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture),
                                             EscapeSqlLiteral(backupSet.DatabaseName),
                                             backupSet.LsnData.DatabaseLsn,
                                             backupSet.Type

@@ -344,8 +344,13 @@ namespace Melretro.Pointbackup.Service.Management.Queues
             if (_Item == null)
             {
                 // Clearing the flush signal makes Monitor block in WaitAny until Enqueue or Flush
-                // sets it again.
+                // sets it again. An item enqueued after the check above may have set it before
+                // this reset, so the signal is given back when the queue holds one.
                 _FlushHandle.Reset();
+                if (_Queue.Count > 0)
+                {
+                    _FlushHandle.Set();
+                }
             }
 
             return _Item;

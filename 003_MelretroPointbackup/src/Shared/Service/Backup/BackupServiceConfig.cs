@@ -277,6 +277,10 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
 
             vssProvidersConfig = new Dictionary<string, Guid>(StringComparer.CurrentCultureIgnoreCase);
             _VssComponentsRefreshInterval = 600;
+            _TemporalFolder = "TEMP";
+            _VssTimeoutInSeconds = 300;
+            _HeartbeatInterval = 300;
+            _LiverServersRefreshInterval = 600;
         }
 
         /// <summary>
@@ -345,8 +349,8 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
         /// <summary>
         /// Reads the base settings first, then this class's keys. A key that is missing or empty
         /// leaves its current value. The first malformed value throws, and the broad catch then
-        /// skips every key after it, leaving those keys at their earlier values;
-        /// VerifyParamsAreValid still runs afterward.
+        /// skips every key after it, leaving those keys at their earlier values (on a new
+        /// instance, the constructor's defaults); VerifyParamsAreValid still runs afterward.
         /// </summary>
         public override void ReadValues(Configuration config)
         {
@@ -671,6 +675,7 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
             config.maxNumWorkflowHistoryListItems = maxNumWorkflowHistoryListItems;
             config.soaProvider = soaProvider;
             config.backupFarmConfig = backupFarmConfig;           
+            config.waitForDestinationFileClose = waitForDestinationFileClose;
             config.FileCopierBufferSize = fileCopierBufferSize;
             config.fileOpenNoBuffering = fileOpenNoBuffering;
             config.IndexMaxBufferedDocs = indexMaxBufferedDocs;   
