@@ -100,6 +100,8 @@ namespace Pointbackup.Tests
             var fullMetadata = VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), Request(set), "VssBackupMetadata_Full.pb");
             var diffMetadata = VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), Request(diffSet), "VssBackupMetadata_Diff.pb");
             Assert.Equal(fullMetadata.BackupSetGuid, diffMetadata.LastFullBackupSetGuid);
+            // a set written without a server name, read through the server name overload
+            Assert.Equal(fullMetadata.BackupSetGuid, VssBackupSetHelper.GetVssBackupSetMetadata(new DiskStorageOptions(), (string)null, Request(set)).BackupSetGuid);
             string stamp = fullMetadata.GetVssComponentsForWriter(SqlWriter).Single().BackupStamp;
             Assert.False(string.IsNullOrEmpty(stamp));
             Assert.Equal(stamp, diffMetadata.GetVssComponentsForWriter(SqlWriter).Single().BackupStamp);

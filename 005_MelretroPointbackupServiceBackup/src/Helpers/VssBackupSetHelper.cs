@@ -116,7 +116,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                         }
                     }
 
-                    if (backupSet.VssComponents.Count > 0)
+                    if (backupSet != null && backupSet.VssComponents.Count > 0)
                     {
                         return backupSet;
                     }
@@ -195,7 +195,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             }
             catch (Exception ex)
             {
-                string fullPath = Path.Combine(backupSetInfo.BackupSetDirectory, fileName);
+                string fullPath = backupSetInfo != null ? Path.Combine(backupSetInfo.BackupSetDirectory, fileName) : fileName;
                 Logger.Instance.Debug(string.Format("Could not open backup set metadata file {0} because of: {1}", fullPath, ex.Message), ex);
                 return null;
             }
@@ -261,7 +261,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
         {
             using (var storageSession = StorageSessionFactory.InitializeStorageSession(storageOptions, false))
             {
-                return GetVssBackupSetMetadata(storageSession, backupSetInfo, serverName);
+                return GetVssBackupSetMetadata(storageSession, serverName, backupSetInfo, VssBackupType.Full);
             }
         }
         internal static VssBackupSetMetadata GetVssBackupSetMetadata(StorageSession storageSession, string serverName, IBackupSetInfo backupSetInfo, VssBackupType backupType)
@@ -425,7 +425,12 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             {
                 var result = new byte[readStream.Length];
 
-                readStream.Read(result, 0, result.Length);
+                var offset = 0;
+                int count;
+                while (offset < result.Length && (count = readStream.Read(result, offset, result.Length - offset)) > 0)
+                {
+                    offset += count;
+                }
 
                 if (isCompress)
                 {
