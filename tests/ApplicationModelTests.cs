@@ -396,19 +396,19 @@ namespace Pointbackup.Tests
         }
 
         [Fact]
-        public void EventHelperRaiseSkipsEveryoneWhenAGenericSubscriberIsStatic()
+        public void EventHelperRaiseCallsStaticSubscribersWithTheOthers()
         {
             int calls = 0;
             EventHandler<FarmIdEventArgs> handler = (sender, e) => calls += e.FarmId == Farm ? 1 : 100;
             EventHelper.Raise(handler, this, new FarmIdEventArgs(Farm));
             EventHelper.Raise(handler + StaticHandler, this, new FarmIdEventArgs(Farm));
             EventHelper.Raise<FarmIdEventArgs>(null, this, new FarmIdEventArgs(Farm));
-            Assert.Equal(new[] { 1, 0 }, new[] { calls, _StaticCalls });
+            Assert.Equal(new[] { 2, 1 }, new[] { calls, _StaticCalls });
 
             EventHandler plain = (sender, e) => calls++;
             EventHelper.Raise(plain + StaticPlainHandler, this, EventArgs.Empty);
             EventHelper.Raise((EventHandler)null, this, EventArgs.Empty);
-            Assert.Equal(new[] { 2, 1 }, new[] { calls, _StaticCalls });
+            Assert.Equal(new[] { 3, 2 }, new[] { calls, _StaticCalls });
         }
 
         [Fact]

@@ -5,8 +5,8 @@ namespace Melretro.Pointbackup.Application.ManagementModels.Utility
     public static class EventHelper
     {
         /// <summary>
-        /// If any subscriber has a null Target, no subscriber is called at all. Static method
-        /// handlers also have a null Target, so subscribing one silences the whole event.
+        /// If any instance subscriber has a null Target, no subscriber is called at all. Static
+        /// method handlers have a null Target too, and are called like the others.
         /// </summary>
         public static void Raise<T>(EventHandler<T> handler, Object sender, T eventArgs) where T : EventArgs
         {
@@ -16,7 +16,7 @@ namespace Melretro.Pointbackup.Application.ManagementModels.Utility
                 Delegate[] subscribers = handler.GetInvocationList();
                 foreach (var subscriber in subscribers)
                 {
-                    if (subscriber.Target == null)
+                    if (subscriber.Target == null && !subscriber.Method.IsStatic)
                     {
                         return;
                     }
