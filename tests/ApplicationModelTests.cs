@@ -63,7 +63,7 @@ namespace Pointbackup.Tests
     }
 
     /// <summary>
-    /// J3 (ApplicationModel against the management service stand-in) and J11 (console utilities).
+    /// ApplicationModel against the management service stand-in, and the console utilities.
     /// </summary>
     public class ApplicationModelTests : IClassFixture<ManagementServiceFixture>
     {

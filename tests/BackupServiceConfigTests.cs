@@ -12,7 +12,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J6: the backup service settings. WriteValues saves to the config file of the running
+    /// The backup service settings. WriteValues saves to the config file of the running
     /// program (the test host), so these tests share a collection with the WcfBroker tests, which
     /// read that file, and put it back as it was.
     /// </summary>

@@ -17,7 +17,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J8 and J9: runs PBBackupService.exe under mono on a temporary copy, with the VSS and farm
+    /// Runs PBBackupService.exe under mono on a temporary copy, with the VSS and farm
     /// stand-ins answering from descriptions the test writes (a SQL writer database and a web
     /// application's folders on this machine), checks the backup sets it leaves, and reads them
     /// back through its list, import and farm configuration file commands.
@@ -37,7 +37,7 @@ namespace Pointbackup.Tests
         {
             string testDir = AppDomain.CurrentDomain.BaseDirectory;
             string config = new DirectoryInfo(testDir).Parent.Name;
-            string built = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "005_MelretroPointbackupServiceBackup", "bin", config, "net48"));
+            string built = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "PBBackupService", "bin", config, "net48"));
             _Tool = Path.Combine(_Temp, "tool");
             _Root = Path.Combine(_Temp, "sets");
             _Data = Path.Combine(_Temp, "data");

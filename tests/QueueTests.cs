@@ -12,7 +12,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J4: QueueProcessor with its ProcessingQueue, fed from the test thread.
+    /// QueueProcessor with its ProcessingQueue, fed from the test thread.
     /// </summary>
     public class QueueTests : IDisposable
     {

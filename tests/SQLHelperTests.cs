@@ -14,7 +14,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J7: SQLHelper against Mono's file-backed registry, and its error paths against a local
+    /// SQLHelper against Mono's file-backed registry, and its error paths against a local
     /// port where no SQL Server listens.
     /// </summary>
     public class SQLHelperTests : IDisposable

@@ -15,7 +15,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J1: runs UpgradeBackupSets.exe (and through it ExportBackupSetService.exe) under mono on a
+    /// Runs UpgradeBackupSets.exe (and through it ExportBackupSetService.exe) under mono on a
     /// temporary copy of the tool and on sample 1.1 sets, and checks the folders it leaves.
     /// </summary>
     public class UpgradeBackupSetsTests : IDisposable
@@ -31,7 +31,7 @@ namespace Pointbackup.Tests
         {
             string testDir = AppDomain.CurrentDomain.BaseDirectory;
             string config = new DirectoryInfo(testDir).Parent.Name;
-            string built = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "006_UpgradeBackupSets", "bin", config, "net48"));
+            string built = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..", "UpgradeBackupSets", "bin", config, "net48"));
             _Tool = Path.Combine(_Temp, "tool");
             _Root = Path.Combine(_Temp, "sets");
             CopyDirectory(built, _Tool);

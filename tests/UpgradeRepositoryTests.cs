@@ -19,7 +19,7 @@ using Xunit;
 namespace Pointbackup.Tests
 {
     /// <summary>
-    /// J2: runs the SQL Server stand-in on a 1.1 repository data file, and UpgradeRepository.exe
+    /// Runs the SQL Server stand-in on a 1.1 repository data file, and UpgradeRepository.exe
     /// (and through it ExportRepositoryService.exe) under mono from a temporary copy of the tool's
     /// folder; then reads the data file back.
     /// </summary>
@@ -42,7 +42,7 @@ namespace Pointbackup.Tests
             _Top = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", ".."));
             _Tool = Path.Combine(_Temp, "tool");
             _DataFile = Path.Combine(_Temp, "repository.xml");
-            UpgradeBackupSetsTests.CopyDirectory(Path.Combine(_Top, "007_UpgradeRepository", "bin", _Config, "net48"), _Tool);
+            UpgradeBackupSetsTests.CopyDirectory(Path.Combine(_Top, "UpgradeRepository", "bin", _Config, "net48"), _Tool);
         }
 
         public void Dispose()

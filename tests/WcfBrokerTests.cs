@@ -25,7 +25,7 @@ namespace Pointbackup.Tests
     }
 
     /// <summary>
-    /// J5: hosting a service and calling it over net.tcp through WcfBroker.
+    /// Hosting a service and calling it over net.tcp through WcfBroker.
     /// </summary>
     [Collection("ExeConfig")]
     public class WcfBrokerTests
