@@ -116,9 +116,8 @@ namespace ExportBackupSetService.Builders
             webUpgrade.CacheAllSchema = web.CacheAllSchema;
             webUpgrade.Configuration = web.Configuration;
             webUpgrade.ContentTypes = new List<UpgradeInternalPBContentType>(web.ContentTypes.Count);
-            foreach (var serializedContentType in web.ContentTypes)
+            foreach (var contentType in web.ContentTypes)
             {
-                var contentType = serializedContentType;
                 webUpgrade.ContentTypes.Add(BuildUpgradeInternalPBContentType(contentType));
             }
             webUpgrade.CurrencyLocaleId = web.CurrencyLocaleId;
@@ -318,9 +317,8 @@ namespace ExportBackupSetService.Builders
             listUpgrade.BaseTemplate = (int) list.BaseTemplate;
             listUpgrade.BaseType = (int) list.BaseType;
             listUpgrade.ContentTypes = new List<UpgradeInternalPBContentType>(list.ContentTypes.Count);
-            foreach (var serializedContentType in list.ContentTypes)
+            foreach (var contentType in list.ContentTypes)
             {
-                var contentType = serializedContentType;
                 listUpgrade.ContentTypes.Add(BuildUpgradeInternalPBContentType(contentType));
             }
             listUpgrade.ContentTypesEnabled = list.ContentTypesEnabled;

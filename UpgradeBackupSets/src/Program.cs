@@ -47,8 +47,7 @@ namespace UpgradeBackupSets
 
             if (string.IsNullOrEmpty(backupSetRootDirectory))
             {
-                string message = "The root directory backup sets are stored in must be specified to upgrade backup sets. (-backupsetroot)";
-                Console.Error.WriteLine(message);
+                Console.Error.WriteLine("The root directory backup sets are stored in must be specified to upgrade backup sets. (-backupsetroot)");
                 Environment.Exit(-1);
             }
 
@@ -74,8 +73,7 @@ namespace UpgradeBackupSets
 
                 if(specifiedBackupSetGuid == Guid.Empty)
                 {
-                    string message = "The backup set guid specified is not a valid guid. (-backupsetguid)";
-                    Console.Error.WriteLine(message);
+                    Console.Error.WriteLine("The backup set guid specified is not a valid guid. (-backupsetguid)");
                     Environment.Exit(-1);
                 }
             }
@@ -112,19 +110,18 @@ namespace UpgradeBackupSets
 
             if(!serviceRegistered)
             {
-                string message = "UpgradeBackupSets could not find an open dynamic port to register on.";
-                Console.Error.WriteLine(message);
+                Console.Error.WriteLine("UpgradeBackupSets could not find an open dynamic port to register on.");
                 Environment.Exit(-1);
             }
 
-            String executionDir = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ExportBackupSetService");
-            String exportServiceExePath = Path.Combine(executionDir, "ExportBackupSetService.exe");
+            String exportServiceDirectory = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ExportBackupSetService");
+            String exportServiceExePath = Path.Combine(exportServiceDirectory, "ExportBackupSetService.exe");
             ProcessStartInfo processInfo
                 = new ProcessStartInfo(exportServiceExePath)
                       {
                           Arguments = port.ToString(),
                           ErrorDialog = false,
-                          WorkingDirectory = executionDir
+                          WorkingDirectory = exportServiceDirectory
                       };
             // The helper receives our port as its only argument. It is expected to call back
             // through IController to report its own port, which is awaited below.
@@ -133,8 +130,7 @@ namespace UpgradeBackupSets
             //If the service does not announce itself in time, exit
             if (!Controller.ExportServiceSignal.WaitOne(new TimeSpan(0, 0, 30), false))
             {
-                string message = "UpgradeBackupSets timed out waiting for the backup set export service to announce itself.";
-                Console.Error.WriteLine(message);
+                Console.Error.WriteLine("UpgradeBackupSets timed out waiting for the backup set export service to announce itself.");
                 Environment.Exit(-1);
             }
 
@@ -152,8 +148,7 @@ namespace UpgradeBackupSets
             }
             catch (Exception e)
             {
-                string message = string.Format("Failed to upgrade backup set directories due to: {0}", e.Message);
-                Console.Error.WriteLine(message);
+                Console.Error.WriteLine(string.Format("Failed to upgrade backup set directories due to: {0}", e.Message));
                 Logger.Instance.Error(e);
                 errorOccurred = true;
             }
@@ -279,10 +274,10 @@ namespace UpgradeBackupSets
                 Console.WriteLine(string.Format("Converting directory {0}...", directory));
 
                 //get lightweight object metadata for all objects in backup set
-                Dictionary<Guid, UpgradeObjects.Lightweight.UpgradePBSerializedObject> upgradePbI1SerializedObjects = exportService.GetLightweightObjects(backupSetGuid, backupSetRootCopy);
+                Dictionary<Guid, UpgradeObjects.Lightweight.UpgradePBSerializedObject> lightweightObjects = exportService.GetLightweightObjects(backupSetGuid, backupSetRootCopy);
 
                 // The engine reads from the copy root and writes into the original root.
-                PartialBackupEngine partialBackupEngine = new PartialBackupEngine(backupSetGuid, backupSetRootCopy, backupSetRoot, upgradePbI1SerializedObjects,
+                PartialBackupEngine partialBackupEngine = new PartialBackupEngine(backupSetGuid, backupSetRootCopy, backupSetRoot, lightweightObjects,
                                                                                   upgradePartialBackupSetMetadata.OperationData, exportService);
 
                 partialBackupEngine.BackupSelectedObjects();

@@ -280,13 +280,13 @@ namespace UpgradeRepository
 							// restore.
 							if ( (Int32)reader["request_type"] == 0 )
 							{
-								Dictionary<String, Object> treeData = (Dictionary<String, Object>)exportService.GetBackupRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
+								Dictionary<String, Object> treeData = exportService.GetBackupRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
 
 								String message = String.Format( "Upgrading backup request {0}...", requestGuid );
 								Console.WriteLine( message );
 								Logger.Instance.Info( message );
 
-								// Convert this tree to a LivePBObjectTreeCollection
+								// Convert these trees to live web application trees
 								PBSerializedObjectList<LivePBWebApplication> liveTrees = new PBSerializedObjectList<LivePBWebApplication>();
 								// Backup trees are required, so a missing "ObjectTrees" key throws
 								// and lands in the general handler, which logs it and moves on to
@@ -303,7 +303,7 @@ namespace UpgradeRepository
 							}
 							else
 							{
-								Dictionary<String, Object> treeData = (Dictionary<String, Object>)exportService.GetRestoreRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
+								Dictionary<String, Object> treeData = exportService.GetRestoreRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
 
 								String message = String.Format( "Upgrading restore request {0}...", requestGuid );
 								Console.WriteLine( message );
@@ -368,7 +368,7 @@ namespace UpgradeRepository
 						}
 						catch ( Exception e )
 						{
-							// Just log the error and skip to the next operation
+							// Just log the error and skip to the next request
                             Console.WriteLine("Request {0} failed to upgrade because of: {1}", requestGuid, e.Message);
 							Logger.Instance.Error( e );
 						}
@@ -397,13 +397,13 @@ namespace UpgradeRepository
 							// procedure and the messages differ.
 							if ( (Int32)reader["request_type"] == 0 )
 							{
-								Dictionary<String, Object> treeData = (Dictionary<String, Object>)exportService.GetBackupRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
+								Dictionary<String, Object> treeData = exportService.GetBackupRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
 
 								String message = String.Format( "Upgrading backup request execution {0}...", requestExecutionGuid );
 								Console.WriteLine( message );
 								Logger.Instance.Info( message );
 
-								// Convert this tree to a LivePBObjectTreeCollection
+								// Convert these trees to live web application trees
 								PBSerializedObjectList<LivePBWebApplication> liveTrees = new PBSerializedObjectList<LivePBWebApplication>();
 								foreach ( UpgradeObjects.Lightweight.UpgradePBWebApplication tree in (List<UpgradeObjects.Lightweight.UpgradePBWebApplication>)treeData["ObjectTrees"] )
 								{
@@ -415,7 +415,7 @@ namespace UpgradeRepository
 							}
 							else
 							{
-								Dictionary<String, Object> treeData = (Dictionary<String, Object>)exportService.GetRestoreRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
+								Dictionary<String, Object> treeData = exportService.GetRestoreRequestUpgradeObjectTree( (Byte[])reader["request_data"] );
 
 								String message = String.Format( "Upgrading restore request execution {0}...", requestExecutionGuid );
 								Console.WriteLine( message );
@@ -478,7 +478,7 @@ namespace UpgradeRepository
 						}
 						catch ( Exception e )
 						{
-							// Just log the error and skip to the next operation
+							// Just log the error and skip to the next request execution
 							Console.WriteLine( "Request execution {0} failed to upgrade because of: {1}", requestExecutionGuid, e.Message );
 							Logger.Instance.Error( e );
 						}
@@ -507,7 +507,7 @@ namespace UpgradeRepository
 							if ( (Int32)reader["request_type"] == 0 )
 							{
 								List<UpgradeObjects.Lightweight.UpgradePBWebApplication> serializedTreeCollection
-									= (List<UpgradeObjects.Lightweight.UpgradePBWebApplication>)exportService.GetBackupOperationUpgradeObjectTree( (Byte[])reader["operation_data"] );
+									= exportService.GetBackupOperationUpgradeObjectTree( (Byte[])reader["operation_data"] );
 
 								String message = String.Format( "Upgrading backup operation {0}...", operationGuid );
 								Console.WriteLine( message );
@@ -525,13 +525,13 @@ namespace UpgradeRepository
 							else
 							{
 								List<UpgradeObjects.Lightweight.UpgradePBSerializedObject> serializedTreeCollection
-									= (List<UpgradeObjects.Lightweight.UpgradePBSerializedObject>)exportService.GetRestoreOperationUpgradeObjectTree( (Byte[])reader["operation_data"] );
+									= exportService.GetRestoreOperationUpgradeObjectTree( (Byte[])reader["operation_data"] );
 
 								String message = String.Format( "Upgrading restore operation {0}...", operationGuid );
 								Console.WriteLine( message );
 								Logger.Instance.Info( message );
 
-								// Convert the serialized objects to live objects
+								// Convert the serialized objects to backup set objects
 								PBSerializedObjectList<PBSerializedObject> treeCollection = new PBSerializedObjectList<PBSerializedObject>();
 								foreach ( UpgradeObjects.Lightweight.UpgradePBSerializedObject tree in serializedTreeCollection )
 								{
