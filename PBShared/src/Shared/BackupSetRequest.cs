@@ -24,7 +24,7 @@ namespace Melretro.Pointbackup.Shared
         }
 
         /// <summary>
-        /// Gets the backup set directory in which the backup data files will be stored.
+        /// Gets the root directory that holds the backup set directory.
         /// </summary>
         public string BackupSetRoot
         {

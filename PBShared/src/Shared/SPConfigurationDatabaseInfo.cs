@@ -27,7 +27,7 @@ namespace Melretro.Pointbackup.Shared
         {
             m_Version = version;
             m_FarmId = farmId;
-            // The list is created here and never replaced, so ContentProverServers never returns
+            // The list is created here and never replaced, so ContentProviderServers never returns
             // null.
             m_ContentProviderServers = new PBSerializedObjectList<LivePBServer>();
         }
@@ -40,7 +40,7 @@ namespace Melretro.Pointbackup.Shared
         /// <summary>
         /// Returns the internal list itself, so changes made by callers show up in this object.
         /// </summary>
-        public PBSerializedObjectList<LivePBServer> ContentProverServers
+        public PBSerializedObjectList<LivePBServer> ContentProviderServers
         {
             get
             {

@@ -78,7 +78,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                 // Collapses each file's per-position password types into one value per file. A
                 // file with no map gets -1. Otherwise the values are OR-ed, so positions {1: 1, 2:
                 // 3} give 1 | 3 = 3, and positions {1: 0, 2: 2} give 2.
-                var passwordTypeForAnyMediaSet =
+                var aggregatedPasswordTypeByFile =
                     passwordTypesByFile.ToDictionary(
                         t => t.Key,
                         t =>
@@ -88,7 +88,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                                 return -1;
                             }
 
-                            // Aggregate the media passwordTypeForAnyMediaSet, any null or -1 input value will invalidate the entire aggregation
+                            // Aggregate the media passwords, any null or -1 input value will invalidate the entire aggregation
                             var aggregatedPasswordType = 0;
                             foreach (var passwordType in t.Value.Values)
                             {
@@ -100,7 +100,7 @@ namespace Melretro.Pointbackup.Shared.SQL
 
                 // Label data is read with only the media password bit of the aggregated value; see
                 // RetrieveMediaFamilyData.
-                var mediaFamilyHeaders = RetrieveMediaFamilyData(bakFilesPath, passwordTypeForAnyMediaSet, connection, backupsetPreferences);
+                var mediaFamilyHeaders = RetrieveMediaFamilyData(bakFilesPath, aggregatedPasswordTypeByFile, connection, backupsetPreferences);
 
                 foreach (var bakFilepath in bakFilesPath)
                 {
@@ -108,12 +108,11 @@ namespace Melretro.Pointbackup.Shared.SQL
 
                     // The aggregated value makes the WITH options cover the strongest protection
                     // found anywhere in the file, so one HEADERONLY call can read every position.
-                    var aggregatedPasswordType = passwordTypeForAnyMediaSet[bakFilepath];
+                    var aggregatedPasswordType = aggregatedPasswordTypeByFile[bakFilepath];
 
                     if (backupsetPreferences != null)
                     {
-                        var securityParam = string.Empty;
-                        securityParam = backupsetPreferences.BuildBackupSetSecurityParams(aggregatedPasswordType);
+                        var securityParam = backupsetPreferences.BuildBackupSetSecurityParams(aggregatedPasswordType);
                         if (!string.IsNullOrEmpty(securityParam))
                         {
                             sqlQuery += " WITH " + securityParam;
@@ -219,7 +218,7 @@ namespace Melretro.Pointbackup.Shared.SQL
 
             // Set once any file yields a full position map, and checked after the loop so that an
             // empty file list also ends in an exception.
-            bool foundMediumPassword = false;
+            bool anyFileReadable = false;
             foreach (var backupFile in backupFiles)
             {
                 // The map is case-insensitive on the file name, so the same path listed twice with
@@ -265,7 +264,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                                         backupSetReadException = new PBException(string.Format(ErrorMessages._ErrorReadingBackupSetHeader, backupFile));
                                         if (!backupsPasswordTypeByPosition.ContainsKey(position))
                                         {
-                                            // Unknown backupset passwordTypeForAnyMediaSet, only Media has passwordTypeForAnyMediaSet
+                                            // Unknown backupset password, only Media has password
                                             backupsPasswordTypeByPosition[position] = -1;
                                         }
                                     }
@@ -280,14 +279,13 @@ namespace Melretro.Pointbackup.Shared.SQL
                                 // storing the map.
                                 if (backupsPasswordTypeByPosition.Any(k => k.Value == -1))
                                 {
-                                    //If there is backup passwordTypeForAnyMediaSet= BackupSateHasPassword & MediaSetHasPassword &check if it failed in cover here
                                     continue;
                                 }
 
                                 // The same dictionary instance is shared across combinations, so
                                 // positions resolved by earlier passes stay in the stored map.
                                 passwordTypeByBakFile[backupFile] = backupsPasswordTypeByPosition;
-                                foundMediumPassword = true;
+                                anyFileReadable = true;
                             }
                         }
                     }
@@ -328,7 +326,7 @@ namespace Melretro.Pointbackup.Shared.SQL
             }
 
             // We should stop the process somewhere
-            if (!foundMediumPassword)
+            if (!anyFileReadable)
             {
                 throw new Exception("Error trying to open Bak File");
             }
@@ -351,7 +349,7 @@ namespace Melretro.Pointbackup.Shared.SQL
         /// </summary>
         /// <param name="backupFiles"></param>
         /// <param name="sqlConnection">Open connection to do the query</param>
-        private static IDictionary<string, MediaFamilyHeader> RetrieveMediaFamilyData(IList<string> backupFiles, IDictionary<string, int> passwordTypesByFile, SqlConnection sqlConnection, SQLBackupPreferences backupsetSecurity)
+        private static IDictionary<string, MediaFamilyHeader> RetrieveMediaFamilyData(IList<string> backupFiles, IDictionary<string, int> aggregatedPasswordTypeByFile, SqlConnection sqlConnection, SQLBackupPreferences backupsetSecurity)
         {
             IDictionary<string, MediaFamilyHeader> bakFileMediaFamilyHeader = new Dictionary<string, MediaFamilyHeader>();
             
@@ -361,7 +359,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                 if (backupsetSecurity != null)
                 {
                     // Media Password == Position Zero == Last position param in the options string
-                    var securityParam = backupsetSecurity.BuildBackupSetSecurityParams(passwordTypesByFile[backupFile] & 2);
+                    var securityParam = backupsetSecurity.BuildBackupSetSecurityParams(aggregatedPasswordTypeByFile[backupFile] & 2);
                     if (!string.IsNullOrEmpty(securityParam))
                     {
                         sqlQuery += " WITH " + securityParam;
@@ -601,21 +599,21 @@ namespace Melretro.Pointbackup.Shared.SQL
         }
 
         /// <param name="sqlCredentials"></param>
-        /// <param name="sqlBakupPath"></param>
+        /// <param name="sqlBackupPath"></param>
         /// <returns>true if the file is accessible</returns>
-        private static bool CheckSqlBackupAccessibility(ISqlConnectionDataProvider sqlCredentials, string sqlBakupPath, out bool useStagingPath)
+        private static bool CheckSqlBackupAccessibility(ISqlConnectionDataProvider sqlCredentials, string sqlBackupPath, out bool useStagingPath)
         {
             useStagingPath = false;
-            if (string.IsNullOrEmpty(sqlBakupPath))
+            if (string.IsNullOrEmpty(sqlBackupPath))
             {
                 return false;
             }
 
-            bool backupFileExists = HasAccessToTheFile(sqlCredentials, sqlBakupPath);
+            bool backupFileExists = HasAccessToTheFile(sqlCredentials, sqlBackupPath);
             {
                 // When SQL Server cannot see the file but this process can, the file is reported
                 // as usable through a staging path.
-                useStagingPath = !backupFileExists && Melretro.IO.File.Helpers.FileExists(sqlBakupPath);
+                useStagingPath = !backupFileExists && Melretro.IO.File.Helpers.FileExists(sqlBackupPath);
             }
             return backupFileExists || useStagingPath;
         }
@@ -677,9 +675,9 @@ namespace Melretro.Pointbackup.Shared.SQL
                     var validFile = false;
                     try
                     {
-                        string sqlQuery2 = string.Format(SqlHeaderQuery, EscapeSqlLiteral(bakFilePath));
+                        string headerQuery = string.Format(SqlHeaderQuery, EscapeSqlLiteral(bakFilePath));
 
-                        using (var queryHeader = new SqlQuery(sqlCredentials, sqlQuery2))
+                        using (var queryHeader = new SqlQuery(sqlCredentials, headerQuery))
                         {
                             queryHeader.Read();
                         }
@@ -779,7 +777,7 @@ namespace Melretro.Pointbackup.Shared.SQL
         public static bool HasThisRole(ISqlConnectionDataProvider sqlCredentials, string role = "sysadmin")
         {
             string sqlQuery = string.Format("SELECT IS_SRVROLEMEMBER('{0}') has_this_role", EscapeSqlLiteral(role));
-            var hasSmoRole = false;
+            var hasRole = false;
             try
             {
                 using (var sqlQuerier = new SqlQuery(sqlCredentials, sqlQuery))
@@ -802,7 +800,7 @@ namespace Melretro.Pointbackup.Shared.SQL
                 throw new PBException(message);
             }
 
-            return hasSmoRole;
+            return hasRole;
         }
 
         /// <summary>

@@ -249,8 +249,8 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
         #region Public Methods
 
         /// <summary>
-        /// Defaults that apply when a key is absent or empty in appSettings. Timeouts and intervals
-        /// not set here (SOA timeout, heartbeat) stay 0 until ReadValues runs.
+        /// Defaults that apply when a key is absent or empty in appSettings. The SOA timeout is not
+        /// set here and stays 0 until ReadValues runs.
         /// </summary>
         public BackupServiceConfig()
         {
@@ -291,13 +291,11 @@ namespace Melretro.Pointbackup.Shared.Service.Backup
         /// </summary>
         public bool SyncValues(ServiceConfiguration properties)
         {
-            // Always 0, so the first hasChanged test depends only on SqlQueryTimeout.
-            int hashCodeBase = 0;
             int originalProperty = SqlQueryTimeout;
             SqlQueryTimeout = properties["sqlQueryTimeout"].ToInt(SqlQueryTimeout);
             // Each later step uses |= so that one changed value keeps the result true while the
             // remaining values are still applied.
-            bool hasChanged = hashCodeBase != 0 || originalProperty != SqlQueryTimeout;
+            bool hasChanged = originalProperty != SqlQueryTimeout;
 
             originalProperty = ManagementServiceTcpPort;
             ManagementServiceTcpPort = properties["managementServiceTcpPort"].ToInt(ManagementServiceTcpPort);
