@@ -197,7 +197,7 @@ namespace Melretro.Pointbackup.Application.ManagementModels
             return isDocLibrary;
         }
         /// <summary>
-        /// This function checks to see if the background _worker has been canceled.
+        /// This function checks to see if the background worker has been canceled.
         /// If so, the event arguments are marked as canceled and true is returned.
         /// </summary>
         public bool CheckForWorkerCancellation(BackgroundWorker worker, DoWorkEventArgs e)

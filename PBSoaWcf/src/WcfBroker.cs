@@ -25,13 +25,13 @@ namespace Melretro.Pointbackup.Soa.Wcf
 
       public T GetServiceInstance<T>(Uri[] uris, int connectTimeout) where T : IServiceBase
       {
-         Type t = typeof(T);
+         Type contractType = typeof(T);
          Exception lastException = null;
          foreach (Uri uri in uris)
          {
             try
             {
-               EndpointAddress endPointAddress = new EndpointAddress(string.Format("{0}/{1}", uri.GetLeftPart(UriPartial.Authority), t.FullName));
+               EndpointAddress endPointAddress = new EndpointAddress(string.Format("{0}/{1}", uri.GetLeftPart(UriPartial.Authority), contractType.FullName));
                // Our use cases don't benefit from access multiple endpoint addresses, so just use the first working one.
                T serviceInstance = GetChannelFactory<T>(connectTimeout).CreateChannel(endPointAddress);
                ((IClientChannel)serviceInstance).Open();
@@ -44,20 +44,20 @@ namespace Melretro.Pointbackup.Soa.Wcf
                lastException = ex;
             }               
          }
-         throw new PBException(string.Format("Unable to connect to any of {0} endpoints.  Last error received: ", t.Name), lastException);
+         throw new PBException(string.Format("Unable to connect to any of {0} endpoints.  Last error received: ", contractType.Name), lastException);
       }
       
       public void RegisterService<T1,T2>(Uri uri) where T1 : ServiceBase 
                                                     where T2 : IServiceBase
       {
-         Type t1 = typeof(T1);
-         Type t2 = typeof(T2);
+         Type serviceType = typeof(T1);
+         Type contractType = typeof(T2);
          int retries = 10;
          while (true)
          {
             try
             {
-               ServiceHost demoServiceHost = new ServiceHost(t1, uri);
+               ServiceHost serviceHost = new ServiceHost(serviceType, uri);
                NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.Transport);
                serviceBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
                serviceBinding.Security.Transport.ProtectionLevel = ProtectionLevel.EncryptAndSign;
@@ -69,11 +69,11 @@ namespace Melretro.Pointbackup.Soa.Wcf
 
                
                // Add an Endpoint for the service contract.
-               demoServiceHost.AddServiceEndpoint(t2, serviceBinding, t2.FullName);
+               serviceHost.AddServiceEndpoint(contractType, serviceBinding, contractType.FullName);
 
 
                // Open the ServiceHost to start listening for messages.
-               demoServiceHost.Open();
+               serviceHost.Open();
                Logger.Instance.Info(string.Format("Service registered after {0} seconds.", 10 * (10 - retries)));
             }
             catch (System.ServiceModel.AddressAlreadyInUseException)
@@ -81,7 +81,7 @@ namespace Melretro.Pointbackup.Soa.Wcf
                // Address already in use by non-service process has interfered.  Retry after a delay in case other process is terminating.
                if (retries <= 0)
                   throw;
-               Logger.Instance.Debug(string.Format("Failed to register interface {0} at URI {1} because address is in use.  Pausing for {2} seconds and retrying to give terminating processes a chance to release address...", t2.FullName, uri, 10));
+               Logger.Instance.Debug(string.Format("Failed to register interface {0} at URI {1} because address is in use.  Pausing for {2} seconds and retrying to give terminating processes a chance to release address...", contractType.FullName, uri, 10));
                retries--;
                Thread.Sleep(TimeSpan.FromSeconds(10));
                continue;
@@ -159,7 +159,7 @@ namespace Melretro.Pointbackup.Soa.Wcf
          // Melretro.Pointbackup.Shared.Service.ISoaProvider.InvokeMethod and InvokeMethodAsync pass a dictionary of state so can't throw "Max items in object graph exceeded" exceptions
          foreach (OperationDescription desc in channelFactory.Endpoint.Contract.Operations)
              {
-                 DataContractSerializerOperationBehavior dataContractBehavior = desc.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                 DataContractSerializerOperationBehavior dataContractBehavior = desc.Behaviors.Find<DataContractSerializerOperationBehavior>();
                  if (null != dataContractBehavior)
                      dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
              }
