@@ -56,13 +56,13 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         /// <summary>
         /// List that holds the service applications and its list of components that will be backed up.     
         /// </summary>
-        private readonly IDictionary<String, VssAppServiceNonWriterComponent> m_SeviceApplicationDependencyMap = new Dictionary<string, VssAppServiceNonWriterComponent>(StringComparer.CurrentCultureIgnoreCase);
+        private readonly IDictionary<String, VssAppServiceNonWriterComponent> m_ServiceApplicationDependencyMap = new Dictionary<string, VssAppServiceNonWriterComponent>(StringComparer.CurrentCultureIgnoreCase);
 
         /// <summary>
         /// Service application tracking list, this list is used in order to determine which service application have been processed
         /// in order to avoid putting several components from the same service application on the backup set metadata class
         /// </summary>
-        private readonly IList<Guid> m_SeviceApplicationTrackingList = new List<Guid>();
+        private readonly IList<Guid> m_ServiceApplicationTrackingList = new List<Guid>();
 
         /// <summary>
         /// The last list of available VssComponents on this server.
@@ -301,7 +301,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             using (var vssBackup = VssImplementation.Instance.CreateVssBackupComponents())
             {
                 Thread vssFarmConfigThread = null;
-                bool copyEngineStopped = false;                
+                bool shadowCopiesUnexposed = false;                
                 var shadowSetId = Guid.Empty;
                 try
                 {
@@ -353,13 +353,13 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         {
                             child.Selected = true;
                             updatedComponents.Add(child);
-                            m_SeviceApplicationDependencyMap[child.Name] = serviceApplicationNonWriterComponent;
+                            m_ServiceApplicationDependencyMap[child.Name] = serviceApplicationNonWriterComponent;
                         }
                         foreach (var child in serviceApplicationNonWriterComponent.ChildComponents)
                         {
                             child.Selected = true;
                             updatedComponents.Add(child);
-                            m_SeviceApplicationDependencyMap[child.Name] = serviceApplicationNonWriterComponent;
+                            m_ServiceApplicationDependencyMap[child.Name] = serviceApplicationNonWriterComponent;
                         }
                     }
 
@@ -429,7 +429,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                     string message;
                                     // before returning an error, we are goind to check if any the .WSS files is coming with some different logical path
                                     var containsVssWmComponent = false;                                    
-                                    var componentNotFound = this.lastVssComponents.FirstOrDefault(comp => comp.Name.Equals(vssWriterComponent.Name, StringComparison.CurrentCultureIgnoreCase)
+                                    var cachedComponent = this.lastVssComponents.FirstOrDefault(comp => comp.Name.Equals(vssWriterComponent.Name, StringComparison.CurrentCultureIgnoreCase)
                                                                                                     && comp.ServerName.Equals(vssWriterComponent.ServerName, StringComparison.CurrentCultureIgnoreCase));
 
                                     Logger.Instance.Verbose(string.Format("Verifying if exists any component with the name '{0}' on the server '{1}'", vssWriterComponent.Name, vssWriterComponent.ServerName));                                    
@@ -446,7 +446,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                         }
                                     }
 
-                                    var writerComponent = componentNotFound as VssWriterComponent;
+                                    var writerComponent = cachedComponent as VssWriterComponent;
                                     if (writerComponent != null)
                                     {
                                         newLogicalPath = writerComponent.LogicalPath;
@@ -486,14 +486,14 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 // settings.
                                 if (vssWriterComponent.IsThirdParty)
                                 {
-                                    Guid currentComponentId;
-                                    using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponent.WriterId, vssWriterComponent.Name, vssWriterComponent.LogicalPath, out currentComponentId))
+                                    Guid writerInstanceId;
+                                    using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponent.WriterId, vssWriterComponent.Name, vssWriterComponent.LogicalPath, out writerInstanceId))
                                     {
-                                        var tpComponent = VssComponentHelper.BuildVssWriterComponent(vssWriterComponent.WriterId, vssWMComponent, vssWriterComponent.Name, vssWriterComponent.ServerName, VssComponentType.Database);
-                                        tpComponent.Category = vssWriterComponent.Category;
-                                        tpComponent.IsThirdParty = true;
-                                        tpComponent.LastFullBackupConfig = vssWriterComponent.LastFullBackupConfig;
-                                        LocalSelectedComponents.Add(tpComponent);
+                                        var thirdPartyComponent = VssComponentHelper.BuildVssWriterComponent(vssWriterComponent.WriterId, vssWMComponent, vssWriterComponent.Name, vssWriterComponent.ServerName, VssComponentType.Database);
+                                        thirdPartyComponent.Category = vssWriterComponent.Category;
+                                        thirdPartyComponent.IsThirdParty = true;
+                                        thirdPartyComponent.LastFullBackupConfig = vssWriterComponent.LastFullBackupConfig;
+                                        LocalSelectedComponents.Add(thirdPartyComponent);
                                     }
                                 }
                                 else
@@ -590,7 +590,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         shadowSetId = vssBackup.StartSnapshotSet();
                         Guid defaultProviderId = DetermineDefaultVssProviderId(vssBackup);
 
-                        var snapshotedVolume = new List<string>();
+                        var addedVolumeNames = new List<string>();
                         IDictionary<string, Guid> snapshottedVolumes = new Dictionary<string, Guid>();
 
                         foreach (var volume in volumesToSnapshot)
@@ -600,26 +600,26 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                             // Several mount points can resolve to the same volume name. Such a
                             // volume is added to the snapshot set only once, and each additional
                             // mount point is mapped to the same snapshot ID.
-                            if (snapshotedVolume.Contains(volumeName))
+                            if (addedVolumeNames.Contains(volumeName))
                             {
                                 if (snapshottedVolumes.ContainsKey(volumeName))
                                     AddExposedVolume(snapshottedVolumes[volumeName], volume);
                             }
                             else
                             {
-                                snapshotedVolume.Add(volumeName);
+                                addedVolumeNames.Add(volumeName);
                                 Logger.Instance.Debug(string.Format("Adding volume {0} ({1}) to snapshot set...", volume, volumeName));
 
                                 // A per-volume provider from configuration takes precedence over
                                 // the default provider.
                                 Guid providerId = GetProviderId(defaultProviderId, volume);
 
-                                // add the volume, it will return the component that will hold the shadow copy for this volume
-                                Guid currentComponentId = vssBackup.AddToSnapshotSet(volumeName, providerId);
+                                // add the volume; it returns the ID of the snapshot taken of it
+                                Guid snapshotId = vssBackup.AddToSnapshotSet(volumeName, providerId);
                                 // The volume is remembered against its snapshot ID so it can be
                                 // exposed and resolved after DoSnapshotSet.
-                                AddExposedVolume(currentComponentId, volume);
-                                snapshottedVolumes[volumeName] = currentComponentId;
+                                AddExposedVolume(snapshotId, volume);
+                                snapshottedVolumes[volumeName] = snapshotId;
                             }
                         }
 
@@ -734,7 +734,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                             // after copying, whatever the outcome. The flag tells the outer catch
                             // not to do this a second time.
                             UnexposeShadowCopies(vssBackup, shadowSetId);
-                            copyEngineStopped = true; // from unexpose
+                            shadowCopiesUnexposed = true; // from unexpose
                         }
 
                         copyStopWatch.Stop();
@@ -791,7 +791,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                 {
                     // The shadow copies are unexposed here only if the inner finally never ran,
                     // which means the failure happened before the copy phase.
-                    if (!copyEngineStopped)
+                    if (!shadowCopiesUnexposed)
                     {
                         UnexposeShadowCopies(vssBackup, shadowSetId);
                     }
@@ -895,7 +895,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             newLogicalPath = null;
             
             // before returning an error, we are goind to check if any the .WSS files is coming with some different logical path
-            var componentNotFound = this.lastVssComponents.FirstOrDefault(comp => comp.Name.Equals(componentName, StringComparison.CurrentCultureIgnoreCase)
+            var cachedComponent = this.lastVssComponents.FirstOrDefault(comp => comp.Name.Equals(componentName, StringComparison.CurrentCultureIgnoreCase)
                                                                             && comp.ServerName.Equals(serverName, StringComparison.CurrentCultureIgnoreCase));
             Logger.Instance.Verbose(string.Format("Verifying if exists any component with the name '{0}' on the server '{1}'", componentName, serverName));
             foreach (VssComponent comp in lastVssComponents.Where(comp => comp.Name.Equals(componentName, StringComparison.CurrentCultureIgnoreCase)))
@@ -911,7 +911,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                 }
             }
 
-            var writerComponent = componentNotFound as VssWriterComponent;
+            var writerComponent = cachedComponent as VssWriterComponent;
             if (writerComponent != null)
             {
                 newLogicalPath = writerComponent.LogicalPath;
@@ -1100,8 +1100,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                 }
                 catch (Exception error)
                 {
-                    var message = string.Format("Unable to delete temp folder '{0}'.", ServiceApplicationTempDir);
-                    Logger.Instance.Warn(message, error);
+                    Logger.Instance.Warn(string.Format("Unable to delete temp folder '{0}'.", ServiceApplicationTempDir), error);
                 }
             }
 
@@ -1167,13 +1166,13 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         /// </summary>
         private void SelectVssComponent(IVssBackupComponents vssBackup, Guid writerId, string componentName, string logicalPath, string backupStamp)
         {
-            Guid currentComponentId;
-            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out currentComponentId))
+            Guid writerInstanceId;
+            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out writerInstanceId))
             {
                 Logger.Instance.Debug(string.Format("Adding component {0} ({1}) with logical path {2} original logical path {3} to VSS backup operation...",
                         vssWMComponent.ComponentName, vssWMComponent.Caption, vssWMComponent.LogicalPath, logicalPath));
 
-                vssBackup.AddComponent(currentComponentId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName);
+                vssBackup.AddComponent(writerInstanceId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName);
 
                 // The previous stamp is set only when both the configured and the current type are
                 // Differential, and a stamp exists.
@@ -1235,12 +1234,12 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                     return;
                 }
 
-                Guid currentComponentId;
-                using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponent.WriterId, vssWriterComponent.Name, vssWriterComponent.LogicalPath, out currentComponentId))
+                Guid writerInstanceId;
+                using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponent.WriterId, vssWriterComponent.Name, vssWriterComponent.LogicalPath, out writerInstanceId))
                 {
                     Logger.Instance.Debug(string.Format("Adding component {0} ({1}), which has remote dependency on server {2}, to VSS backup operation...",
                         vssWMComponent.ComponentName, vssWMComponent.Caption, vssWriterComponent.ServerName));
-                    vssBackup.AddComponent(currentComponentId, vssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName);
+                    vssBackup.AddComponent(writerInstanceId, vssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName);
                 }
             }
 
@@ -1340,8 +1339,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
 
             SelectVssComponent(vssBackup, vssWriterComponentDependency.WriterId, vssWriterComponentDependency.Name, vssWriterComponentDependency.LogicalPath, vssWriterComponentDependency.LastFullBackupConfig.BackupStamp);
 
-            Guid currentComponentId;
-            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponentDependency.WriterId, vssWriterComponentDependency.Name, vssWriterComponentDependency.LogicalPath, out currentComponentId))
+            Guid writerInstanceId;
+            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, vssWriterComponentDependency.WriterId, vssWriterComponentDependency.Name, vssWriterComponentDependency.LogicalPath, out writerInstanceId))
             {
                 var currentComponent = VssComponentHelper.BuildVssWriterComponent(vssWriterComponentDependency.WriterId, vssWMComponent, vssWriterComponentDependency.Name, vssWriterComponentDependency.ServerName, VssComponentType.Database);
                 currentComponent.LastFullBackupConfig = vssWriterComponentDependency.LastFullBackupConfig;
@@ -1440,8 +1439,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             // and "C:\\" also becomes "C:\" ("/" stays "/" where the separator is "/"). This keeps
             // volume keys comparable.
             var formattedVolumePath = string.Format(@"{0}{1}", volumePath.TrimEnd('\\', Path.DirectorySeparatorChar), Path.DirectorySeparatorChar);
-            var message = string.Format("Formatting volume path from '{0}' to '{1}'.", volumePath, formattedVolumePath);
-            Logger.Instance.Debug(message);
+            Logger.Instance.Debug(string.Format("Formatting volume path from '{0}' to '{1}'.", volumePath, formattedVolumePath));
             return formattedVolumePath;
         }
 
@@ -1587,8 +1585,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         private long CalculateComponentFileMetadata(IVssBackupComponents vssBackup, Guid writerId, string componentName, string logicalPath)
         {
             long componentUncompressedBytes = 0;
-            Guid currentComponentId;
-            using (IVssWMComponent vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out currentComponentId))
+            Guid writerInstanceId;
+            using (IVssWMComponent vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out writerInstanceId))
             using (IVssComponent vssComponent = VssComponentHelper.FindVssComponent(vssBackup, writerId, componentName))
             {
                 foreach (VssWMFileDescriptor file in vssWMComponent.Files)
@@ -1596,9 +1594,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                     try
                     {
                         string sourceFilePath = BuildVolumeSourceFilePath(Environment.ExpandEnvironmentVariables(file.Path), file.FileSpecification, writerId, componentName);
-                        var lambdaFile = file;
-                        var partialFile = vssComponent.PartialFiles.FirstOrDefault(testPartialFile => testPartialFile.Path.Equals(lambdaFile.Path)
-                                                                                                     && testPartialFile.FileName.Equals(lambdaFile.FileSpecification));
+                        var partialFile = vssComponent.PartialFiles.FirstOrDefault(testPartialFile => testPartialFile.Path.Equals(file.Path)
+                                                                                                     && testPartialFile.FileName.Equals(file.FileSpecification));
 
                         // For partial files in a differential, only the listed ranges count. If
                         // the range cannot be parsed, the whole file size is counted.
@@ -1756,8 +1753,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
 
             if (backupConfig.BackupType == VssBackupType.Full)
             {
-                // Add throws on a duplicate path. The exception is caught by the caller, and the
-                // file's size is then left out.
+                // Add throws on a duplicate path. The exception is caught by the caller after the
+                // file's size has been counted.
                 vssNonWriterComponent.FileLastWriteTimes.Add(originalFilePath, fileInfo.LastWriteTimeUtc);
             }
             else if (backupConfig.BackupType == VssBackupType.Differential)
@@ -1808,14 +1805,14 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                 if (component.Files.Count <= 1)
                     continue;
 
-                int recursiveDirectoryCount = 0;
+                int wildcardEntryCount = 0;
                 foreach (FileDescription file in component.Files)
                 {
                     if (file.FileSpecification.Equals("*"))
-                        recursiveDirectoryCount++;
+                        wildcardEntryCount++;
                 }
 
-                if (recursiveDirectoryCount > 1)
+                if (wildcardEntryCount > 1)
                 {
                     for (int i = 0; i < component.Files.Count; i++)
                         component.Files[i].ComponentBackupSubdirectory = i.ToString();
@@ -1833,8 +1830,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             var selectedWriterComponent = LocalSelectedWriterComponents.FirstOrDefault(component => component.WriterId.Equals(writerId) && component.Name.Equals(componentName));
             var componentBackupPathRoot = VssBackupSetHelper.ConstructBackupSetComponentRoot(this.backupConfig.BackupSetAssemblyVersion, this.backupConfig.BackupSetDirectory, Environment.MachineName, componentName);
 
-            Guid currentComponentId;
-            using (IVssWMComponent vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out currentComponentId))
+            Guid writerInstanceId;
+            using (IVssWMComponent vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, writerId, componentName, logicalPath, out writerInstanceId))
             using (IVssComponent vssComponent = VssComponentHelper.FindVssComponent(vssBackup, writerId, componentName))
             {
                 try
@@ -1849,8 +1846,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         {
                             string wmPath = Environment.ExpandEnvironmentVariables(file.Path);
                             string wmFileSpecification = file.FileSpecification;
-                            var selectedWriterFileDescription = selectedWriterComponent.Files.FirstOrDefault(file1 => file1.Path.Equals(wmPath) &&
-                                                                                                                      file1.FileSpecification.Equals(wmFileSpecification));
+                            var selectedWriterFileDescription = selectedWriterComponent.Files.FirstOrDefault(fileDescription => fileDescription.Path.Equals(wmPath) &&
+                                                                                                                      fileDescription.FileSpecification.Equals(wmFileSpecification));
 
                             // Every file the writer reports must match a file description on the
                             // selected component, by expanded path and specification. Otherwise
@@ -1859,9 +1856,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 throw new PBException(string.Format("Could not find matching FileDescription with path {0} and file specification {1} for selected local component {2} with writer ID {3}",
                                                                     Environment.ExpandEnvironmentVariables(wmPath), wmFileSpecification, componentName, writerId));
 
-                            // If the component contains two or more folders, and either of them have
-                            // recursive flags, then subdirectories in the backup set will be created
-                            // for those folders.
+                            // If the component has more than one "*" entry, subdirectories in the
+                            // backup set will be created for its folders.
                             if (selectedWriterFileDescription.ComponentBackupSubdirectory != null && !IsIndexComponentGroup(fileComponentBackupPathRoot))
                             {
                                 fileComponentBackupPathRoot = Path.Combine(componentBackupPathRoot, selectedWriterFileDescription.ComponentBackupSubdirectory);
@@ -1878,9 +1874,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                             fileComponentBackupPathRoot = Path.Combine(fileComponentBackupPathRoot, Path.GetFileName(sourceFilePath)); 
                         }
 
-                        var lambdaFile = file;
-                        var partialFile = vssComponent.PartialFiles.FirstOrDefault(testPartialFile => testPartialFile.Path.Equals(lambdaFile.Path) &&
-                                                                                                      testPartialFile.FileName.Equals(lambdaFile.FileSpecification));
+                        var partialFile = vssComponent.PartialFiles.FirstOrDefault(testPartialFile => testPartialFile.Path.Equals(file.Path) &&
+                                                                                                      testPartialFile.FileName.Equals(file.FileSpecification));
 
                         // Partial copy needs a Differential run and a non-empty, parseable range.
                         // Otherwise the whole file is copied.
@@ -1889,9 +1884,9 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         {
                             Logger.Instance.Info(string.Format("Processing partial file with ranges {0}", partialFile.Range));
                             var sanitizedFileName = SharedHelper.SanitizeFileName(sourceFilePath, partialFile.FileName);
-                            var ranges_filename = sanitizedFileName + ".pb";
+                            var rangesFileName = sanitizedFileName + ".pb";
                             var vssFileHeader = new VssFileHeader(sourceFilePath, sanitizedFileName, writerId, componentName, true);
-                            FileCopyHelper.CopyPartialFileForComponent(CopyEngine, vssFileHeader, fileComponentBackupPathRoot, ranges_filename, partialFile.Range);
+                            FileCopyHelper.CopyPartialFileForComponent(CopyEngine, vssFileHeader, fileComponentBackupPathRoot, rangesFileName, partialFile.Range);
                         }
                         else if (file.FileSpecification.Equals("*"))
                         {
@@ -1929,7 +1924,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
 
                     if (dependencyCopyResult) //if and only it all the operations above have succeeded
                     {
-                        vssBackup.SetBackupSucceeded(currentComponentId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, true);
+                        vssBackup.SetBackupSucceeded(writerInstanceId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, true);
                         AddComponentToBackupSetMetadata(writerId, vssWMComponent, vssComponent, componentName, null, isThirdParty, lastFullBackupConfig);
                         return true;                        
                     }
@@ -1945,7 +1940,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                             Logger.Instance.Warn(exception);
                         }
 
-                        vssBackup.SetBackupSucceeded(currentComponentId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
+                        vssBackup.SetBackupSucceeded(writerInstanceId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
                         var message = string.Format(ErrorMessages._1210117, vssWMComponent.ComponentName, vssWMComponent.Caption, writerId, lastDependency.ComponentName, lastDependency.WriterId);
                         OperationMessages.Add(new OperationMessage(OperationMessageCode._1210117, message, OperationMessageLevel.Warning));
                         Logger.Instance.Warn(message);
@@ -1965,7 +1960,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         Logger.Instance.Warn(deleteError);
                     }
 
-                    vssBackup.SetBackupSucceeded(currentComponentId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
+                    vssBackup.SetBackupSucceeded(writerInstanceId, writerId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
                     var message = string.Format(ErrorMessages._1210118, vssWMComponent.ComponentName, vssWMComponent.Caption, writerId, error.Message);
                     OperationMessages.Add(new OperationMessage(OperationMessageCode._1210118, message, OperationMessageLevel.Warning));
                     Logger.Instance.Warn(message, error);
@@ -2013,9 +2008,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
 
                     string fileComponentBackupPathRoot;
 
-                    // If the component contains two or more folders, and either of them have
-                    // recursive flags, then subdirectories in the backup set will be created
-                    // for those folders.
+                    // If the component has more than one "*" entry, subdirectories in the
+                    // backup set will be created for its folders.
                     if (file.ComponentBackupSubdirectory != null)
                     {
                         fileComponentBackupPathRoot = Path.Combine(componentBackupPathRoot, file.ComponentBackupSubdirectory);
@@ -2062,15 +2056,15 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 {
                                     fileChangedRelativePath = fileChangedRelativePath.Remove(0, 1);
                                 }
-                                string changedVolumeFilePath = Path.GetDirectoryName(changedFile);
-                                string changedFileOnly = Path.GetFileName(changedFile);
+                                string changedFileDirectory = Path.GetDirectoryName(changedFile);
+                                string changedFileName = Path.GetFileName(changedFile);
                                 // The relative directory is recreated under the component's backup
                                 // root before each changed file is copied.
                                 string changedFileDestination = Path.Combine(fileComponentBackupPathRoot, Path.GetDirectoryName(fileChangedRelativePath));
-                                string changedBackupFilename = changedFileOnly + ".pb";
+                                string changedBackupFilename = changedFileName + ".pb";
 
                                 StorageSession.CreateDirectory(changedFileDestination);
-                                var vssFileHeader = new File.VssFileHeader(changedVolumeFilePath, changedFileOnly, Guid.Empty, vssNonWriterComponent.Name, false);
+                                var vssFileHeader = new File.VssFileHeader(changedFileDirectory, changedFileName, Guid.Empty, vssNonWriterComponent.Name, false);
                                 File.FileCopyHelper.CopyFileForComponent(CopyEngine, vssFileHeader, changedFileDestination, changedBackupFilename);
                             }
                         }
@@ -2153,9 +2147,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             {
                 if (fileInfo.Exists)
                 {
-                    var sanitizedFileName = fileInfo.Name;
                     var backupFilename = fileInfo.Name + ".pb";
-                    var vssFileHeader = new File.VssFileHeader(sourceFilePath, sanitizedFileName, writerId, componentName, false);
+                    var vssFileHeader = new File.VssFileHeader(sourceFilePath, fileInfo.Name, writerId, componentName, false);
 
                     try
                     {
@@ -2219,9 +2212,9 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                             writeStream.Write(certRawData, 0, certRawData.Length);
                         }
                     }
-                    catch (Exception E)
+                    catch (Exception error)
                     {
-                        String message = String.Format(ErrorMessages._1210120, certificate.FriendlyName, certificate.Subject, certificate.Issuer, E.Message);
+                        String message = String.Format(ErrorMessages._1210120, certificate.FriendlyName, certificate.Subject, certificate.Issuer, error.Message);
                         Logger.Instance.Debug(message);
                         OperationMessages.Add(new OperationMessage(OperationMessageCode._1210120, message));
                     }
@@ -2241,14 +2234,14 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             }
         }
 
-        private void AddComponentToBackupSetMetadata(Guid writerId, IVssWMComponent wmComponent, IVssComponent iVssComponent, string componentName, String serverName, bool isThirdPartyDatabase, FullBackupSet lastFullBackupConfig)
+        private void AddComponentToBackupSetMetadata(Guid writerId, IVssWMComponent wmComponent, IVssComponent vssComponent, string componentName, String serverName, bool isThirdPartyDatabase, FullBackupSet lastFullBackupConfig)
         {
             // Third-party databases are recorded as ThirdPartySQL with the ThirdPartySql category.
             // All other writer components are recorded as Database.
             VssComponentType componentType = isThirdPartyDatabase ? VssComponentType.ThirdPartySQL : VssComponentType.Database;
             VssWriterComponent vssWriterComponent = VssComponentHelper.BuildVssWriterComponent(writerId, wmComponent, componentName, serverName, componentType);
             vssWriterComponent.LastFullBackupConfig = lastFullBackupConfig;
-            vssWriterComponent.BackupStamp = iVssComponent.BackupStamp;
+            vssWriterComponent.BackupStamp = vssComponent.BackupStamp;
 
             if (!string.IsNullOrEmpty(vssWriterComponent.BackupStamp))
             {
@@ -2260,7 +2253,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             // set is restored.
             if (backupConfig.BackupType == VssBackupType.Differential)
             {
-                foreach (VssPartialFileInfo partialFile in iVssComponent.PartialFiles)
+                foreach (VssPartialFileInfo partialFile in vssComponent.PartialFiles)
                 {
                     vssWriterComponent.PartialFiles.Add(new PartialFileInfo(partialFile.FileName, partialFile.Metadata, partialFile.Path, partialFile.Range));
                 }
@@ -2286,18 +2279,18 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         /// is added to the metadata only once, tracked by ID. Everything else is added at top
         /// level.
         /// </summary>
-        private void AddComponentToBackupSetMetadataList(VssComponent vssWriterComponent)
+        private void AddComponentToBackupSetMetadataList(VssComponent component)
         {
             VssAppServiceNonWriterComponent currentServiceApplication;
-            if (m_SeviceApplicationDependencyMap.TryGetValue(vssWriterComponent.Name, out currentServiceApplication))
+            if (m_ServiceApplicationDependencyMap.TryGetValue(component.Name, out currentServiceApplication))
             {
-                if (!m_SeviceApplicationTrackingList.Contains(currentServiceApplication.Id))
+                if (!m_ServiceApplicationTrackingList.Contains(currentServiceApplication.Id))
                 {
                     BackupSetMetadata.VssComponents.Add(currentServiceApplication);
-                    m_SeviceApplicationTrackingList.Add(currentServiceApplication.Id);
+                    m_ServiceApplicationTrackingList.Add(currentServiceApplication.Id);
                 }
 
-                var writerComponent = vssWriterComponent as VssWriterComponent;
+                var writerComponent = component as VssWriterComponent;
 
                 if (writerComponent == null)
                     return;
@@ -2311,7 +2304,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
             }
 
             if (currentServiceApplication == null)
-                BackupSetMetadata.VssComponents.Add(vssWriterComponent);
+                BackupSetMetadata.VssComponents.Add(component);
         }
         private void AddComponentToBackupSetMetadata(VssNonWriterComponent vssNonWriterComponent)
         {
@@ -2382,9 +2375,9 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
         {
             // Full and UndetectableFull both use the "_Full" suffix, and every other type uses
             // "_Diff".
-            var documentOptionalSuffix = CurrentBackupType == VssBackupType.Full || CurrentBackupType == VssBackupType.UndetectableFull ? "_Full" : "_Diff";
+            var documentOptionalSuffix = CurrentBackupType == VssBackupType.Full || CurrentBackupType == VssBackupType.UndetectableFull ? VssBackupConstants.VssMetadataFilenameSuffixFull : VssBackupConstants.VssMetadataFilenameSuffixDiff;
 
-            var backupMetadataFilename = String.Format("VssBackupMetadata{0}.pb", documentOptionalSuffix);
+            var backupMetadataFilename = String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, documentOptionalSuffix);
 
             string targetFilename;
             if (backupConfig.IsDependentOperation)
@@ -2416,13 +2409,13 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
 
             // Attempt counter, pre-incremented inside the timeout expression, so the first attempt
             // is 1. The loop stops after attempt 10.
-            int intentos = 0;
+            int attempt = 0;
             var writeWait = new AutoResetEvent(false);
             do
             {
                 // The timeout grows by six minutes per attempt: attempt 1 waits 360000 ms (6 min),
                 // attempt 3 waits 18 min, and attempt 10 waits 60 min.
-                var timeout = TimeSpan.FromMilliseconds(360000 * ++intentos); //Increase 6 min per attempt
+                var timeout = TimeSpan.FromMilliseconds(360000 * ++attempt); //Increase 6 min per attempt
                 try
                 {
                     if (StorageSession.StorageType == Melretro.IO.StorageDevice.FileSystem)
@@ -2477,15 +2470,15 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                     // loop tries again with a longer timeout.
                     if (StorageSession.FileExists(targetFilePath))
                     {
-                        Logger.Instance.Debug(String.Format("The metadata file was correctly saved on '{0}' in the attempt '{1}'.", targetFilePath, intentos));
+                        Logger.Instance.Debug(String.Format("The metadata file was correctly saved on '{0}' in the attempt '{1}'.", targetFilePath, attempt));
                         return;
                     }
                 }
                 catch (Exception error)
                 {
-                    Logger.Instance.Warn(String.Format("A problem occurred saving the metadata file on the attemp {0}.", intentos), error);
+                    Logger.Instance.Warn(String.Format("A problem occurred saving the metadata file on the attemp {0}.", attempt), error);
                 }
-            } while (intentos < 10);
+            } while (attempt < 10);
 
             // Running out of attempts is only logged. No exception reaches the caller.
             Logger.Instance.Error("The metadata file was not saved.");
@@ -2538,16 +2531,16 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                     {
                         if (remoteVssWriterComponent.WriterId.Equals(SharedConstants.WriterIdSPVSSWriter))
                         {
-                            Guid vssWmComponentId;
-                            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, remoteVssWriterComponent.WriterId, remoteVssWriterComponent.Name, remoteVssWriterComponent.LogicalPath, out vssWmComponentId))
+                            Guid writerInstanceId;
+                            using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, remoteVssWriterComponent.WriterId, remoteVssWriterComponent.Name, remoteVssWriterComponent.LogicalPath, out writerInstanceId))
                             {
                                 if (operationWaitResult)
                                 {
-                                    vssBackup.SetBackupSucceeded(vssWmComponentId, remoteVssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, true);
+                                    vssBackup.SetBackupSucceeded(writerInstanceId, remoteVssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, true);
                                 }
                                 else
                                 {
-                                    vssBackup.SetBackupSucceeded(vssWmComponentId, remoteVssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
+                                    vssBackup.SetBackupSucceeded(writerInstanceId, remoteVssWriterComponent.WriterId, vssWMComponent.Type, vssWMComponent.LogicalPath, vssWMComponent.ComponentName, false);
                                     // A failed remote SharePoint component is marked unsuccessful
                                     // in VSS, and nothing further is done with it.
                                     continue;
@@ -2566,9 +2559,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 var remoteWriterDependencies = remoteVssBackupSetMetadata.GetVssComponentsForWriter(remoteWriterDependency.WriterId);
                                 if (remoteWriterDependencies.Count > 0)
                                 {
-                                    var remoteDependentComponentName = remoteWriterDependency.Name;
                                     var currentDependencyComponent =
-                                        remoteWriterDependencies.FirstOrDefault(testComponent => testComponent.Name.Equals(remoteDependentComponentName));
+                                        remoteWriterDependencies.FirstOrDefault(testComponent => testComponent.Name.Equals(remoteWriterDependency.Name));
 
                                     if (currentDependencyComponent == null)
                                     {
@@ -2606,8 +2598,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 {
                                     if (remoteVssWriterComponent.Category != VssComponentCategory.ThirdPartySql)
                                     {
-                                        Guid vssWmComponentId;
-                                        using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, remoteVssWriterComponent.WriterId, remoteVssWriterComponent.Name, remoteVssWriterComponent.LogicalPath, out vssWmComponentId))
+                                        Guid writerInstanceId;
+                                        using (var vssWMComponent = VssComponentHelper.FindWMComponent(vssBackup, remoteVssWriterComponent.WriterId, remoteVssWriterComponent.Name, remoteVssWriterComponent.LogicalPath, out writerInstanceId))
                                         using (var vssComponent = VssComponentHelper.FindVssComponent(vssBackup, remoteVssWriterComponent.WriterId, remoteVssWriterComponent.Name))
                                         {
                                             AddComponentToBackupSetMetadata(remoteVssWriterComponent.WriterId, vssWMComponent, vssComponent, remoteVssWriterComponent.Name, remoteVssWriterComponent.ServerName, remoteVssWriterComponent.IsThirdParty, remoteVssWriterComponent.LastFullBackupConfig);
@@ -2627,22 +2619,21 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                         if (operationWaitResult)
                         {
                             bool parentComponentShouldBeAdded = true;
-                            foreach (var remoteWriterDependency in remoteVssNonWriterComponent.Dependencies)
+                            foreach (var remoteNonWriterDependency in remoteVssNonWriterComponent.Dependencies)
                             {
                                 // Non-writer parents follow the same rule, matched by name against
                                 // the remote non-writer components.
                                 var remoteNonWriterDependencies = remoteVssBackupSetMetadata.GetNonWriterVssComponents();
                                 if (remoteNonWriterDependencies.Count > 0)
                                 {
-                                    var remoteDependentComponentName = remoteWriterDependency.Name;
                                     var currentDependencyComponent =
-                                        remoteNonWriterDependencies.FirstOrDefault(testComponent => testComponent.Name.Equals(remoteDependentComponentName));
+                                        remoteNonWriterDependencies.FirstOrDefault(testComponent => testComponent.Name.Equals(remoteNonWriterDependency.Name));
 
                                     if (currentDependencyComponent == null)
                                     {
                                         parentComponentShouldBeAdded = false;
-                                        var message = string.Format(ErrorMessages._1210123, remoteVssNonWriterComponent.Name, remoteWriterDependency.Name,
-                                                                    remoteWriterDependency.ServerName);
+                                        var message = string.Format(ErrorMessages._1210123, remoteVssNonWriterComponent.Name, remoteNonWriterDependency.Name,
+                                                                    remoteNonWriterDependency.ServerName);
                                         OperationMessages.Add(new OperationMessage(OperationMessageCode._1210123, message, OperationMessageLevel.Warning));
                                         Logger.Instance.Warn(message);
                                     }
@@ -2650,8 +2641,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 else //no dependencies for parent component
                                 {
                                     parentComponentShouldBeAdded = false;
-                                    var message = string.Format(ErrorMessages._1210123, remoteVssNonWriterComponent.Name, remoteWriterDependency.Name,
-                                                                remoteWriterDependency.ServerName);
+                                    var message = string.Format(ErrorMessages._1210123, remoteVssNonWriterComponent.Name, remoteNonWriterDependency.Name,
+                                                                remoteNonWriterDependency.ServerName);
                                     OperationMessages.Add(new OperationMessage(OperationMessageCode._1210123, message, OperationMessageLevel.Warning));
                                     Logger.Instance.Warn(message);
                                 }
@@ -2750,8 +2741,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Backup
                                 // If either half fails to parse, the empty catch below leaves
                                 // firstServerToAttempt null, and the ordinary
                                 // logical-path/server-name order is used instead.
-                                Guid g1 = new Guid(dbComponent.LogicalPath.Substring(0, 36));
-                                Guid g2 = new Guid(dbComponent.LogicalPath.Substring(37, 36));
+                                Guid firstGuid = new Guid(dbComponent.LogicalPath.Substring(0, 36));
+                                Guid secondGuid = new Guid(dbComponent.LogicalPath.Substring(37, 36));
                                 if (dbComponent.Dependencies.Count > 0)
                                 {
                                     // In this layout the first dependency's logical path holds the

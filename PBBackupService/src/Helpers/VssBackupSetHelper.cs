@@ -53,7 +53,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
 
                     VssBackupSet backupSet = null;
                     var firstMetadataFile = true;
-                    foreach (var metadataFilename in GetMetadataFileName(backupSetRequest, storageSession))
+                    foreach (var metadataFilename in GetMetadataFileNames(backupSetRequest, storageSession))
                     {
                         var backupSetMetadata = ReadBackupSetMetadata(storageSession, backupSetRequest, metadataFilename);
                         if (backupSetMetadata != null)
@@ -131,26 +131,26 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             return null;
         }
 
-        private static List<string> GetMetadataFileName(VssBackupSetRequest backupSetRequest, StorageSession storageSession)
+        private static List<string> GetMetadataFileNames(VssBackupSetRequest backupSetRequest, StorageSession storageSession)
         {
             List<string> result = new List<string>();
             string fileNameMetadataFull = string.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull);
             string fileNameMetadataDiff = string.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff);
             string backupSetFileMetadataOld = Path.Combine(backupSetRequest.BackupSetDirectory, VssBackupConstants.VssMetadataFilenameFormatOld);
-            string backupSetFileMetadataDiff = Path.Combine(backupSetRequest.BackupSetDirectory, fileNameMetadataFull);
-            string backupSetFileMetadataFull = Path.Combine(backupSetRequest.BackupSetDirectory, fileNameMetadataDiff);
+            string backupSetFileMetadataFull = Path.Combine(backupSetRequest.BackupSetDirectory, fileNameMetadataFull);
+            string backupSetFileMetadataDiff = Path.Combine(backupSetRequest.BackupSetDirectory, fileNameMetadataDiff);
 
             if (storageSession.FileExists(backupSetFileMetadataOld))
             {
                 result.Add(VssBackupConstants.VssMetadataFilenameFormatOld);
             }
 
-            if (storageSession.FileExists(backupSetFileMetadataDiff))
+            if (storageSession.FileExists(backupSetFileMetadataFull))
             {
                 result.Add(fileNameMetadataFull);
             }
 
-            if (storageSession.FileExists(backupSetFileMetadataFull))
+            if (storageSession.FileExists(backupSetFileMetadataDiff))
             {
                 result.Add(fileNameMetadataDiff);
             }
@@ -211,8 +211,8 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             }
             else
             {
-                var currentSeverName = !string.IsNullOrEmpty(serverName) ? serverName : System.Environment.MachineName.ToUpper();
-                fileName = string.Format("{0}.{1}", currentSeverName, VssBackupConstants.VssMetadataFilenameFormatOld);
+                var currentServerName = !string.IsNullOrEmpty(serverName) ? serverName : System.Environment.MachineName.ToUpper();
+                fileName = string.Format("{0}.{1}", currentServerName, VssBackupConstants.VssMetadataFilenameFormatOld);
             }
 
             var fullPath = Path.Combine(directoryToSearch, fileName);
@@ -237,9 +237,9 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                 }
                 else
                 {
-                    var currentSeverName = !string.IsNullOrEmpty(serverName) ? serverName : System.Environment.MachineName.ToUpper();
+                    var currentServerName = !string.IsNullOrEmpty(serverName) ? serverName : System.Environment.MachineName.ToUpper();
                     var fileNameFormat = string.Format(VssBackupConstants.VssMetadataFilenameFormatFull, backupTypeText);
-                    fileName = string.Format("{0}.{1}", currentSeverName, fileNameFormat);
+                    fileName = string.Format("{0}.{1}", currentServerName, fileNameFormat);
                 }
             }
 
@@ -316,11 +316,11 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             VssBackupSetMetadata backupSetMetadata, VssWriterComponentDependency vssComponentDependency)
         {
             IList<VssWriterComponent> results = backupSetMetadata.GetVssComponentsForWriter(vssComponentDependency.WriterId);
-            List<VssWriterComponent> ApplicationResults = backupSetMetadata.GetVssComponentsForWriterFromServiceApp(vssComponentDependency.WriterId);
-            ApplicationResults.AddRange(results);
-            if (ApplicationResults.Count > 0)
+            List<VssWriterComponent> serviceAppComponents = backupSetMetadata.GetVssComponentsForWriterFromServiceApp(vssComponentDependency.WriterId);
+            serviceAppComponents.AddRange(results);
+            if (serviceAppComponents.Count > 0)
             {
-                return ApplicationResults.FirstOrDefault(testComponent => testComponent.Name.Equals(vssComponentDependency.Name));
+                return serviceAppComponents.FirstOrDefault(testComponent => testComponent.Name.Equals(vssComponentDependency.Name));
 
             }
 
@@ -333,27 +333,27 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             {
                 VssBackupSetMetadata backupSetMetadata = null;
 
-                var backupSetFull = System.IO.Path.Combine(backupSetRoot, subDirectory);
+                var backupSetPath = System.IO.Path.Combine(backupSetRoot, subDirectory);
 
                 try
                 {
-                    Melretro.IO.Helpers.GetFilesInDirectory(storageSession, backupSetFull);
-                    if (storageSession.FileExists(System.IO.Path.Combine(backupSetFull, VssBackupConstants.VssMetadataFilenameFormatOld)))
+                    Melretro.IO.Helpers.GetFilesInDirectory(storageSession, backupSetPath);
+                    if (storageSession.FileExists(System.IO.Path.Combine(backupSetPath, VssBackupConstants.VssMetadataFilenameFormatOld)))
                     {
                         backupSetMetadata = ReadBackupSetMetadata(
                             storageSession,
                             null,
-                            System.IO.Path.Combine(backupSetFull, VssBackupConstants.VssMetadataFilenameFormatOld));
+                            System.IO.Path.Combine(backupSetPath, VssBackupConstants.VssMetadataFilenameFormatOld));
                     }
-                    else if (storageSession.FileExists(System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff))))
+                    else if (storageSession.FileExists(System.IO.Path.Combine(backupSetPath, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff))))
                     {
                         backupSetMetadata = ReadBackupSetMetadata(
                                 storageSession,
                             null,
-                            System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff)));
+                            System.IO.Path.Combine(backupSetPath, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixDiff)));
 
                         // A set of two passes: the components of the Full pass join those of the Diff pass.
-                        var fullPassMetadataFile = System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull));
+                        var fullPassMetadataFile = System.IO.Path.Combine(backupSetPath, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull));
                         if (backupSetMetadata != null && storageSession.FileExists(fullPassMetadataFile))
                         {
                             foreach (var component in ReadBackupSetMetadata(storageSession, null, fullPassMetadataFile).VssComponents)
@@ -362,17 +362,17 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                             }
                         }
                     }
-                    else if (storageSession.FileExists(System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull))))
+                    else if (storageSession.FileExists(System.IO.Path.Combine(backupSetPath, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull))))
                         {
                             backupSetMetadata = ReadBackupSetMetadata(
                             storageSession,
                             null,
-                            System.IO.Path.Combine(backupSetFull, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull)));
+                            System.IO.Path.Combine(backupSetPath, String.Format(VssBackupConstants.VssMetadataFilenameFormatFull, VssBackupConstants.VssMetadataFilenameSuffixFull)));
                         }
                 }
                 catch (Exception ex)
                 {
-                    throw new PBException(string.Format("Directory {0} skipped during import. A problem occurred reading the directory or reading the metadata file(s) because of: {1}", backupSetFull, ex.Message), ex);
+                    throw new PBException(string.Format("Directory {0} skipped during import. A problem occurred reading the directory or reading the metadata file(s) because of: {1}", backupSetPath, ex.Message), ex);
                 }
 
                 if (backupSetMetadata != null)
@@ -381,7 +381,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
 
                     if (backupSetMetadata != null)
                     {
-                        var farmConfigPath = System.IO.Path.Combine(backupSetFull, SharedResources.FullFarmBackup_FarmConfigurationFolder);
+                        var farmConfigPath = System.IO.Path.Combine(backupSetPath, SharedResources.FullFarmBackup_FarmConfigurationFolder);
                         backupSetMetadata.HasFullFarmConfig = storageSession.DirectoryExists(farmConfigPath);
 
                         var backupOperationConfig = backupSetMetadata.RecreateOperation(operationGuid, storageOptions, backupSetRoot, subDirectory);
@@ -393,7 +393,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                 }
                 else
                 {
-                    throw new PBException(string.Format("Directory {0} skipped during import.  Metadata file not found.", backupSetFull));
+                    throw new PBException(string.Format("Directory {0} skipped during import.  Metadata file not found.", backupSetPath));
                 }
 
             }
@@ -418,7 +418,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
         internal static byte[] GetFarmConfigFile(StorageOptions storageOptions, string backupSetPath, string configFilename)
         {
             var backupSetFarmConfigurationFileFullPath = System.IO.Path.Combine(System.IO.Path.Combine(backupSetPath, "SPBFarmConfiguration"), configFilename);
-            var isCompress = System.IO.Path.GetExtension(backupSetFarmConfigurationFileFullPath).Equals(".pbfc", System.StringComparison.InvariantCultureIgnoreCase);
+            var isCompressed = System.IO.Path.GetExtension(backupSetFarmConfigurationFileFullPath).Equals(".pbfc", System.StringComparison.InvariantCultureIgnoreCase);
 
             using (var storageSession = StorageSessionFactory.InitializeStorageSession(storageOptions, false))
             using (var readStream = storageSession.ConstructReadStream(backupSetFarmConfigurationFileFullPath))
@@ -432,7 +432,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
                     offset += count;
                 }
 
-                if (isCompress)
+                if (isCompressed)
                 {
                     return result;
                 }
@@ -478,8 +478,7 @@ namespace Melretro.Pointbackup.Service.Backup.VSS.Helpers
             }
             catch (Exception ex)
             {
-                string warning = string.Format("Unable to create temp folder '{0}'.", serviceAppTempFolder);
-                Melretro.Pointbackup.Shared.Logger.Instance.Warn(warning, ex);
+                Melretro.Pointbackup.Shared.Logger.Instance.Warn(string.Format("Unable to create temp folder '{0}'.", serviceAppTempFolder), ex);
             }
             return serviceAppTempFolder;
         }
