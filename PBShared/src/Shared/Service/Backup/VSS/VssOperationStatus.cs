@@ -43,7 +43,7 @@ namespace Melretro.Pointbackup.Shared.Service.Backup.VSS
     }
 
     /// <summary>
-    /// Container for whether or not an VssOperationRequest finished executing
+    /// Container for the bytes a VssOperationRequest has copied and compressed so far
     /// </summary>
     [Serializable]
     public sealed class VssProgressOperationStatus : ProgressOperationStatus
